@@ -1,0 +1,9 @@
+namespace MeldeDor.Server.Network;
+
+public enum GameDamageCause : byte
+{
+	Other,
+	Weapon,
+	Vehicle,
+	Melee = 5,
+}

@@ -1,0 +1,10 @@
+namespace MeldeDor.Server.Voice;
+
+public enum VoiceTokenResult
+{
+	Ok,
+	Malformed,
+	Unknown,
+	Expired,
+	WrongAddress,
+}

@@ -1,0 +1,48 @@
+using System.Net;
+using LiteNetLib;
+
+namespace MeldeDor.Server.Network;
+
+/// <summary>
+/// Where the game port listens. Localhost by default; an address that is empty, "localhost"
+/// or does not parse also means loopback.
+/// </summary>
+public static class Bind
+{
+    /// <summary>The address the game port binds to, for the start log.</summary>
+    public static IPAddress Address { get; private set; } = IPAddress.Loopback;
+
+    public static IPAddress Configure(string? text)
+    {
+        Address = Parse(text);
+        return Address;
+    }
+
+    public static IPAddress Parse(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text) || text.Equals("localhost", StringComparison.OrdinalIgnoreCase))
+        {
+            return IPAddress.Loopback;
+        }
+        return IPAddress.TryParse(text.Trim(), out IPAddress? parsed) ? parsed : IPAddress.Loopback;
+    }
+
+    /// <summary>
+    /// A loopback bind listens on both IPv4 and IPv6 loopback, a wildcard bind on both
+    /// wildcards. Any other address is paired with IPv6 loopback.
+    /// </summary>
+    public static bool Start(NetManager net, int port) => Start(net, Address, port);
+
+    public static bool Start(NetManager net, IPAddress? address, int port)
+    {
+        if (IPAddress.IsLoopback(address!))
+        {
+            return net.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port);
+        }
+        if (address!.Equals(IPAddress.Any))
+        {
+            return net.Start(IPAddress.Any, IPAddress.IPv6Any, port);
+        }
+        return net.Start(address, IPAddress.IPv6Loopback, port);
+    }
+}

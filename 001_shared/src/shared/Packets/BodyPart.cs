@@ -1,0 +1,9 @@
+namespace MeldeDor.Shared.Packets;
+
+public enum BodyPart : byte
+{
+	Torso,
+	Head,
+	Arm,
+	Leg,
+}

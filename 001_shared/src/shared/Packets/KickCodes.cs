@@ -1,0 +1,6 @@
+namespace MeldeDor.Shared.Packets;
+public static class KickCodes
+{
+    public const string Kicked = "kicked";
+    public const string Banned = "banned";
+}

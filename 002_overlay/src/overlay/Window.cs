@@ -1,0 +1,3 @@
+namespace MeldeDor.Overlay;
+
+public enum OverlayMode { Game, Ui }

@@ -1,0 +1,182 @@
+using System.Runtime.InteropServices;
+
+namespace MeldeDor.Client.Executor;
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxSeq
+{
+    public uint Seq;
+    public uint Pad;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxVec3
+{
+    public float X, Y, Z;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxQuat
+{
+    public float X, Y, Z, W;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct GxWorld
+{
+    public GxSeq Seq;
+    public ulong Frame;
+    public ulong Wall;
+    public uint GameTimer;
+    public float TimeRate;
+    public GxLocalPlayer Player;
+    public GxLocalVehicle Vehicle;
+    public GxVec3 CameraPosition;
+    public float CameraFov;
+    public GxVec3 CameraRotation;
+    public float AspectRatio;
+    public uint PopulationOff;
+    public uint RemoteShown;
+    public uint RenderWidth;
+    public uint RenderHeight;
+    public uint Loadin;
+    public uint LoadinMs;
+    public fixed ulong Reserved[6];
+}
+
+internal static class GxVehicleFlag
+{
+    public const ushort SirenOn = 1 << 9;
+    public const ushort Horn = 1 << 12;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxVehicleSample
+{
+    public ulong T;
+
+    public GxVec3 Position;
+
+    public float SimTime;
+
+    public GxQuat Rotation;
+
+    public GxVec3 Velocity;
+
+    public GxVec3 AngularVelocity;
+
+    public float Health;
+
+    public float EngineHealth;
+
+    public ushort Flags;
+    public ushort Pad0;
+    public uint Pad1;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxVehicleFeedback
+{
+    public uint VehicleLocal;
+    public uint Shown;
+    public uint Settled;
+    public uint Touched;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxVehicleSlotHead
+{
+    public GxSeq Seq;
+    public uint Active;
+    public uint VehicleId;
+    public ulong Model;
+    public uint Generation;
+    public uint Count;
+    public uint OwnerId;
+    public uint LocalOwner;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxRingHead
+{
+    public ulong Head;
+    public ulong Tail;
+    public ulong Dropped;
+    public ulong Reserved;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxPlayerSample
+{
+    public ulong T;
+
+    public GxVec3 Position;
+
+    public float Heading;
+
+    public GxQuat Rotation;
+
+    public float InputMagnitude;
+    public float InputVertical;
+    public float InputHorizontal;
+    public byte Flags;
+    public byte StateId;
+    public byte HandEquipment;
+    public byte Seat;
+
+    public uint Weapon;
+    public uint VehicleId;
+
+    public ushort AnimationId;
+    public ushort Shots;
+
+    public uint Aim;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxPlayerShown
+{
+    public GxVec3 At;
+    public float Heading;
+    public ulong T;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxPlayerSlotHead
+{
+    public GxSeq Seq;
+    public uint Active;
+    public uint PlayerId;
+
+    public ulong Model;
+    public uint Generation;
+    public uint Count;
+}
+
+[Flags]
+internal enum GxResetLeft : uint
+{
+    Armour = 1,
+    Weapons = 2,
+    Model = 4,
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxResult
+{
+    public int Status;
+    public uint CellCount;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxResetDone
+{
+    public int Status;
+    public uint Puppets;
+    public uint Vehicles;
+    public uint Objects;
+    public uint Blips;
+    public uint Cams;
+    public uint NotReset;
+    public uint Reserved;
+}

@@ -1,0 +1,8 @@
+namespace MeldeDor.Client.Executor;
+
+internal enum ResetState
+{
+    Done,
+    Skipped,
+    Failed
+}

@@ -1,0 +1,3 @@
+namespace MeldeDor.Client.Sync;
+
+internal delegate bool GxSend(ushort type, byte[] payload, uint callId);

@@ -15,7 +15,7 @@ public static class PlayersStateBatch
 
     public static void WriteHeader(NetDataWriter writer, byte count)
     {
-        writer.Put((byte)ServerPacketType.PlayersStateBatch);
+        writer.Put((byte)ServerPacketType.PlayersState);
         writer.Put(count);
     }
 

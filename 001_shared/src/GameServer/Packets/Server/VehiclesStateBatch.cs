@@ -14,7 +14,7 @@ public static class VehiclesStateBatch
 
     public static void WriteHeader(NetDataWriter writer, byte count)
     {
-        writer.Put((byte)ServerPacketType.VehicleStatesBatch);
+        writer.Put((byte)ServerPacketType.VehiclesState);
         writer.Put(count);
     }
 

@@ -1,6 +1,0 @@
-namespace MeldeDor.Shared.Packets;
-
-public static class Protocol
-{
-    public const ushort Version = 4;
-}

@@ -180,3 +180,123 @@ internal struct GxResetDone
     public uint NotReset;
     public uint Reserved;
 }
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxLocalPlayer
+{
+    public GxVec3 Position;
+
+    public float Heading;
+
+    public GxVec3 Velocity;
+
+    public float Health;
+
+    public GxVec3 Aim;
+
+    public float Armour;
+    public float MaxHealth;
+
+    public float InputMagnitude;
+    public float InputVertical;
+    public float InputHorizontal;
+    public byte Flags;
+    public byte StateId;
+    public byte HandEquipment;
+    public byte Seat;
+
+    public uint Weapon;
+    public uint VehicleLocal;
+
+    public ushort AnimationId;
+    public ushort Shots;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxLocalVehicle
+{
+    public uint VehicleLocal;
+    public uint TrailerLocal;
+
+    public GxVec3 Position;
+
+    public float SimTime;
+
+    public GxQuat Rotation;
+
+    public GxVec3 Velocity;
+
+    public GxVec3 AngularVelocity;
+
+    public float Health;
+
+    public float EngineHealth;
+
+    public ushort Flags;
+    public ushort Pad0;
+}
+
+internal enum GxHandleKind : uint
+{
+    None = 0,
+    LocalPlayer = 1,
+    LocalVehicle = 3,
+    RemotePlayer = 4,
+    ServerPed = 5,
+    VehicleSlot = 7,
+}
+
+internal static class Gx
+{
+    /// <summary>An entity as a call's cell names it: the kind in the high half, the index in the low.</summary>
+    public static ulong Handle(uint kind, uint index) => (ulong)kind << 32 | index;
+}
+
+internal static class GxLoadin
+{
+    public const uint None = 0;
+    public const uint Loading = 1;
+    public const uint Done = 2;
+    public const uint NotSeen = 3;
+
+    /// <summary>Whether the game's load-in is over: done, or attached after it without seeing it.</summary>
+    public static bool Over(uint state) => state is Done or NotSeen;
+}
+
+internal static class GxEventType
+{
+    /// <summary>A: the target's handle kind (low byte), B: its slot, C: weapon, F: damage.</summary>
+    public const uint Hit = 1;
+
+    /// <summary>The part of hit Id: C: bone, D: body part, Point: where.</summary>
+    public const uint HitPart = 2;
+
+    /// <summary>The attacker of hit Id: A: its handle kind (low byte), B: its slot, C: cause.</summary>
+    public const uint HitBy = 3;
+
+    /// <summary>An object.create finished: A: index, B: outcome (1 made), C: cookie.</summary>
+    public const uint ObjectMade = 4;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxEvent
+{
+    public uint Type;
+    public uint Id;
+    public ulong T;
+    public uint A;
+    public uint B;
+    public uint C;
+    public uint D;
+    public float F;
+    public GxVec3 Point;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct GxPlayerFeedback
+{
+    public GxSeq Seq;
+    public uint Shown;
+    public float ErrorM;
+    public GxPlayerShown Body;
+}

@@ -197,7 +197,7 @@ internal sealed partial class Core : IDisposable
         };
 
         // The local vehicle handle is mapped back to the server's vehicle id.
-        _seat = new LocalSeat(local => _vehicles.Cars.FirstOrDefault(c => c.Local == local).Id)
+        _seat = new LocalSeat(local => _vehicles.Cars.FirstOrDefault(c => c.Local == local).VehicleId)
         {
             SendStartEnter = p =>
             {
@@ -1000,7 +1000,7 @@ internal sealed partial class Core : IDisposable
 
     IEnumerable<string> PedsShown() => from p in _peds.Slots
         let slot = _executor.PedFeedback(p.Slot)
-        select $"{p.Id}@{p.Slot}:{(slot.Shown ? "shown" : "-")} err {slot.ErrorM:F2}";
+        select $"{p.PedId}@{p.Slot}:{(slot.Shown ? "shown" : "-")} err {slot.ErrorM:F2}";
 
     /// <summary>
     /// The server's health, written to the game and retried on a clock until the game's
@@ -1524,8 +1524,8 @@ internal sealed partial class Core : IDisposable
         camera = new { x = w.CameraPosition.X, y = w.CameraPosition.Y, z = w.CameraPosition.Z, dirX = w.CameraRotation.X * (180f / MathF.PI), dirY = w.CameraRotation.Y * (180f / MathF.PI), dirZ = w.CameraRotation.Z * (180f / MathF.PI), fov = w.CameraFov, aspectRatio = w.AspectRatio, width = w.RenderWidth, height = w.RenderHeight },
         remotes = remotes.Latest.Select(r =>
         {
-            var cs = LocalSeat.ForScripts(r.Sample.StateId, r.Sample.Seat, r.Sample.VehicleId);
-            return new { id = r.Id, x = r.Sample.Position.X, y = r.Sample.Position.Y, z = r.Sample.Position.Z, heading = r.Sample.Heading, state = cs.State, seat = cs.Seat, flags = r.Sample.Flags };
+            var cs = LocalSeat.ForScripts(r.Last.StateId, r.Last.Seat, r.Last.VehicleId);
+            return new { id = r.PlayerId, x = r.Last.Position.X, y = r.Last.Position.Y, z = r.Last.Position.Z, heading = r.Last.Heading, state = cs.State, seat = cs.Seat, flags = r.Last.Flags };
         }).ToList(),
         local = new
         {
@@ -1764,7 +1764,7 @@ internal sealed partial class Core : IDisposable
             + $"remotes {_remotes.Count} (shown {_remotes.ShownCount}) [{string.Join(", ", slots)}]"
             + (_peds.Count > 0 ? $"; peds {_peds.Count} [{string.Join(", ", PedsShown())}]" : string.Empty)
             + (_vehicles.Count > 0 ? $"; vehicles {_vehicles.Count} [{string.Join(", ", _vehicles.Slots.Select(v =>
-                $"{v.Id}@{v.Slot}:{(_executor.VehicleFeedback(v.Slot).Shown != 0 ? $"shown #{_executor.VehicleFeedback(v.Slot).VehicleLocal}" : "-")}")) }]" : string.Empty)
+                $"{v.VehicleId}@{v.Slot}:{(_executor.VehicleFeedback(v.Slot).Shown != 0 ? $"shown #{_executor.VehicleFeedback(v.Slot).VehicleLocal}" : "-")}")) }]" : string.Empty)
             + (_bot is not null ? "; bot " + (_bot.Ready ? $"player {_bot.PlayerId} at {_bot.Origin}" : "-") : string.Empty));
     }
 

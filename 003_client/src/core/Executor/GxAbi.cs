@@ -13,6 +13,8 @@ internal struct GxSeq
 internal struct GxVec3
 {
     public float X, Y, Z;
+
+    public GxVec3(float x, float y, float z) => (X, Y, Z) = (x, y, z);
 }
 
 [StructLayout(LayoutKind.Sequential)]

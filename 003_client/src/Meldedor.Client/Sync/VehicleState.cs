@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using MeldeDor.Client.Executor;
-using MeldeDor.Client.Remote;
 using MeldeDor.Client.Scripts;
 
 namespace MeldeDor.Client.Sync;

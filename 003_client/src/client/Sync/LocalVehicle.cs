@@ -47,7 +47,7 @@ internal sealed class LocalVehicle(ulong startMs, RemoteVehicles vehicles, IVehi
             else if (f.Settled != 0 && _released.Add(id)) SendRelease?.Invoke(id);
         }
 
-        if (Current == 0 || owner != me || _last is not null && nowMs - _lastAt < EveryMs) return;
+        if (Current == 0 || owner == 0 || owner != me || _last is not null && nowMs - _lastAt < EveryMs) return;
         var reports = ReportsTrailerSiren?.Invoke() == true;
         var next = new VehicleStatePacket
         {

@@ -1,0 +1,22 @@
+// The example gameplay script: greets joining players, logs chat, and answers /veh [model] with a
+// vehicle beside the player. Scripts use Z-up {x, y, z}; the handlers are in 001_shared/src/**/Bridge.
+'use strict';
+const mp = require('./bridge');
+
+mp.on('playerJoin', ({ playerId, name }) => {
+  console.log(`[script] ${name} (${playerId}) joined`);
+  mp.call('player.outputChatBox', { id: playerId, message: `Welcome, ${name}! Type /veh [model] for a car.` });
+});
+
+mp.on('playerChat', ({ playerId, message }) => console.log(`[script] ${playerId} says: ${message}`));
+
+mp.on('playerCommand', async ({ playerId, command, args }) => {
+  if (command !== 'veh') return;
+  const pos = await mp.request('player.getPosition', { id: playerId });
+  if (!pos) return;
+  const vehicle = await mp.request('vehicles.new', { model: args || 'adder', x: pos.x + 3, y: pos.y, z: pos.z });
+  console.log(`[script] vehicle ${vehicle.id} (${vehicle.model}) for ${playerId}`);
+  mp.call('player.outputChatBox', { id: playerId, message: `Your ${vehicle.model} is here (vehicle ${vehicle.id}).` });
+});
+
+console.log('[script] example script loaded');

@@ -150,6 +150,12 @@ internal static class Win32
     public const uint GA_ROOTOWNER = 3, HTCLIENT = 1, WM_SETFOCUS = 0x7, WM_SETCURSOR = 0x20,
         WM_MOUSEMOVE = 0x200, WM_MOUSEHWHEEL = 0x020E, WM_MOUSELEAVE = 0x02A3, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202,
         WM_XBUTTONDOWN = 0x20B, WM_XBUTTONUP = 0x20C, WM_XBUTTONDBLCLK = 0x20D, TME_LEAVE = 0x2, MK_ANY_BUTTON = 0x001 | 0x002 | 0x010 | 0x020 | 0x040;
+    public const uint WM_MOUSEFIRST = 0x200, WM_MOUSEWHEEL = 0x20A, WM_RBUTTONDOWN = 0x204, WM_RBUTTONUP = 0x205,
+        WM_MBUTTONDOWN = 0x207, WM_MBUTTONUP = 0x208,
+        MK_LBUTTON = 0x001, MK_RBUTTON = 0x002, MK_MBUTTON = 0x010, MK_XBUTTON1 = 0x020, MK_XBUTTON2 = 0x040;
+    public const int GWL_STYLE = -16;
+    // the low-level keyboard hook's wParam; int, since a caller hands it on as the hook's nint
+    public const int WmKeydown = 0x100, WmKeyup = 0x101, WmSyskeydown = 0x104;
 
     public static string Activate(nint hwnd)
     {

@@ -34,6 +34,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
     {
         _overlay = overlay;
         _profile = profileFolder;
+        _devTools = Environment.GetEnvironmentVariable(DevToolsVariable) == "1";
         _overlay.MessageHook = OnWindowMessage;
         _overlay.BoundsChanged += OnBoundsChanged;
         _overlay.ShownChanged += OnShownChanged;
@@ -155,7 +156,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
         // clear the window-focus mark before raising the mode, so the overlay is never up
         // while the mark says it is holding something down
         _overlay.Post(() => _ui = ui);
-        _overlay.SetMode(ui ? OverlayMode.Ui : OverlayMode.Passthrough);
+        _overlay.SetMode(ui ? OverlayMode.Ui : OverlayMode.Game);
         if (ui) _overlay.Post(FocusTop);
     }
 
@@ -429,7 +430,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
         // frames are held to the same list as the page
         web.FrameNavigationStarting += (_, e) =>
         {
-            if (!UrlPolicy.Check(e.Uri, this.AllowedHosts, out _)) e.Cancel = true;
+            if (!UrlPolicy.Check(e.Uri, this.AllowedHosts, out var _)) e.Cancel = true;
         };
         web.ContentLoading += (_, e) =>
         {

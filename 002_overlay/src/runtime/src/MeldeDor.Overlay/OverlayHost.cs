@@ -180,7 +180,7 @@ public sealed class OverlayHost : IDisposable
         {
             _mode = mode;
             long ex = Win32.GetWindowLongPtr(Handle, Win32.GWL_EXSTYLE);
-            ex = mode == OverlayMode.Passive
+            ex = mode == OverlayMode.Game
                 ? ex | 0x08000020 /*WS_EX_NOACTIVATE | WS_EX_TRANSPARENT*/
                 : ex & 0xFFFFFFDFL /*~WS_EX_TRANSPARENT*/ | 0x08000000 /*WS_EX_NOACTIVATE*/;
             Win32.SetWindowLongPtr(Handle, Win32.GWL_EXSTYLE, (nint)ex);
@@ -319,7 +319,7 @@ public sealed class OverlayHost : IDisposable
                 return 0;
             case 0x0021 /*WM_MOUSEACTIVATE*/:
                 return 3 /*MA_NOACTIVATE*/;
-            case 0x0084 /*WM_NCHITTEST*/ when _mode == OverlayMode.Passive:
+            case 0x0084 /*WM_NCHITTEST*/ when _mode == OverlayMode.Game:
                 return -1 /*HTTRANSPARENT*/;
         }
         return Win32.DefWindowProcW(hwnd, msg, wParam, lParam);

@@ -65,6 +65,20 @@ public static class SessionLog
     }
     private static readonly object Gate = new();
 
+    /// Appends one record to a session file, ending it with a newline when the
+    /// text does not already; nothing when logging is off or the file cannot
+    /// be written.
+    public static void Append(string file, string text)
+    {
+        string? path = PathOf(file);
+        if (path is null) return;
+        lock (Gate)
+        {
+            try { System.IO.File.AppendAllText(path, text.EndsWith('\n') ? text : text + "\n"); }
+            catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { }
+        }
+    }
+
     [DllImport("kernel32.dll")]
     private static extern IntPtr GetStdHandle(int which);
     [DllImport("kernel32.dll")]

@@ -14,8 +14,11 @@ internal static class BrowserKeys
     /// <summary>The parameters of Input.dispatchKeyEvent for one key, in the layout given.</summary>
     public static string Dispatch(KeyInput k, nint hkl)
     {
-        var text = k.Down ? Text(k, hkl) : "";
-        var named = Named(k.Vk);
+        // A press types, and leaves a dead key in the layout's state for the next press; a
+        // release types nothing. Either is named by what the key makes with Shift alone, when it
+        // typed nothing itself (a release, Ctrl+A), so a page sees the same key both ways.
+        var text = k.Down ? Printable(Typed(k, k.Modifiers, 0, hkl)) : "";
+        var key = Named(k.Vk) ?? (text.Length > 0 ? text : Printable(Typed(k, k.Modifiers & 8, 4, hkl)));
         return JsonSerializer.Serialize(new
         {
             type = !k.Down ? "keyUp" : text.Length > 0 ? "keyDown" : "rawKeyDown",
@@ -23,7 +26,7 @@ internal static class BrowserKeys
             windowsVirtualKeyCode = k.Vk switch { 0xA0 or 0xA1 => 0x10, 0xA2 or 0xA3 => 0x11, 0xA4 or 0xA5 => 0x12, var v => (int)v },
             nativeVirtualKeyCode = (int)k.Vk,
             code = Code(k.Scan, k.Extended),
-            key = named ?? (text.Length > 0 ? text : "Unidentified"),
+            key = key.Length > 0 ? key : "Unidentified",
             text,
             unmodifiedText = text,
             autoRepeat = k.Repeat,
@@ -31,22 +34,23 @@ internal static class BrowserKeys
         });
     }
 
-    // What the layout types for the key with the modifiers the hook saw held, and the lock keys
-    // as they stand. Control characters are keys, not text; Enter alone types its carriage return.
-    private static string Text(KeyInput k, nint hkl)
+    // What the layout types for the key with these modifiers held and the lock keys as they
+    // stand; flags 4 leaves the layout's dead-key state alone.
+    private static string Typed(KeyInput k, int modifiers, uint flags, nint hkl)
     {
         var state = new byte[256];
-        if ((k.Modifiers & 8) != 0) state[0x10] = 0x80;
-        if ((k.Modifiers & 2) != 0) state[0x11] = 0x80;
-        if ((k.Modifiers & 1) != 0) state[0x12] = 0x80;
+        if ((modifiers & 8) != 0) state[0x10] = 0x80;
+        if ((modifiers & 2) != 0) state[0x11] = 0x80;
+        if ((modifiers & 1) != 0) state[0x12] = 0x80;
         state[0x14] = (byte)(Win32.GetKeyState(0x14) & 1);
         state[0x90] = (byte)(Win32.GetKeyState(0x90) & 1);
         var buf = new StringBuilder(8);
-        var n = Win32.ToUnicodeEx(k.Vk, k.Scan, state, buf, buf.Capacity, 0, hkl);
-        if (n <= 0) return "";  // nothing, or a dead key waiting for the next one
-        var text = buf.ToString(0, Math.Min(n, buf.Length));
-        return text == "\r" || !text.Any(char.IsControl) ? text : "";
+        var n = Win32.ToUnicodeEx(k.Vk, k.Scan, state, buf, buf.Capacity, flags, hkl);
+        return n > 0 ? buf.ToString(0, Math.Min(n, buf.Length)) : "";  // nothing, or a dead key
     }
+
+    // Control characters are keys, not text; Enter alone types its carriage return.
+    private static string Printable(string typed) => typed == "\r" || !typed.Any(char.IsControl) ? typed : "";
 
     private static string? Named(uint vk) => vk switch
     {

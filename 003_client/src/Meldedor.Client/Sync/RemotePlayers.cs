@@ -58,7 +58,7 @@ internal sealed class RemotePlayers
     public bool Has(uint playerId) => _byId.ContainsKey(playerId);
 
     // Every player this client has a sample of, shown or not, for the recordings.
-    public IEnumerable<(uint PlayerId, GxPlayerSample Last)> Latest =>
+    public IEnumerable<(uint Id, GxPlayerSample Sample)> Latest =>
         _byId.Where(kv => kv.Value.Samples > 0).Select(kv => (kv.Key, kv.Value.Last));
 
     public bool TryGetLast(uint playerId, out GxPlayerSample last)

@@ -1524,8 +1524,8 @@ internal sealed partial class Core : IDisposable
         camera = new { x = w.CameraPosition.X, y = w.CameraPosition.Y, z = w.CameraPosition.Z, dirX = w.CameraRotation.X * (180f / MathF.PI), dirY = w.CameraRotation.Y * (180f / MathF.PI), dirZ = w.CameraRotation.Z * (180f / MathF.PI), fov = w.CameraFov, aspectRatio = w.AspectRatio, width = w.RenderWidth, height = w.RenderHeight },
         remotes = remotes.Latest.Select(r =>
         {
-            var cs = LocalSeat.ForScripts(r.Last.StateId, r.Last.Seat, r.Last.VehicleId);
-            return new { id = r.PlayerId, x = r.Last.Position.X, y = r.Last.Position.Y, z = r.Last.Position.Z, heading = r.Last.Heading, state = cs.State, seat = cs.Seat, flags = r.Last.Flags };
+            var cs = LocalSeat.ForScripts(r.Sample.StateId, r.Sample.Seat, r.Sample.VehicleId);
+            return new { id = r.Id, x = r.Sample.Position.X, y = r.Sample.Position.Y, z = r.Sample.Position.Z, heading = r.Sample.Heading, state = cs.State, seat = cs.Seat, flags = r.Sample.Flags };
         }).ToList(),
         local = new
         {

@@ -168,7 +168,7 @@ internal class Program
         // Start bridge
         bridge.Start(config.BridgePort);
         // Start the game server and its shards
-        server.Start(config.GamePort, config.GameShardCount, runEventsJob: true);
+        server.Start(config.GamePort, config.GameShardCount, voice: true);
 
         // addresses exempt from the per-address limit
         var shared = new HashSet<IPAddress>(config.SharedAddresses.Select(a => IPAddress.TryParse(a, out var ip) ? ip : null).OfType<IPAddress>());

@@ -23,7 +23,7 @@ public static class EntityDataBridge
             : value.ToString(Newtonsoft.Json.Formatting.None);
         var reason = server.Data.Set(kind, id, key, raw, Environment.TickCount64, own);
         if (reason == null) return true;
-        bridge.EmitEvent("meldedor:dataRefused", kind.ToString().ToLowerInvariant(), id, key, own, reason);
+        bridge.EmitEvent("meldedor:dataRefused", new { kind = kind.ToString().ToLowerInvariant(), id, key, own, reason });
         return false;
     }
 }

@@ -9,13 +9,13 @@ using Newtonsoft.Json;
 namespace MeldeDor.Server.Network
 {
     /// Server-browser info responder. A request starts with "MELDEDOR?" followed by an 8-byte
-    /// client nonce; the 19-byte reply is "MELDEDOR!", the echoed nonce, then current players,
+    /// client nonce; the 23-byte reply is "MELDEDOR!", the echoed nonce, then current players,
     /// max players and the protocol version, each a little-endian u16.
     /// The same data is also served as JSON over HTTP (GET /info).
     public sealed class ServerInfo
     {
         public const int NonceBytes = 8;
-        public const int ReplyBytes = 19;     // length of the reply above
+        public const int ReplyBytes = 23;     // length of the reply above
         public const int RequestMin = 20;
 
         private static readonly byte[] Ask = "MELDEDOR?"u8.ToArray();

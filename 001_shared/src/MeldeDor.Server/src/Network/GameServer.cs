@@ -135,7 +135,7 @@ public partial class GameServer
         this.info = info;
         foreach (var shard in shards)
         {
-            var reply = new byte[19];
+            var reply = new byte[ServerInfo.ReplyBytes];
             var net = shard.NetManager;
             net.UnconnectedMessagesEnabled = true;
             shard.Listener.NetworkReceiveUnconnectedEvent += (from, reader, type) =>
@@ -297,7 +297,7 @@ public partial class GameServer
         // Reject a configured port that would overflow the port layout (TODO.md #24).
         if (gamePort != 0)
         {
-            string? portError = PortLayout.Check(gamePort, shardCount);
+            string? portError = PortLayout.Check(gamePort, shardCount, null);
             if (portError != null) throw new ArgumentOutOfRangeException(nameof(gamePort), portError);
         }
 

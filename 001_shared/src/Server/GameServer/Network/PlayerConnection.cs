@@ -128,7 +128,7 @@ public class PlayerConnection
     public List<(uint collection, uint nameHash)> Decorations { get; } = new();
     public Dictionary<int, float> FaceFeatures { get; } = new();
     public Dictionary<int, (int index, float opacity, int firstColour, int secondColour)> HeadOverlays { get; } = new();
-    public List<(uint hash, int tintIndex)> Weapons { get; } = new();
+    public List<(uint Weapon, int Ammo)> Weapons { get; } = new();
     public HashSet<uint> StreamedPlayers { get; } = new();
     public HashSet<uint> StreamedVehicles { get; } = new();
     public HashSet<uint> StreamedObjects { get; } = new();

@@ -1,0 +1,110 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace MeldeDor.Tests.Server;
+
+/// <summary>One server for the entry port's jobs: one shard, room for one player, one client file.</summary>
+public sealed class EntryServer : IAsyncLifetime
+{
+    public const string FileText = "hello from the resource folder\n";
+
+    internal ServerProcess Server { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Server = await ServerProcess.Up("""
+            {"name":"entry test","maxPlayers":1,"gameShardCount":1,
+             "resources":{"sourceDir":"client_packages","buildDir":"build/client_packages"}}
+            """,
+            dir =>
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "client_packages", "ui"));
+                File.WriteAllText(Path.Combine(dir, "client_packages", "ui", "hello.txt"), FileText);
+            });
+    }
+
+    public Task DisposeAsync()
+    {
+        Server.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+public class EntryTests(EntryServer fixture) : IClassFixture<EntryServer>
+{
+    private readonly ServerProcess server = fixture.Server;
+
+    private async Task<(HttpStatusCode Status, JObject Body)> Join(string body)
+    {
+        using var response = await ServerProcess.Http.PostAsync(server.Entry + "/join", new StringContent(body, Encoding.UTF8, "application/json"));
+        return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
+    }
+
+    [Fact]
+    public async Task Info_answers_the_server_info_json()
+    {
+        var info = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Entry + "/info"));
+
+        Assert.Equal("entry test", (string?)info["name"]);
+        Assert.Equal(1, (int)info["maxPlayers"]!);
+        Assert.Equal(4, (int)info["protocol"]!);
+        Assert.Equal(HttpStatusCode.NotFound, (await ServerProcess.Http.GetAsync(server.Entry + "/nothing")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Join_gives_a_one_use_token_for_the_shard_and_refuses_bad_old_and_surplus_joins()
+    {
+        var bad = await Join("{\"protocol\":");
+        Assert.Equal((HttpStatusCode.BadRequest, "bad_request"), (bad.Status, (string?)bad.Body["reason"]));
+        var old = await Join("{\"protocol\":3,\"hardwareId\":\"\"}");
+        Assert.Equal((HttpStatusCode.UpgradeRequired, "version"), (old.Status, (string?)old.Body["reason"]));
+
+        var ok = await Join("{\"protocol\":4,\"hardwareId\":\"\"}");
+        Assert.Equal(HttpStatusCode.OK, ok.Status);
+        Assert.Equal(server.ShardPort, (int)ok.Body["port"]!);
+        var token = (string)ok.Body["token"]!;
+        Assert.InRange(token.Length, 1, 64);
+
+        // the pending token holds the one place
+        var full = await Join("{\"protocol\":4,\"hardwareId\":\"\"}");
+        Assert.Equal((HttpStatusCode.Forbidden, "full"), (full.Status, (string?)full.Body["reason"]));
+
+        using var first = new ShardClient();
+        Assert.NotNull(await first.Open(server.ShardPort, "MeldeDor", token));
+        Assert.Equal((byte)100, (await first.Receive())?[0]);   // Welcome
+        using var second = new ShardClient();
+        Assert.Null(await second.Open(server.ShardPort, "MeldeDor", token));   // used up
+    }
+
+    [Fact]
+    public async Task The_udp_info_query_gets_its_23_byte_reply()
+    {
+        var nonce = RandomNumberGenerator.GetBytes(8);
+        byte[] query = [.. "MELDEDOR?"u8, .. nonce, 0, 0, 0];
+
+        using var client = new ShardClient();
+        var reply = await client.Ask(server.ShardPort, query);
+
+        Assert.NotNull(reply);
+        Assert.Equal(23, reply.Length);
+        Assert.Equal([.. "MELDEDOR!"u8, .. nonce], reply[..17]);
+        Assert.Equal(1, BitConverter.ToUInt16(reply, 19));   // max players
+        Assert.Equal(4, BitConverter.ToUInt16(reply, 21));   // protocol
+    }
+
+    [Fact]
+    public async Task Resources_built_from_the_source_folder_are_served()
+    {
+        var manifest = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Entry + "/resources"));
+        var file = Assert.Single((JArray)manifest["files"]!);
+        Assert.Equal("ui/hello.txt", (string?)file["path"]);
+        var sha = (string)file["sha256"]!;
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(EntryServer.FileText))), sha);
+
+        Assert.Equal(EntryServer.FileText, await ServerProcess.Http.GetStringAsync(server.Entry + "/resources/" + sha));
+        var unknown = await ServerProcess.Http.GetAsync(server.Entry + "/resources/" + new string('0', 64));
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+}

@@ -58,7 +58,9 @@ internal sealed class ServerProcess : IDisposable
         if (config != null) File.WriteAllText(Path.Combine(dir, "server.json"), config);
         prepare?.Invoke(dir);
         int port = FreePorts();
-        string[] all = ["--config", Path.Combine(dir, "server.json"), "--no-node", "--log-dir", Path.Combine(dir, "logs"),
+        // Node runs only for a --script start, from the repository's scripts folder
+        string[] node = args.Contains("--script") ? [] : ["--no-node"];
+        string[] all = ["--config", Path.Combine(dir, "server.json"), .. node, "--log-dir", Path.Combine(dir, "logs"),
             "--port", port.ToString(), "--bridge-port", (port + 10).ToString(), .. args];
         return new ServerProcess(dir, port, port + 10, all);
     }

@@ -240,7 +240,7 @@ internal sealed partial class Core : IDisposable
             }
         };
         _server.Language = options.Language;
-        _server.Kicked += (code, text) => Console.WriteLine("MELDEDOR-EVENT " + JsonSerializer.Serialize(new { ev = "kicked", code, text }));
+        _server.Kicked += (code, text) => _o.Events.Sink(LauncherEvents.Prefix + JsonSerializer.Serialize(new { @event = "kicked", code, text }));
 
         _server.Lost += (reason, kicked) =>
         {
@@ -497,6 +497,7 @@ internal sealed partial class Core : IDisposable
             case ResourceSync.Outcome.Ready:
                 _resourcesDone = true;
                 ResourcesFolder = outcome.Dir;
+                _browsers.PackageRoot = outcome.Dir;
                 MakeRuntime(outcome.Dir!);
                 break;
             case ResourceSync.Outcome.NoResources:

@@ -63,7 +63,7 @@ internal static partial class ResourceSync
         Outcome Outcome,
         string? Dir,
         string Message,
-        int Downloaded,
+        int Downloaded = 0,
         int Total = 0);
 
     /// <summary>

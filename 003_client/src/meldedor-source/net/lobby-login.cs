@@ -78,7 +78,7 @@ internal static class LobbyLogin {
 
             using var challenge = JsonDocument.Parse(await challengeResponse.Content.ReadAsStringAsync());
             var nonce = Text(challenge.RootElement, "nonce");
-            var server = Text(challenge.RootElement, "server");
+            var server = Text(challenge.RootElement, "serverId");
             if (nonce is not { Length: >= 16 and <= 128 } || server is null) {
                 log("lobby login: guest (challenge_format)");
                 return null;

@@ -175,7 +175,7 @@ internal sealed class ServerLink : IDisposable
     /// ID — and, when a proof is given, the token and proof fields.</summary>
     internal static string JoinBody(string hardwareId, LobbyProof? proof = null) =>
         proof is { } p
-            ? JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId, token = p.Token, proof = new { nonce = p.Nonce, sig = p.Sig } })
+            ? JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId, lobbyToken = p.Token, pop = new { nonce = p.Nonce, sig = p.Sig } })
             : JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId });
 
     /// <summary>Asks the gateway for this player's shard and token — the lobby side of

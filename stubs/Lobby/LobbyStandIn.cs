@@ -22,14 +22,19 @@ public sealed class LobbyStandIn : IDisposable
 
     /// <param name="serverToken">The token a listed server beats with.</param>
     /// <param name="serverId">What the lobby calls that server.</param>
-    public LobbyStandIn(string serverToken, string serverId)
+    /// <param name="port">The loopback port it answers on; 0 takes a free one.</param>
+    public LobbyStandIn(string serverToken, string serverId, int port = 0)
     {
         this.serverToken = serverToken;
         this.serverId = serverId;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        Url = $"http://127.0.0.1:{port}";
         http.Prefixes.Add(Url + "/");
         http.Start();
         _ = Serve();

@@ -1,3 +1,5 @@
+using System.Numerics;
+using MeldeDor.Shared.Packets;
 using Newtonsoft.Json.Linq;
 
 namespace MeldeDor.Tests.Server;
@@ -5,6 +7,8 @@ namespace MeldeDor.Tests.Server;
 /// <summary>The scripts' side of NodeBridge: a WebSocket client speaking the binary TLVs to the started server.</summary>
 public class BridgeTests
 {
+    private static readonly string Scripts = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../001_shared/node"));
+
     [Fact]
     public async Task A_script_calls_handlers_with_replies_and_hears_the_servers_events()
     {
@@ -29,8 +33,7 @@ public class BridgeTests
     [Fact]
     public async Task A_script_given_with_script_runs_in_node_and_its_handler_call_takes_effect()
     {
-        var scripts = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../001_shared/node"));
-        using var server = await ServerProcess.Up(new JObject { ["gameShardCount"] = 1, ["node"] = new JObject { ["scriptsPath"] = scripts } }.ToString(),
+        using var server = await ServerProcess.Up(new JObject { ["gameShardCount"] = 1, ["node"] = new JObject { ["scriptsPath"] = Scripts } }.ToString(),
             dir => File.WriteAllText(Path.Combine(dir, "spawn.js"), """
                 const v = await mp.request('vehicles.new', { model: 'bison', x: 1, y: 2, z: 3 });
                 console.log('spawned vehicle ' + v.id);
@@ -38,6 +41,19 @@ public class BridgeTests
             "--script", "spawn.js");
 
         Assert.True(await server.Printed("spawned vehicle 1", 20000), server.Output);
+        var status = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Control + "/status"));
+        Assert.Equal(1, (int)status["vehicles"]!);
+    }
+
+    [Fact]
+    public async Task The_example_script_answers_a_players_veh_command_with_a_vehicle_beside_them()
+    {
+        using var server = await ServerProcess.Up(new JObject { ["gameShardCount"] = 1, ["node"] = new JObject { ["scriptsPath"] = Scripts } }.ToString());
+        Assert.True(await server.Printed("[script] example script loaded", 20000), server.Output);
+        using var player = await GamePlayer.Join(server, new Vector3(10, 0, 20));
+
+        player.Link.Send(new CommandPacket { Command = "veh bison" });
+        Assert.True(await GamePlayer.Until(() => player.Vehicles.ContainsValue("bison"), player), server.Output);
         var status = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Control + "/status"));
         Assert.Equal(1, (int)status["vehicles"]!);
     }

@@ -17,7 +17,7 @@ internal sealed class ServerProcess : IDisposable
 
     private readonly StringBuilder output = new();
 
-    private ServerProcess(string dir, int gamePort, int bridgePort, string[] args)
+    private ServerProcess(string dir, int gamePort, int bridgePort, string[] args, IDictionary<string, string> env)
     {
         Dir = dir;
         GamePort = gamePort;
@@ -32,6 +32,7 @@ internal sealed class ServerProcess : IDisposable
         foreach (var a in args) start.ArgumentList.Add(a);
         foreach (var v in new[] { "HTTP_PROXY", "HTTPS_PROXY", "ALL_PROXY", "http_proxy", "https_proxy", "all_proxy", "MELDEDOR_RECORD", "MELDEDOR_NET_PROFILE" })
             start.Environment.Remove(v);
+        foreach (var (name, value) in env) start.Environment[name] = value;
         Process = new Process { StartInfo = start };
         Process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         Process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -52,23 +53,30 @@ internal sealed class ServerProcess : IDisposable
 
     /// <summary>Writes server.json (and whatever <paramref name="prepare"/> adds to the folder), then runs
     /// the server with the given arguments; the ports are passed on the command line.</summary>
-    public static ServerProcess Run(string? config, Action<string>? prepare = null, params string[] args)
+    public static ServerProcess Run(string? config, Action<string>? prepare = null, params string[] args) =>
+        Run(new Dictionary<string, string>(), config, prepare, args);
+
+    /// <summary>Runs the server with these environment variables set.</summary>
+    public static ServerProcess Run(IDictionary<string, string> env, string? config, Action<string>? prepare, params string[] args)
     {
         var dir = Directory.CreateTempSubdirectory("meldedor-server-").FullName;
         if (config != null) File.WriteAllText(Path.Combine(dir, "server.json"), config);
         prepare?.Invoke(dir);
         int port = FreePorts();
-        // Node runs only for a --script start, from the repository's scripts folder
-        string[] node = args.Contains("--script") ? [] : ["--no-node"];
+        // Node runs only for a --script start or a config naming the scripts folder
+        string[] node = args.Contains("--script") || config?.Contains("scriptsPath") == true ? [] : ["--no-node"];
         string[] all = ["--config", Path.Combine(dir, "server.json"), .. node, "--log-dir", Path.Combine(dir, "logs"),
             "--port", port.ToString(), "--bridge-port", (port + 10).ToString(), .. args];
-        return new ServerProcess(dir, port, port + 10, all);
+        return new ServerProcess(dir, port, port + 10, all, env);
     }
 
     /// <summary>Runs the server and waits until /status answers.</summary>
-    public static async Task<ServerProcess> Up(string config, Action<string>? prepare = null, params string[] args)
+    public static Task<ServerProcess> Up(string config, Action<string>? prepare = null, params string[] args) =>
+        Up(new Dictionary<string, string>(), config, prepare, args);
+
+    public static async Task<ServerProcess> Up(IDictionary<string, string> env, string config, Action<string>? prepare, params string[] args)
     {
-        var server = Run(config, prepare, args);
+        var server = Run(env, config, prepare, args);
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < deadline && !server.Process.HasExited)
         {
@@ -95,7 +103,8 @@ internal sealed class ServerProcess : IDisposable
         return true;
     }
 
-    public void Dispose()
+    /// <summary>Asks for a shutdown and waits for the exit (kills it after 10 s); the folder stays.</summary>
+    public void Stop()
     {
         if (!Process.HasExited)
         {
@@ -103,6 +112,11 @@ internal sealed class ServerProcess : IDisposable
             if (!Process.WaitForExit(10000)) Process.Kill(true);
         }
         Process.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        Stop();
         Process.Dispose();
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }

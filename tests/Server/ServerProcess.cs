@@ -7,7 +7,7 @@ using MeldeDor.Server.Network;
 namespace MeldeDor.Tests.Server;
 
 /// <summary>The built game server run as a process, the way an operator starts it: from a folder holding
-/// its config, with <c>--no-node</c> and free ports on 127.0.0.1. Dispose stops it and deletes the folder.</summary>
+/// its config, with <c>--no-node</c> unless it runs scripts, and free ports on 127.0.0.1. Dispose stops it and deletes the folder.</summary>
 internal sealed class ServerProcess : IDisposable
 {
     public static readonly HttpClient Http = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(10) };

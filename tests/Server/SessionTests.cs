@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace MeldeDor.Tests.Server;
 
-/// <summary>One server in test mode, two shards, with a script client on its bridge. Each test plays in its
+/// <summary>One server in test mode (debug log, for the voice lines), two shards, with a script client on its bridge. Each test plays in its
 /// own part of the world, 1000 m from the others, so that their players never stream each other.</summary>
 public sealed class SessionServer : IAsyncLifetime
 {

@@ -3,7 +3,8 @@
 'use strict';
 const mp = require('./bridge');
 
-mp.on('playerJoin', ({ playerId, name }) => {
+mp.on('playerJoin', ({ playerId, name, login }) => {
+  name = name || login || `player ${playerId}`; // a lobby login names the player until a script does
   console.log(`[script] ${name} (${playerId}) joined`);
   mp.call('player.outputChatBox', { id: playerId, message: `Welcome, ${name}! Type /veh [model] for a car.` });
 });

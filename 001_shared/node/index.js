@@ -8,6 +8,12 @@ mp.on('playerJoin', ({ playerId, name }) => {
   mp.call('player.outputChatBox', { id: playerId, message: `Welcome, ${name}! Type /veh [model] for a car.` });
 });
 
+// A client script's remote event: `ping` is answered with the client event `pong` and the same args.
+mp.on('clientEvent', ({ playerId, eventName, args }) => {
+  console.log(`[script] ${playerId} sent ${eventName} ${args}`);
+  if (eventName === 'ping') mp.call('player.call', { id: playerId, event: 'pong', args: JSON.parse(args) });
+});
+
 mp.on('playerChat', ({ playerId, message }) => console.log(`[script] ${playerId} says: ${message}`));
 
 mp.on('playerCommand', async ({ playerId, command, args }) => {

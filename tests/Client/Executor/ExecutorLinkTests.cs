@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json.Nodes;
 using MeldeDor.Client.Executor;
 using MeldeDor.Client.Scripts;
@@ -12,6 +13,10 @@ public class StandIn : IDisposable
 {
     public string Name { get; } = "md-test-" + Guid.NewGuid().ToString("N")[..12];
     readonly List<Process> _started = [];
+    readonly StringBuilder _output = new();
+
+    /// <summary>What the stand-ins printed: the calls they took, among others.</summary>
+    public string Output { get { lock (_output) return _output.ToString(); } }
 
     public Process Start()
     {
@@ -20,7 +25,7 @@ public class StandIn : IDisposable
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "MeldeDor.Stubs.Executor.dll"), "--name", Name, "--at", "1,2,3" })
             info.ArgumentList.Add(a);
         var p = Process.Start(info)!;
-        p.OutputDataReceived += (_, _) => { };
+        p.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         p.BeginOutputReadLine();
         _started.Add(p);
         return p;

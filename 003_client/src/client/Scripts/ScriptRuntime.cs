@@ -156,7 +156,7 @@ internal sealed class ScriptRuntime : IDisposable
             {
                 // Into the runtime log, and queued as an error log event for the event loop.
                 CoreLog.Runtime(line);
-                _lines.Enqueue(JsonSerializer.Serialize(new { t = "log", level = "error", line = $"stderr: {line}" }));
+                _lines.Enqueue(JsonSerializer.Serialize(new { t = "log", level = "error", text = $"stderr: {line}" }));
             }))
             {
                 IsBackground = true,

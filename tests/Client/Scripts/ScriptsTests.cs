@@ -105,13 +105,18 @@ public sealed class ScriptsTests(ClientsServer fixture) : IClassFixture<ClientsS
         core.ScriptLog += (_, text) => { lock (heard) heard.Add(text); };
         using var stop = new CancellationTokenSource();
         var run = Task.Run(() => core.Run(stop.Token));
-
-        Assert.True(StandIn.Until(() => { lock (heard) return heard.Contains("""{"t":"browser","ev":"trigger","id":1,"name":"menu:open","args":"[\"main\"]"}"""); }, 20000),
-            string.Join('\n', heard));
-        Assert.Equal("http://127.0.0.1/menu.html", host.Pages[1]);
-        Assert.Equal(2, heard.Count(l => l == """{"t":"browser","ev":"domReady","id":1}"""));
-        stop.Cancel();
-        run.Wait();
+        try
+        {
+            Assert.True(StandIn.Until(() => { lock (heard) return heard.Contains("""{"t":"browser","ev":"trigger","id":1,"name":"menu:open","args":"[\"main\"]"}"""); }, 20000),
+                string.Join('\n', heard));
+            Assert.Equal("http://127.0.0.1/menu.html", host.Pages[1]);
+            Assert.Equal(2, heard.Count(l => l == """{"t":"browser","ev":"domReady","id":1}"""));
+        }
+        finally
+        {
+            stop.Cancel();
+            run.Wait();
+        }
     }
 
     private static void Signal(string signal, int pid) => Process.Start("kill", ["-" + signal, pid.ToString()])!.WaitForExit();

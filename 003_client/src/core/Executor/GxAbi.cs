@@ -15,6 +15,8 @@ internal struct GxVec3
     public float X, Y, Z;
 
     public GxVec3(float x, float y, float z) => (X, Y, Z) = (x, y, z);
+
+    public override string ToString() => FormattableString.Invariant($"<{X:F1}, {Y:F1}, {Z:F1}>");
 }
 
 [StructLayout(LayoutKind.Sequential)]

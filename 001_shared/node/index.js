@@ -1,4 +1,4 @@
-// The example gameplay script: greets joining players, logs chat, and answers /veh [model] with a
+// The example gameplay script: greets joining players, passes chat on to everyone, and answers /veh [model] with a
 // vehicle beside the player. Scripts use Z-up {x, y, z}; the handlers are in 001_shared/src/**/Bridge.
 'use strict';
 const mp = require('./bridge');
@@ -15,7 +15,12 @@ mp.on('clientEvent', ({ playerId, eventName, args }) => {
   if (eventName === 'ping') mp.call('player.call', { id: playerId, event: 'pong', args: JSON.parse(args) });
 });
 
-mp.on('playerChat', ({ playerId, message }) => console.log(`[script] ${playerId} says: ${message}`));
+// Chat is the scripts' to pass on: every player gets the line.
+mp.on('playerChat', async ({ playerId, message }) => {
+  console.log(`[script] ${playerId} says: ${message}`);
+  const ids = (await mp.request('mp.players.toArray', {})).map((p) => p.playerId);
+  mp.call('players.chat', { ids, message: `player ${playerId}: ${message}` });
+});
 
 mp.on('playerCommand', async ({ playerId, command, args }) => {
   if (command !== 'veh') return;

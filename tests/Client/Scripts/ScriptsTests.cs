@@ -164,7 +164,7 @@ public sealed class ServerScriptsTests(ExampleServer fixture) : IClassFixture<Ex
     }
 
     [Fact]
-    public async Task A_remote_and_a_chat_line_reach_the_server_script_and_its_client_event_comes_back()
+    public async Task A_remote_and_a_chat_line_reach_the_server_script_and_its_client_event_and_the_chat_line_come_back()
     {
         using var scripts = new ScriptFolder("""
             mp.on('me', () => {
@@ -172,11 +172,13 @@ public sealed class ServerScriptsTests(ExampleServer fixture) : IClassFixture<Ex
               mp.send({ t: 'chatSend', text: 'hello there' });
             });
             mp.on('event', (m) => console.log(JSON.stringify(m)));
+            mp.on('chat', (m) => console.log(`chat: ${m.text}`));
             """);
         using var client = ClientProcess.Start(server, null, args: scripts.Args);
 
         Assert.True(client.Printed("""script info: {"t":"event","name":"pong","json":"[\"hi\",1]"}"""), client.Output);
         Assert.True(await server.Printed($"""[script] {client.PlayerId} sent ping ["hi",1]"""), server.Output);
         Assert.True(await server.Printed($"[script] {client.PlayerId} says: hello there"), server.Output);
+        Assert.True(client.Printed($"script info: chat: player {client.PlayerId}: hello there"), client.Output);   // passed on to every player
     }
 }

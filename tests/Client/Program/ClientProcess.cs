@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using MeldeDor.Client.Executor;
 using MeldeDor.Tests.Client.Executor;
@@ -92,18 +90,6 @@ internal sealed class ClientProcess : IDisposable
         Assert.True(process.WaitForExit(timeoutMs), "the client did not exit:\n" + Output);
         process.WaitForExit();
         return process.ExitCode;
-    }
-
-    /// <summary>Plays the server's Node side for one bridge call: the WebSocket stays open until disposed.</summary>
-    public static async Task<IDisposable> Bridge(ServerProcess server, string method, string argsJson)
-    {
-        var socket = new ClientWebSocket();
-        socket.Options.Proxy = null;
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.BridgePort}/"), default);
-        byte[] name = Encoding.UTF8.GetBytes(method), args = Encoding.UTF8.GetBytes(argsJson);
-        byte[] call = [0x03, (byte)name.Length, .. name, .. BitConverter.GetBytes((ushort)args.Length), .. args];
-        await socket.SendAsync(call, WebSocketMessageType.Binary, true, default);
-        return socket;
     }
 
     /// <summary>The players the core wrote into the stand-in's slots: id, newest position, and whether the stand-in shows them.</summary>

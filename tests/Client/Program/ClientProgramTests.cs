@@ -73,8 +73,9 @@ public sealed class ClientProgramTests(ClientsServer fixture) : IClassFixture<Cl
         using var client = ClientProcess.Start(server, null);
         client.Event("stage", "joined");
 
-        using (await ClientProcess.Bridge(server, "player.kick", $$"""{"id":{{client.PlayerId}},"reason":"test over"}"""))
+        using (var bridge = await BridgeClient.Connect(server))
         {
+            await bridge.Call("player.kick", $$"""{"id":{{client.PlayerId}},"reason":"test over"}""");
             var kicked = client.Event("kicked");
             Assert.Equal(("kicked", "test over"), ((string?)kicked["code"], (string?)kicked["text"]));
         }
@@ -89,8 +90,9 @@ public sealed class ClientProgramTests(ClientsServer fixture) : IClassFixture<Cl
         var first = client.PlayerId;
 
         var lostAt = Environment.TickCount64;
-        using (await ClientProcess.Bridge(server, "player.kickSilent", $$"""{"id":{{first}}}"""))
+        using (var bridge = await BridgeClient.Connect(server))
         {
+            await bridge.Call("player.kickSilent", $$"""{"id":{{first}}}""");
             client.Event("stage", "joined", nth: 2);
         }
         Assert.InRange(Environment.TickCount64 - lostAt, Backoff.FirstMs, Backoff.FirstMs + 10000);

@@ -52,8 +52,9 @@ public sealed class ScriptsTests(ClientsServer fixture) : IClassFixture<ClientsS
         try
         {
             var asked = Environment.TickCount64;
-            using (await ClientProcess.Bridge(server, "player.call", $$"""{"id":{{client.PlayerId}},"event":"again","args":[]}"""))
+            using (var bridge = await BridgeClient.Connect(server))
             {
+                await bridge.Call("player.call", $$"""{"id":{{client.PlayerId}},"event":"again","args":[]}""");
                 Assert.True(client.Printed($$"""result {"t":"nativeResult","id":2,"status":{{NativeCalls.NoAnswer}},"cells":[]}"""), client.Output);
             }
             Assert.True(Environment.TickCount64 - asked >= NativeCalls.TimeoutMs);

@@ -1,7 +1,7 @@
 // The scripts' side of NodeBridge (NodeBridge.cs): a WebSocket to 127.0.0.1:$BRIDGE_PORT that carries
 // binary TLVs, little-endian. Out: 0x03 call (u8 len, method, u16 len, args JSON) and 0x04 request
 // (u32 id, then as 0x03). In: 0x81 event (u8 len, name, u32 len, JSON) and 0x84 reply (u32 id,
-// u8 status, u16 len, payload; status 0 = JSON result, 1 = error text).
+// u8 status, u16 len, payload to the frame's end; status 0 = JSON result, 1 = error text).
 'use strict';
 const WebSocket = require('ws');
 
@@ -39,8 +39,8 @@ ws.on('message', (data) => {
     } else if (type === 0x84) {
       const id = data.readUInt32LE(o); o += 4;
       const status = data[o++];
-      const len = data.readUInt16LE(o); o += 2;
-      const text = data.toString('utf8', o, o + len); o += len;
+      o += 2; // the u16 length wraps past 64 KiB: a reply's payload is the rest of its frame
+      const text = data.toString('utf8', o); o = data.length;
       const p = pending.get(id);
       pending.delete(id);
       if (p) status === 0 ? p.resolve(JSON.parse(text)) : p.reject(new Error(text));

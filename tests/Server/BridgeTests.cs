@@ -46,6 +46,23 @@ public class BridgeTests
     }
 
     [Fact]
+    public async Task A_script_reply_past_64_KiB_resolves_whole_and_the_server_runs_on()
+    {
+        using var server = await ServerProcess.Up(new JObject { ["gameShardCount"] = 1, ["node"] = new JObject { ["scriptsPath"] = Scripts } }.ToString(),
+            dir => File.WriteAllText(Path.Combine(dir, "many.js"), """
+                await Promise.all(Array.from({ length: 800 }, (_, i) => mp.request('vehicles.new', { model: 'adder', x: i, y: 0, z: 0 })));
+                const all = await mp.request('vehicles.toArray', {});
+                console.log(`listed ${all.length} vehicles in ${JSON.stringify(all).length} bytes`);
+                """),
+            "--script", "many.js");
+
+        Assert.True(await server.Printed("listed 800 vehicles in ", 20000), server.Output);
+        Assert.True(int.Parse(server.Output.Split("listed 800 vehicles in ")[1].Split(' ')[0]) > 65536, server.Output);
+        var status = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Control + "/status"));
+        Assert.Equal(800, (int)status["vehicles"]!);
+    }
+
+    [Fact]
     public async Task The_example_script_answers_a_players_veh_command_with_a_vehicle_beside_them()
     {
         using var server = await ServerProcess.Up(new JObject { ["gameShardCount"] = 1, ["node"] = new JObject { ["scriptsPath"] = Scripts } }.ToString());

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -106,5 +107,30 @@ public class EntryTests(EntryServer fixture) : IClassFixture<EntryServer>
         Assert.Equal(EntryServer.FileText, await ServerProcess.Http.GetStringAsync(server.Entry + "/resources/" + sha));
         var unknown = await ServerProcess.Http.GetAsync(server.Entry + "/resources/" + new string('0', 64));
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_slow_reader_gets_a_large_resource_whole_past_the_request_timeout()
+    {
+        var data = RandomNumberGenerator.GetBytes(16 << 20);
+        using var big = await ServerProcess.Up("""{"gameShardCount":1,"resources":{"sourceDir":"client_packages","buildDir":"build/client_packages"}}""",
+            dir => File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "client_packages")).FullName, "big.bin"), data));
+
+        // a small fixed receive window, read slowly until past the entry's 10 s request timeout, then at full speed
+        using var tcp = new TcpClient { ReceiveBufferSize = 1 << 16 };
+        await tcp.ConnectAsync(IPAddress.Loopback, big.GamePort);
+        var stream = tcp.GetStream();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes($"GET /resources/{Convert.ToHexStringLower(SHA256.HashData(data))} HTTP/1.0\r\n\r\n"));
+        var got = new MemoryStream();
+        var chunk = new byte[16384];
+        var slowUntil = DateTime.UtcNow.AddSeconds(12);
+        for (int n; (n = await stream.ReadAsync(chunk)) > 0;)
+        {
+            got.Write(chunk, 0, n);
+            if (DateTime.UtcNow < slowUntil) await Task.Delay(100);
+        }
+
+        var reply = got.ToArray();
+        Assert.Equal(data, reply[(reply.AsSpan().IndexOf("\r\n\r\n"u8) + 4)..]);
     }
 }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using MeldeDor.Server.Utils;
+using MeldeDor.Server.Voice;
 
 namespace MeldeDor.Server.Network;
 
@@ -16,8 +17,6 @@ namespace MeldeDor.Server.Network;
 /// </summary>
 public sealed class InfoListener : IDisposable
 {
-    private const int MaxHeadBytes = 8192;
-    private const int MaxBodyBytes = 16384;
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
 
     private readonly Func<ServerInfo> info;
@@ -48,11 +47,8 @@ public sealed class InfoListener : IDisposable
     /// </summary>
     public void Start(IPAddress bind, int port)
     {
-        IPAddress[] addresses = IPAddress.IsLoopback(bind) ? [IPAddress.Loopback, IPAddress.IPv6Loopback]
-            : bind.Equals(IPAddress.Any) ? [IPAddress.Any, IPAddress.IPv6Any]
-            : [bind, IPAddress.IPv6Loopback];
-
-        foreach (var address in addresses)
+        var (v4, v6) = Bind.Pair(bind);
+        foreach (var address in new[] { v4, v6 })
         {
             var listener = new TcpListener(address, Port == 0 ? port : Port);
             if (address.AddressFamily == AddressFamily.InterNetworkV6) listener.Server.DualMode = false;
@@ -104,18 +100,17 @@ public sealed class InfoListener : IDisposable
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
         timeout.CancelAfter(RequestTimeout);
         var ct = timeout.Token;
-        var from = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
-        if (from.IsIPv4MappedToIPv6) from = from.MapToIPv4();
+        var from = VoiceTokens.Normalize(((IPEndPoint)client.Client.RemoteEndPoint!).Address);
 
         try
         {
             var stream = client.GetStream();
-            var buffer = new byte[MaxHeadBytes + MaxBodyBytes];
+            var buffer = new byte[4096];
             int have = 0, headEnd;
             while ((headEnd = buffer.AsSpan(0, have).IndexOf("\r\n\r\n"u8)) < 0)
             {
-                if (have == MaxHeadBytes) return;
-                int n = await stream.ReadAsync(buffer.AsMemory(have, MaxHeadBytes - have), ct).ConfigureAwait(false);
+                if (have == buffer.Length) Array.Resize(ref buffer, have * 2);
+                int n = await stream.ReadAsync(buffer.AsMemory(have), ct).ConfigureAwait(false);
                 if (n == 0) return;
                 have += n;
             }
@@ -131,17 +126,12 @@ public sealed class InfoListener : IDisposable
                 foreach (string line in head.Skip(1))
                 {
                     int colon = line.IndexOf(':');
-                    if (colon > 0 && line[..colon].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase)
-                        && !int.TryParse(line[(colon + 1)..].Trim(), out length))
-                        length = -1;
-                }
-                if (length is < 0 or > MaxBodyBytes)
-                {
-                    await stream.WriteAsync(ServerInfo.HttpResponse(413, Reason(413), "{\"ok\":false,\"reason\":\"bad_request\"}"), ct).ConfigureAwait(false);
-                    return;
+                    if (colon > 0 && line[..colon].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
+                        int.TryParse(line[(colon + 1)..].Trim(), out length);
                 }
 
                 int bodyStart = headEnd + 4;
+                if (buffer.Length < bodyStart + length) Array.Resize(ref buffer, bodyStart + length);
                 while (have < bodyStart + length)
                 {
                     int n = await stream.ReadAsync(buffer.AsMemory(have, bodyStart + length - have), ct).ConfigureAwait(false);
@@ -158,6 +148,8 @@ public sealed class InfoListener : IDisposable
             }
             else if (target == "/resources" || target.StartsWith("/resources/", StringComparison.Ordinal))
             {
+                // The request is read: the file's copy takes as long as the reader does.
+                timeout.CancelAfter(Timeout.InfiniteTimeSpan);
                 await ServeResource(stream, head[0], from, ct).ConfigureAwait(false);
                 return;
             }
@@ -209,7 +201,6 @@ public sealed class InfoListener : IDisposable
         400 => "Bad Request",
         403 => "Forbidden",
         404 => "Not Found",
-        413 => "Payload Too Large",
         426 => "Upgrade Required",
         429 => "Too Many Requests",
         503 => "Service Unavailable",

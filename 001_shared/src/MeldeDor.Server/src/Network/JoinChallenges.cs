@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
+using MeldeDor.Server.Voice;
 
 namespace MeldeDor.Server.Network;
 
@@ -29,14 +30,13 @@ public sealed class JoinChallenges
     /// <summary>A fresh nonce (32 hex characters), or null when the address already holds its share.</summary>
     public string? Issue(IPAddress from)
     {
-        if (from.IsIPv4MappedToIPv6) from = from.MapToIPv4();
+        from = VoiceTokens.Normalize(from);
         var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
         lock (gate)
         {
             long now = clock();
-            foreach (var key in pending.Where(kv => kv.Value.expiresAt <= now).Select(kv => kv.Key).ToList())
-                pending.Remove(key);
+            JoinTokens.Prune(pending, now, e => e.expiresAt);
 
             if (pending.Values.Count(v => v.from.Equals(from)) >= perAddress)
                 return null;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
+using MeldeDor.Server.Voice;
 
 namespace MeldeDor.Server.Network;
 
@@ -53,7 +54,7 @@ public sealed class JoinTokens
             if (pending.Count >= MaxPending)
                 return null;
 
-            pending[key] = (Normalize(from), shard, new JoinIdentity(serial, login, lobbyId), clock() + LifetimeMs);
+            pending[key] = (VoiceTokens.Normalize(from), shard, new JoinIdentity(serial, login, lobbyId), clock() + LifetimeMs);
         }
 
         return key;
@@ -80,7 +81,7 @@ public sealed class JoinTokens
                 return false;
             }
 
-            if (entry.shard != shard || !entry.from.Equals(Normalize(from)))
+            if (entry.shard != shard || !entry.from.Equals(VoiceTokens.Normalize(from)))
                 return false;
 
             pending.Remove(token);
@@ -89,15 +90,12 @@ public sealed class JoinTokens
         }
     }
 
-    private void Prune()
-    {
-        long now = clock();
-        foreach (var key in pending.Where(kv => kv.Value.expiresAt <= now).Select(kv => kv.Key).ToList())
-            pending.Remove(key);
-    }
+    private void Prune() => Prune(pending, clock(), e => e.expiresAt);
 
-    private static IPAddress Normalize(IPAddress address)
+    /// <summary>Forgets the entries whose time is up (JoinChallenges sweeps its nonces with it too).</summary>
+    internal static void Prune<T>(Dictionary<string, T> entries, long now, Func<T, long> expiresAt)
     {
-        return address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
+        foreach (var key in entries.Where(kv => expiresAt(kv.Value) <= now).Select(kv => kv.Key).ToList())
+            entries.Remove(key);
     }
 }

@@ -72,7 +72,7 @@ public sealed class LobbyJoinVerifier
 
     private static Result Fail(string code) => new(string.Empty, string.Empty, code);
 
-    private static string? Str(JsonElement o, string name) =>
+    internal static string? Str(JsonElement o, string name) =>
         o.ValueKind == JsonValueKind.Object
         && o.TryGetProperty(name, out var p)
         && p.ValueKind == JsonValueKind.String

@@ -45,7 +45,7 @@ public sealed class LobbyKeys
 
             foreach (var jwk in list.EnumerateArray())
             {
-                string? kid = jwk.ValueKind == JsonValueKind.Object && jwk.TryGetProperty("kid", out var k) && k.ValueKind == JsonValueKind.String ? k.GetString() : null;
+                string? kid = LobbyJoinVerifier.Str(jwk, "kid");
                 ECDsa? key = string.IsNullOrEmpty(kid) || keys.ContainsKey(kid) ? null : ImportP256(jwk);
                 if (key is null)
                     Logger.Warning("Lobby", $"{path}: key '{kid}' is not a P-256 public key with a unique kid: left out");
@@ -67,12 +67,10 @@ public sealed class LobbyKeys
     /// The caller disposes it.</summary>
     public static ECDsa? ImportP256(JsonElement jwk)
     {
-        if (jwk.ValueKind != JsonValueKind.Object) return null;
-        string? Str(string name) => jwk.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
-        if (Str("kty") != "EC" || Str("crv") != "P-256") return null;
+        if (LobbyJoinVerifier.Str(jwk, "kty") != "EC" || LobbyJoinVerifier.Str(jwk, "crv") != "P-256") return null;
 
-        byte[]? x = Base64Url.Decode(Str("x"));
-        byte[]? y = Base64Url.Decode(Str("y"));
+        byte[]? x = Base64Url.Decode(LobbyJoinVerifier.Str(jwk, "x"));
+        byte[]? y = Base64Url.Decode(LobbyJoinVerifier.Str(jwk, "y"));
         if (x is not { Length: 32 } || y is not { Length: 32 }) return null;
 
         try

@@ -99,7 +99,7 @@ public sealed class VoiceTokens
         }
     }
 
-    private static IPAddress Normalize(IPAddress address)
+    internal static IPAddress Normalize(IPAddress address)
     {
         return address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
     }

@@ -35,14 +35,21 @@ public static class Bind
 
     public static bool Start(NetManager net, IPAddress? address, int port)
     {
-        if (IPAddress.IsLoopback(address!))
+        var (v4, v6) = Pair(address!);
+        return net.Start(v4, v6, port);
+    }
+
+    /// <summary>The two addresses a bind to this address listens on (the entry's TCP listeners too).</summary>
+    public static (IPAddress, IPAddress) Pair(IPAddress address)
+    {
+        if (IPAddress.IsLoopback(address))
         {
-            return net.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port);
+            return (IPAddress.Loopback, IPAddress.IPv6Loopback);
         }
-        if (address!.Equals(IPAddress.Any))
+        if (address.Equals(IPAddress.Any))
         {
-            return net.Start(IPAddress.Any, IPAddress.IPv6Any, port);
+            return (IPAddress.Any, IPAddress.IPv6Any);
         }
-        return net.Start(address, IPAddress.IPv6Loopback, port);
+        return (address, IPAddress.IPv6Loopback);
     }
 }

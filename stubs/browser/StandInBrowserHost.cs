@@ -2,7 +2,6 @@
 // It keeps the pages the client's Browsers makes (their url, active flag), the limits it is given,
 // and plays each page's own script: a page raises domReady once it has loaded a url, and it answers a
 // call by triggering the same name and arguments back, as a page that echoes its calls would.
-using System.Drawing;
 using MeldeDor.Overlay;
 
 namespace MeldeDor.Stubs.Browser;
@@ -18,7 +17,6 @@ internal sealed class StandInBrowserHost : IBrowserHost
     public Dictionary<int, string> Pages { get; } = new();
     public HashSet<int> Active { get; } = new();
     public IReadOnlyCollection<string>? AllowedHosts { get; set; }
-    public bool AllowDirect { get; set; }
     public string? PackageRoot { get; private set; }
     public int ProxyPort { get; private set; }
     public bool Input { get; private set; }
@@ -68,11 +66,6 @@ internal sealed class StandInBrowserHost : IBrowserHost
         if (active) Active.Add(id);
         else Active.Remove(id);
     }
-
-    public Task CaptureAsync(int id, string pngPath) => throw new NotSupportedException("the stand-in draws no pages");
-
-    public IReadOnlyList<BrowserHost.PageInfo> Describe() =>
-        Pages.Keys.Select(id => new BrowserHost.PageInfo(id, true, Active.Contains(id), Active.Contains(id), Rectangle.Empty, 1, false)).ToList();
 
     /// <summary>A page loads what the overlay's own url rules let it: otherwise its load fails, as BrowserHost's does.</summary>
     private void Load(int id, string url)

@@ -3,6 +3,7 @@ using System.Globalization;
 using MeldeDor.Client.Executor;
 using MeldeDor.Client.Launcher;
 using MeldeDor.Overlay;
+using MeldeDor.Stubs.Browser;
 
 namespace MeldeDor.Client;
 
@@ -54,6 +55,11 @@ internal static class Program
         {
             options.BrowserBackendFactory = BrowserBackend.ForOverlay((overlay, profile) => new BrowserHost(overlay, profile), host => (BrowserHost)host);
             options.FindGameWindow = GameWindow;
+        }
+        else
+        {
+            // Elsewhere the renderer's stand-in (stubs/browser), which keeps the pages and answers their calls.
+            options.BrowserBackendFactory = _ => new BrowserBackend(new StandInBrowserHost());
         }
 
         options.Events.Hello();

@@ -1,14 +1,11 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using MeldeDor.Client;
 using MeldeDor.Client.Net;
 using MeldeDor.Client.Scripts;
-using MeldeDor.Stubs.Browser;
 using MeldeDor.Tests.Client.Executor;
 using MeldeDor.Tests.Client.Standalone;
 using MeldeDor.Tests.Server;
-using ClientMain = MeldeDor.Client.Program;
 
 namespace MeldeDor.Tests.Client.Scripts;
 
@@ -97,27 +94,10 @@ public sealed class ScriptsTests(ClientsServer fixture) : IClassFixture<ClientsS
             mp.send({ t: 'browser', op: 'navigate', id: 1, url: 'http://127.0.0.1/menu.html' });
             mp.send({ t: 'browser', op: 'call', id: 1, name: 'menu:open', args: '["main"]' });
             """);
-        // The options as Main makes them, with the stand-in renderer where Main would hand in the overlay.
-        var options = ClientMain.Parse(["--port", server.GamePort.ToString(), "--no-executor", .. scripts.Args], out _)!;
-        var host = new StandInBrowserHost();
-        options.BrowserBackendFactory = _ => new BrowserBackend(host);
-        var heard = new List<string>();
-        using var core = new Core(options);
-        core.ScriptLog += (_, text) => { lock (heard) heard.Add(text); };
-        using var stop = new CancellationTokenSource();
-        var run = Task.Run(() => core.Run(stop.Token));
-        try
-        {
-            Assert.True(StandIn.Until(() => { lock (heard) return heard.Contains("""{"t":"browser","ev":"trigger","id":1,"name":"menu:open","args":"[\"main\"]"}"""); }, 20000),
-                string.Join('\n', heard));
-            Assert.Equal("http://127.0.0.1/menu.html", host.Pages[1]);
-            Assert.Equal(2, heard.Count(l => l == """{"t":"browser","ev":"domReady","id":1}"""));
-        }
-        finally
-        {
-            stop.Cancel();
-            run.Wait();
-        }
+        using var client = ClientProcess.Start(server, null, args: scripts.Args);
+
+        Assert.True(client.Printed("""script info: {"t":"browser","ev":"trigger","id":1,"name":"menu:open","args":"[\"main\"]"}"""), client.Output);
+        Assert.Equal(2, client.Output.Split('\n').Count(l => l.EndsWith("""script info: {"t":"browser","ev":"domReady","id":1}""")));
     }
 
     private static void Signal(string signal, int pid) => Process.Start("kill", ["-" + signal, pid.ToString()])!.WaitForExit();

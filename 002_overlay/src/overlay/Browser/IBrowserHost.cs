@@ -9,9 +9,7 @@ public interface IBrowserHost : IDisposable
     event Action<int, string, string>? LoadFailed;
     event Action<string>? Log;
 
-    IReadOnlyCollection<string>? AllowedHosts { get; set; }
     void SetAllowedHosts(IReadOnlyCollection<string> hosts);
-    bool AllowDirect { get; set; }
     void SetPackageRoot(string folder);
     void SetProxy(int port, string? realm, string? secret);
 
@@ -23,6 +21,4 @@ public interface IBrowserHost : IDisposable
     void Call(int id, string name, string argsJson);
     void SetActive(int id, bool active);
     void SetInput(bool ui);
-    Task CaptureAsync(int id, string pngPath);
-    IReadOnlyList<BrowserHost.PageInfo> Describe();
 }

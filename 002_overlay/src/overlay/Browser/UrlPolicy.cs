@@ -3,7 +3,7 @@ namespace MeldeDor.Overlay;
 /// <summary>Where a page may go. Its own package:// files and the browser's own about:, data:
 /// and blob: documents always; http and https only to a host on the list, when there is a list
 /// (hosts compare as the filtering proxy compares them); nothing else.</summary>
-internal static class UrlPolicy
+public static class UrlPolicy
 {
     public static bool Check(string url, IReadOnlyCollection<string>? allowedHosts, out string? reason)
     {

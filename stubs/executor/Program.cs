@@ -3,8 +3,10 @@
 // more: it makes the block under the given name and keeps its heartbeat, publishes a world with a
 // local player, reports the slots the core writes as shown, acks hello, answers calls from what
 // they ask (object.create hands out free indexes) and answers a world reset with what it held.
+// The player's actions come as lines on stdin (StandInExecutor.Do).
 //
 //   dotnet run --project stubs/executor -- [--name <block name>] [--at x,y,z]
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
@@ -35,9 +37,13 @@ internal static class Program
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Cancel(); });
 
+        var actions = new ConcurrentQueue<string>();
+        new Thread(() => { while (Console.ReadLine() is { } line) actions.Enqueue(line); }) { IsBackground = true }.Start();
+
         using var game = new StandInExecutor(name, at);
         while (!stop.IsCancellationRequested)
         {
+            while (actions.TryDequeue(out var line)) game.Do(line);
             game.Step(NowMs());
             Thread.Sleep(16);
         }
@@ -45,7 +51,7 @@ internal static class Program
         return 0;
     }
 
-    static float Float(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    public static float Float(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     // The clock the core's ExecutorLink.NowMs reads: milliseconds machine-wide.
     public static ulong NowMs() => (ulong)Environment.TickCount64;
@@ -61,14 +67,21 @@ internal sealed unsafe class StandInExecutor : IDisposable
     readonly ulong _start = Program.NowMs();
 
     GxLocalPlayer _player;
+    GxLocalVehicle _vehicle;
+    GxEvent? _made;
     ulong _frame;
     uint _populationOff;
     uint _nextLocal;
-    readonly bool[] _objects = new bool[256];
+    uint _hits;
+    bool _printSlots;
+
+    // The look player.getLook answers, until a `look` line: valid (version 1 in c1's high word, a model in c2).
+    ulong[] _look = [0, 1UL << 32, 0x705E61F2];
+    readonly GxVec3?[] _objects = new GxVec3?[256];
     readonly (uint Generation, uint Local)[] _players = new (uint, uint)[GxBlock.Slots];
     readonly (uint Generation, uint Local)[] _peds = new (uint, uint)[GxBlock.Slots];
     readonly (uint Generation, uint Local)[] _vehicles = new (uint, uint)[GxBlock.Slots];
-    readonly Dictionary<int, ulong[]> _looks = new();
+    readonly Dictionary<(string Kind, int Slot), ulong[]> _looks = new();
 
     GxHeader* Header => (GxHeader*)_base;
 
@@ -112,6 +125,53 @@ internal sealed unsafe class StandInExecutor : IDisposable
         if (wrote) _toCore?.Set();
     }
 
+    /// <summary>One of the player's actions, a line from stdin: it does to the block what the game would.</summary>
+    public void Do(string line)
+    {
+        try
+        {
+            switch (line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                case ["at", var xyz, .. var heading] when xyz.Split(',') is [var x, var y, var z]:
+                    _player.Position = new GxVec3(Program.Float(x), Program.Float(y), Program.Float(z));
+                    if (heading is [var h]) _player.Heading = Program.Float(h);
+                    break;
+                case ["enter", var s, .. var seat] when int.Parse(s) is >= 0 and < GxBlock.Slots and var slot && _vehicles[slot].Local != 0:
+                    GxBlock.ReadSlot(_base + GxBlock.VehicleSlots + slot * GxBlock.VehicleSlotSize, out GxVehicleSlotHead _, out GxVehicleSample v);
+                    _vehicle = new GxLocalVehicle { VehicleLocal = _vehicles[slot].Local, Position = v.Position, Rotation = v.Rotation, Health = v.Health, EngineHealth = v.EngineHealth };
+                    (_player.VehicleLocal, _player.Seat) = (_vehicle.VehicleLocal, seat is [var n] ? byte.Parse(n) : (byte)0);
+                    break;
+                case ["exit"]:
+                    (_vehicle, _player.VehicleLocal, _player.Seat) = (default, 0, 0xFF);
+                    break;
+                case ["hit", var s, var damage] when int.Parse(s) is >= 0 and < GxBlock.Slots and var slot && _players[slot].Local != 0:
+                    GxBlock.ReadSlot(_base + GxBlock.PlayerSlots + slot * GxBlock.PlayerSlotSize, out GxPlayerSlotHead _, out GxPlayerSample p);
+                    var e = new GxEvent { Id = ++_hits, T = Program.NowMs() };
+                    GxBlock.PushEvent(_base + GxBlock.Events, e with { Type = GxEventType.Hit, A = (uint)GxHandleKind.RemotePlayer, B = (uint)slot, C = _player.Weapon, F = Program.Float(damage) });
+                    GxBlock.PushEvent(_base + GxBlock.Events, e with { Type = GxEventType.HitPart, Point = p.Position });
+                    GxBlock.PushEvent(_base + GxBlock.Events, e with { Type = GxEventType.HitBy, A = (uint)GxHandleKind.LocalPlayer });
+                    break;
+                case ["look", var cells] when cells.Split(',') is [var c0, var c1, var c2]:
+                    _look = [Hex(c0), Hex(c1), Hex(c2)];
+                    break;
+                case ["slots"]:
+                    _printSlots = true;
+                    break;
+                default:
+                    Log($"'{line}': no such action, or nothing shown in that slot (at x,y,z [heading] | enter <vehicle slot> [seat] | exit | hit <player slot> <damage> | look c0,c1,c2 | slots)");
+                    break;
+            }
+        }
+        catch (Exception e) when (e is FormatException or OverflowException)
+        {
+            Log($"'{line}': {e.Message}");
+        }
+    }
+
+    static ulong Hex(string s) => ulong.Parse(s, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
+
+    static string Hex(ulong[]? cells) => cells is null ? "none" : string.Join(',', cells.Select(c => c.ToString("x")));
+
     bool OnMessage(GxFrame frame, byte[] payload)
     {
         switch (frame.Type)
@@ -128,9 +188,13 @@ internal sealed unsafe class StandInExecutor : IDisposable
                 return false;
             case GxMessage.Call or GxMessage.CallForResult:
                 var (status, cells) = Call(payload);
-                if (frame.Type == GxMessage.Call) return false;
                 var result = new GxResult { Status = status, CellCount = (uint)cells.Length };
-                return Reply(GxMessage.Result, frame.CallId, [.. Bytes(ref result), .. MemoryMarshal.AsBytes(cells.AsSpan())]);
+                var wrote = frame.Type == GxMessage.CallForResult && Reply(GxMessage.Result, frame.CallId, [.. Bytes(ref result), .. MemoryMarshal.AsBytes(cells.AsSpan())]);
+
+                // An object's "made" event follows the call's result.
+                if (_made is { } made) GxBlock.PushEvent(_base + GxBlock.Events, made);
+                _made = null;
+                return wrote;
             case GxMessage.Reset:
                 var done = Reset();
                 Log($"world reset: {done.Puppets} puppets, {done.Vehicles} vehicles, {done.Objects} objects removed; weapons stay");
@@ -176,21 +240,24 @@ internal sealed unsafe class StandInExecutor : IDisposable
                 Log(Cell(0) != 0 ? "input frozen" : "input free");
                 return (0, []);
             case "object.create":
-                var index = Array.IndexOf(_objects, false);
+                var index = Array.IndexOf(_objects, null);
                 if (index < 0) return (-2, []);
-                _objects[index] = true;
-                GxBlock.PushEvent(_base + GxBlock.Events, new GxEvent { Type = GxEventType.ObjectMade, T = Program.NowMs(), A = (uint)index, B = 1, C = (uint)Cell(4) });
+                _objects[index] = new GxVec3(F(Cell(1)), F(Cell(1) >> 32), F(Cell(2)));
+                _made = new GxEvent { Type = GxEventType.ObjectMade, T = Program.NowMs(), A = (uint)index, B = 1, C = (uint)Cell(4) };
                 Log($"object.create: index {index} (key {Cell(0)})");
                 return (0, [(ulong)index]);
             case "object.delete" when Cell(0) < 256:
-                _objects[Cell(0)] = false;
+                _objects[Cell(0)] = null;
                 return (0, []);
-            case "veh.setSlotLook" when Cell(0) < GxBlock.Slots:
-                _looks[(int)Cell(0)] = c[1..];
+            case "veh.setSlotLook" or "player.setSlotLook" or "ped.setSlotLook" when Cell(0) < GxBlock.Slots:
+                _looks[(name[..name.IndexOf('.')], (int)Cell(0))] = c[1..];
+                Log($"{name}: slot {Cell(0)}, look {Hex(c[1..])}");
                 return (0, [0]);
             case "veh.getLook":
                 var slot = Array.FindIndex(_vehicles, v => Gx.Handle((uint)GxHandleKind.LocalVehicle, v.Local) == Cell(0) && v.Local != 0);
-                return slot >= 0 && _looks.TryGetValue(slot, out var look) ? (0, look) : (-2, []);
+                return slot >= 0 && _looks.TryGetValue(("veh", slot), out var look) ? (0, look) : (-2, []);
+            case "player.getLook" when Cell(0) == Gx.Handle((uint)GxHandleKind.LocalPlayer, 0):
+                return (0, _look);
             case "veh.setState" or "veh.explode" or "veh.repair" or "veh.attachTrailer" or "veh.detachTrailer":
                 return (0, []);
             default:
@@ -209,7 +276,7 @@ internal sealed unsafe class StandInExecutor : IDisposable
             done.Vehicles += _vehicles[i].Local != 0 ? 1u : 0;
         }
 
-        done.Objects = (uint)_objects.Count(o => o);
+        done.Objects = (uint)_objects.Count(o => o is not null);
         Array.Clear(_objects);
         Array.Clear(_players);
         Array.Clear(_peds);
@@ -218,7 +285,7 @@ internal sealed unsafe class StandInExecutor : IDisposable
         return done;
     }
 
-    /// <summary>Every active slot is shown at its newest sample; an inactive one is not.</summary>
+    /// <summary>Every active slot is shown at its newest sample; an inactive one is not. After a `slots` line, each is printed.</summary>
     void Show(ulong now)
     {
         for (var i = 0; i < GxBlock.Slots; i++)
@@ -229,13 +296,21 @@ internal sealed unsafe class StandInExecutor : IDisposable
             GxBlock.ReadSlot(_base + GxBlock.PedSlots + i * GxBlock.PedSlotSize, out GxPedSlotHead d, out GxPlayerSample ds);
             Feedback(GxBlock.PedFeedback, i, Local(_peds, i, d.Active != 0 && d.Count > 0, d.Generation), ds, now);
 
-            GxBlock.ReadSlot(_base + GxBlock.VehicleSlots + i * GxBlock.VehicleSlotSize, out GxVehicleSlotHead v, out GxVehicleSample _);
+            GxBlock.ReadSlot(_base + GxBlock.VehicleSlots + i * GxBlock.VehicleSlotSize, out GxVehicleSlotHead v, out GxVehicleSample vs);
             var local = Local(_vehicles, i, v.Active != 0, v.Generation);
             ((GxVehicleFeedback*)(_base + GxBlock.VehicleFeedback))[i] = new GxVehicleFeedback
             {
                 VehicleLocal = local, Shown = local != 0 ? 1u : 0, Settled = local != 0 ? 1u : 0,
             };
+
+            if (!_printSlots) continue;
+            if (_players[i].Local != 0) Log($"player slot {i}: player {p.PlayerId} at {ps.Position}, look {Hex(_looks.GetValueOrDefault(("player", i)))}");
+            if (local != 0) Log($"vehicle slot {i}: vehicle {v.VehicleId} at {vs.Position}, look {Hex(_looks.GetValueOrDefault(("veh", i)))}");
+            if (_peds[i].Local != 0) Log($"ped slot {i}: ped {d.PedId} at {ds.Position}, look {Hex(_looks.GetValueOrDefault(("ped", i)))}");
+            if (_objects[i] is { } o) Log($"object {i} at {o}");
         }
+
+        _printSlots = false;
     }
 
     /// <summary>The game's local handle for a slot's entity: a new one for each generation shown.</summary>
@@ -265,6 +340,7 @@ internal sealed unsafe class StandInExecutor : IDisposable
         w->GameTimer = (uint)(now - _start);
         w->TimeRate = 1f;
         w->Player = _player;
+        w->Vehicle = _vehicle;
         w->CameraPosition = new GxVec3 { X = _player.Position.X, Y = _player.Position.Y - 5f, Z = _player.Position.Z + 2f };
         w->CameraFov = 50f;
         w->AspectRatio = 16f / 9f;

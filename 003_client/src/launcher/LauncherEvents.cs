@@ -80,7 +80,7 @@ internal sealed class LauncherEvents
         if (report.World is { } w)
         {
             ev["world"] = w.State.ToString().ToLowerInvariant();
-            if (w.State == Executor.ResetState.Done)
+            if (w.State == Executor.ResetState.Clean)
             {
                 ev["reset"] = new Dictionary<string, object?>
                 {

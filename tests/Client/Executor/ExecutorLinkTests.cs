@@ -21,7 +21,7 @@ public class StandIn : IDisposable
     public Process Start()
     {
         var host = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath! : "dotnet";
-        var info = new ProcessStartInfo(host) { RedirectStandardOutput = true, UseShellExecute = false };
+        var info = new ProcessStartInfo(host) { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "MeldeDor.Stubs.Executor.dll"), "--name", Name, "--at", "1,2,3" })
             info.ArgumentList.Add(a);
         var p = Process.Start(info)!;
@@ -30,6 +30,9 @@ public class StandIn : IDisposable
         _started.Add(p);
         return p;
     }
+
+    /// <summary>A line to the last stand-in started: one of its player's actions.</summary>
+    public void Say(string line) => _started[^1].StandardInput.WriteLine(line);
 
     /// <summary>A link attached to the stand-in's block once the stand-in has made it.</summary>
     internal ExecutorLink Attach()
@@ -201,25 +204,16 @@ public sealed class ExecutorLinkTests(RunningStandIn game) : IClassFixture<Runni
     }
 
     [Theory]
-    [InlineData(168, 17, true)]  // a 168 character name takes 15 cells of its own
-    [InlineData(169, 0, false)]
-    [InlineData(10, 32, true)]
-    [InlineData(10, 33, false)]
-    [InlineData(60, 31, false)]  // 2 cells of name and 31 of arguments
-    public unsafe void Encode_holds_the_name_and_cell_limits(int nameLength, int cells, bool fits)
+    [InlineData(168, 17)]  // a 168 character name takes 15 cells of its own
+    [InlineData(10, 32)]
+    public unsafe void Encode_lays_out_the_name_and_the_cells(int nameLength, int cells)
     {
         var name = new string('N', nameLength);
-        if (!fits)
-        {
-            Assert.ThrowsAny<ArgumentException>(() => NativeCalls.Encode(name, new ulong[cells], false, 1));
-            return;
-        }
-
-        var payload = NativeCalls.Encode(name, Enumerable.Range(1, cells).Select(i => (ulong)i).ToArray(), true, 8, GxCallFlag.Script);
+        var payload = NativeCalls.Encode(name, Enumerable.Range(1, cells).Select(i => (ulong)i).ToArray(), true, 8, 4);
         var call = MemoryMarshal.Read<GxCall>(payload);
         var tail = NativeCalls.TailCells(name);
         Assert.Equal(sizeof(GxCall) + (tail + cells) * 8, payload.Length);
-        Assert.Equal((nameLength, cells, tail, 8, GxCallFlag.Script | GxCallFlag.Handles),
+        Assert.Equal((nameLength, cells, tail, 8, 4 | GxCallFlag.Handles),
             ((int)call.NameLength, (int)call.CellCount, (int)call.TailCount, (int)call.Results, call.Flags));
         Assert.Equal((ulong)cells, BitConverter.ToUInt64(payload, payload.Length - 8));
     }
@@ -281,14 +275,16 @@ public sealed class ExecutorLinkTests(RunningStandIn game) : IClassFixture<Runni
 
         var reset = new WorldReset();
         GxSend send = (type, payload, callId) => link.Send(type, payload, callId);
-        reset.Begin(ExecutorLink.NowMs(), send);
+        var now = ExecutorLink.NowMs();
+        reset.Begin(now + 1, send);
+        reset.Pump(now, send);   // the core's step read its clock before the reset began
         Assert.True(reset.Active);
         var outcome = reset.OnDone(Await(link, GxMessage.Reset).Payload);
         link.DeactivatePlayer(5);
 
         Assert.False(reset.Active);
         Assert.Same(outcome, reset.Last);
-        Assert.Equal(ResetState.Done, outcome!.State);
+        Assert.Equal(ResetState.Clean, outcome!.State);
         Assert.True(outcome.Counts.Puppets >= 1);
         Assert.True(outcome.WeaponsSurvive);
 

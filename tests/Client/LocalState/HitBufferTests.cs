@@ -13,9 +13,13 @@ public class HitBufferTests
     public void HitIsCompletedByItsPartAndAttacker()
     {
         var hits = new HitBuffer();
-        Assert.Null(hits.Push(Hurt, 1000));
-        hits.CompletePart(new GxEvent { Type = GxEventType.HitPart, C = 31086, D = 1, Point = new GxVec3(1, 2, 3) });
-        var done = hits.CompleteBy(new GxEvent { Type = GxEventType.HitBy, A = 4, B = 2, C = 1 }, new HitAttacker(1, 9, false));
+        Assert.Null(hits.Push(Hurt, 7, 1000));
+
+        // The part and attacker of hit 6, which made no report, are not this one's.
+        hits.CompletePart(new GxEvent { Type = GxEventType.HitPart, Id = 6, C = 1, D = 2 });
+        Assert.Null(hits.CompleteBy(new GxEvent { Type = GxEventType.HitBy, Id = 6, A = 1 }, new HitAttacker(1, 1, true)));
+        hits.CompletePart(new GxEvent { Type = GxEventType.HitPart, Id = 7, C = 31086, D = 1, Point = new GxVec3(1, 2, 3) });
+        var done = hits.CompleteBy(new GxEvent { Type = GxEventType.HitBy, Id = 7, A = 4, B = 2, C = 1 }, new HitAttacker(1, 9, false));
 
         Assert.NotNull(done);
         var (report, bySeen, ours) = done.Value;
@@ -34,7 +38,7 @@ public class HitBufferTests
     public void HitWithoutAttackerIsGivenUpWhenDueOrWhenTheNextComes()
     {
         var hits = new HitBuffer();
-        hits.Push(Hurt, 2000);
+        hits.Push(Hurt, 1, 2000);
         Assert.Null(hits.ExpireOutcome(2000 + HitBuffer.WaitMs - 1));
         var due = hits.ExpireOutcome(2000 + HitBuffer.WaitMs);
         Assert.NotNull(due);
@@ -42,7 +46,7 @@ public class HitBufferTests
         Assert.Equal(10f, due.Value.Report.Damage);
         Assert.Null(hits.CompleteBy(new GxEvent { Type = GxEventType.HitBy }, new HitAttacker(1, 9, false)));
 
-        hits.Push(Hurt, 3000);
-        Assert.Equal(Hurt, hits.Push(Hurt with { Damage = 20 }, 3010));
+        hits.Push(Hurt, 2, 3000);
+        Assert.Equal(Hurt, hits.Push(Hurt with { Damage = 20 }, 3, 3010));
     }
 }

@@ -16,7 +16,8 @@ public class PlaybackBufferTests
         var buffer = new PlaybackBuffer(null);
         Spread(buffer);
 
-        Assert.True(buffer.Update(2000));
+        // Deliveries stamped after the update's own clock reading count all the same.
+        Assert.True(buffer.Update(1000));
         Assert.Equal(134u + PlaybackBuffer.MarginMs, buffer.TargetMs);
         Assert.Equal(buffer.TargetMs, buffer.AppliedMs);
 

@@ -61,7 +61,7 @@ public sealed class ClientProgramTests(ClientsServer fixture) : IClassFixture<Cl
         client.Say("""{"cmd":"leave","reason":"switch"}""");
         var left = client.Event("left");
 
-        Assert.Equal(("switch", true, "done"), ((string?)left["reason"], (bool?)left["ok"], (string?)left["world"]));
+        Assert.Equal(("switch", true, "clean"), ((string?)left["reason"], (bool?)left["ok"], (string?)left["world"]));
         Assert.Equal("""["quit-server","stop-scripts","reset-world","reset-core"]""", left["steps"]!.ToJsonString());
         Assert.Equal("""{"puppets":1,"vehicles":0,"objects":0,"blips":0,"cams":0,"not_reset":2,"weapons_survive":true}""", left["reset"]!.ToJsonString());
         Assert.Equal(ClientMain.ExitLeft, client.Exit());
@@ -128,10 +128,11 @@ public sealed class ClientProgramTests(ClientsServer fixture) : IClassFixture<Cl
     }
 
     [Fact]
-    public void Two_clients_see_each_other_in_their_executors_slots()
+    public void Two_clients_see_each_other_and_the_first_ones_look_in_their_executors_slots()
     {
         using var gameA = Game();
         using var gameB = Game();
+        gameA.Say("look 1,100000002,abc");   // A's player's look, as A's game answers player.getLook
         using var a = ClientProcess.Start(server, gameA);
         using var b = ClientProcess.Start(server, gameB);
         a.Event("stage", "joined");
@@ -139,6 +140,7 @@ public sealed class ClientProgramTests(ClientsServer fixture) : IClassFixture<Cl
 
         Assert.True(StandIn.Until(() => ClientProcess.Slots(gameA).Any(s => s.Id == b.PlayerId && s.Shown)
             && ClientProcess.Slots(gameB).Any(s => s.Id == a.PlayerId && s.Shown), 20000), a.Output + "\n" + b.Output);
+        Assert.True(StandIn.Until(() => gameB.Output.Contains("player.setSlotLook: slot ") && gameB.Output.Contains("look 1,100000002,abc"), 20000), gameB.Output);
     }
 
     [Fact]

@@ -19,7 +19,7 @@ internal sealed partial class Core
                 break;
             case GxMessage.Result:
                 // Looks and objects know their calls by the bits of the id; the rest are the scripts'.
-                if (_vlooks.OnResult(callId, payload) || _objects.OnResult(callId, payload, _sendToExecutor))
+                if (_vlooks.OnResult(callId, payload) || _objects.OnResult(callId, payload, _sendToExecutor) || _looks.OnOwn(callId, payload, SendLook))
                 {
                     break;
                 }

@@ -736,7 +736,7 @@ internal sealed partial class Core : IDisposable
     {
         Log(outcome.Describe());
 
-        if (outcome.State == ResetState.Done && outcome.WeaponsSurvive)
+        if (outcome.State == ResetState.Clean && outcome.WeaponsSurvive)
         {
             Log("WARNING: weapons given by the previous server survive the reset (VI has no native to take them away)");
         }
@@ -851,6 +851,7 @@ internal sealed partial class Core : IDisposable
             if (_executorLive && _executor.Attached && _server.Ready)
             {
                 _looks.Pump(now, _sendToExecutor, LookSlot);
+                _looks.AskOwn(now, _sendToExecutor);
             }
 
             _vlooks.Pump(now);
@@ -1094,7 +1095,7 @@ internal sealed partial class Core : IDisposable
             return;
         }
 
-        if (MapHit(e, _remotes.Slots, _peds.Slots) is { } report && _hits.Push(report, ExecutorLink.NowMs()) is { } ready)
+        if (MapHit(e, _remotes.Slots, _peds.Slots) is { } report && _hits.Push(report, e.Id, ExecutorLink.NowMs()) is { } ready)
         {
             Release(new HitOutcome(ready, false, false));
         }

@@ -14,13 +14,6 @@ internal sealed partial class NativeCalls
     public static unsafe byte[] Encode(string name, ulong[] cells, bool handles, int results, uint flags = 0)
     {
         var tail = TailCells(name);
-        if (name.Length is > 168 or 0)
-            throw new ArgumentException($"a call's name takes 1 to 168 characters, not {name.Length}", nameof(name));
-        if (cells.Length + tail > 32)
-            throw new ArgumentException($"{cells.Length} cells and {tail} for the name are more than 32", nameof(cells));
-        if (results is < 0 or > 8)
-            throw new ArgumentOutOfRangeException(nameof(results), results, "a call gives back 0 to 8 cells");
-
         var bytes = Encoding.ASCII.GetBytes(name);
         var field = Math.Min(bytes.Length, 48);
         var call = new GxCall

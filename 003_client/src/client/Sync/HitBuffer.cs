@@ -13,7 +13,7 @@ internal readonly record struct HitOutcome(HitReportPacket Report, bool BySeen, 
 /// <summary>
 /// The executor tells of a hit in up to three events, one after another: the hit, its part and its
 /// attacker. The report waits here for the other two, and is given up without its attacker after
-/// <see cref="WaitMs"/> or when the next hit comes.
+/// <see cref="WaitMs"/> or when the next hit comes. The part and the attacker name their hit by its id.
 /// </summary>
 internal sealed class HitBuffer
 {
@@ -21,19 +21,20 @@ internal sealed class HitBuffer
 
     private HitReportPacket _pending;
     private ulong _due;
+    private uint _id;
     private bool _waiting;
 
     /// <summary>Holds a new report; the one held before it, if any, is handed back to go without its attacker.</summary>
-    public HitReportPacket? Push(HitReportPacket report, ulong nowMs)
+    public HitReportPacket? Push(HitReportPacket report, uint id, ulong nowMs)
     {
         HitReportPacket? before = _waiting ? _pending : null;
-        (_pending, _due, _waiting) = (report, nowMs + WaitMs, true);
+        (_pending, _id, _due, _waiting) = (report, id, nowMs + WaitMs, true);
         return before;
     }
 
     public void CompletePart(in GxEvent part)
     {
-        if (!_waiting) return;
+        if (!_waiting || part.Id != _id) return;
         _pending.Bone = part.C;
         _pending.BodyPart = (byte)part.D;
         _pending.Point = Axes.ToWire(part.Point);
@@ -41,7 +42,7 @@ internal sealed class HitBuffer
 
     public HitOutcome? CompleteBy(in GxEvent by, HitAttacker attacker)
     {
-        if (!_waiting) return null;
+        if (!_waiting || by.Id != _id) return null;
         _waiting = false;
         _pending.AttackerKind = attacker.Kind;
         _pending.AttackerId = attacker.Id;

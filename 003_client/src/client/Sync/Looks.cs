@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using MeldeDor.Client.Executor;
 using MeldeDor.Client.Scripts;
@@ -8,7 +9,8 @@ namespace MeldeDor.Client.Sync;
 /// <summary>
 /// Remote players' and server peds' looks, from their sync data (<see cref="Look.DataKey"/>), written
 /// to the executor for the slots shown: <c>player.setSlotLook</c> or <c>ped.setSlotLook</c> with the
-/// slot and the three cells, once each time the slot is shown.
+/// slot and the three cells, once each time the slot is shown. The local player's own look is read from
+/// the game (<c>player.getLook</c>) for the server.
 /// </summary>
 internal sealed class Looks(Action<string> log)
 {
@@ -21,6 +23,15 @@ internal sealed class Looks(Action<string> log)
     private readonly Dictionary<(GxHandleKind Kind, uint Id), Block> _looks = new();
     private readonly Dictionary<(GxHandleKind Kind, uint Id), (int Slot, Block Look)> _painted = new();
     private readonly Dictionary<uint, ulong> _remadeUntil = new();
+
+    /// <summary>The call id of the local player's look read: no other reader's ids have bits 31 and 30 both.</summary>
+    public const uint OwnCall = 0xC0000000;
+
+    /// <summary>How often the local player's look is read: the server takes one per this long (GameServer.LookIntervalMs).</summary>
+    public const ulong OwnEveryMs = 500;
+
+    private ulong? _ownAskedAt;
+    private Block? _ownSent;
 
     /// <summary>Takes an entity's look; the model a remote player's look declares, else 0.</summary>
     public ulong OnData(EntityDataKind kind, uint id, uint localPlayerId, JsonNode? value)
@@ -56,7 +67,32 @@ internal sealed class Looks(Action<string> log)
     public void Clear()
     {
         _looks.Clear();
+        (_ownAskedAt, _ownSent) = (null, null);
         Reset();
+    }
+
+    /// <summary>Asks the game for the local player's look: at once after <see cref="Clear"/>, then once per <see cref="OwnEveryMs"/>.</summary>
+    public void AskOwn(ulong nowMs, GxSend send)
+    {
+        if (_ownAskedAt is { } at && nowMs < at + OwnEveryMs) return;
+        var call = NativeCalls.Encode("player.getLook", [Gx.Handle((uint)GxHandleKind.LocalPlayer, 0)], true, 3, 0);
+        if (send(4, call, OwnCall)) _ownAskedAt = nowMs;
+    }
+
+    /// <summary>The game's answer to <see cref="AskOwn"/> (false for another call's): the look goes to
+    /// <paramref name="send"/> when it differs from the last one sent.</summary>
+    public unsafe bool OnOwn(uint callId, ReadOnlySpan<byte> payload, Action<Block> send)
+    {
+        if (callId != OwnCall) return false;
+        if (!MemoryMarshal.TryRead(payload, out GxResult result) || result.Status != 0) return true;
+        var c = MemoryMarshal.Cast<byte, ulong>(payload[sizeof(GxResult)..]);
+        if (c.Length >= 3 && new Block(c[0], c[1], c[2]) is var look && look != _ownSent)
+        {
+            _ownSent = look;
+            send(look);
+        }
+
+        return true;
     }
 
     public void Pump(ulong nowMs, GxSend send, Func<GxHandleKind, uint, (int Slot, bool Shown)?> slotOf)

@@ -60,7 +60,7 @@ internal sealed class PlaybackBuffer
         var all = new List<uint>();
         foreach (var q in _byPlayer.Values)
         {
-            while (q.Count > 0 && nowMs - q.Peek().At > WindowMs) q.Dequeue();
+            while (q.Count > 0 && q.Peek().At + WindowMs < nowMs) q.Dequeue();
             foreach (var (_, ms) in q) all.Add(ms);
         }
         if (all.Count < MinDeliveries) return false;

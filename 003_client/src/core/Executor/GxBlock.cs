@@ -104,8 +104,6 @@ internal static class GxMessage
 internal static class GxCallFlag
 {
     public const uint Handles = 1;
-    public const uint Script = 4;
-    public const uint EntityResult = 8;
 }
 
 internal static class GxFeature

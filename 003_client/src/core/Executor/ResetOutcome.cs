@@ -15,7 +15,7 @@ internal sealed record ResetOutcome(ResetState State, GxResetDone Counts, string
 
     public string Describe() => State switch
     {
-        ResetState.Done => $"world reset: removed {Counts.Puppets} puppets, {Counts.Vehicles} vehicles, {Counts.Objects} objects, "
+        ResetState.Clean => $"world reset: removed {Counts.Puppets} puppets, {Counts.Vehicles} vehicles, {Counts.Objects} objects, "
             + $"{Counts.Blips} blips, {Counts.Cams} cams; not reset: {(Counts.NotReset == 0 ? "nothing" : ((GxResetLeft)Counts.NotReset).ToString())}",
         ResetState.Skipped => "world reset skipped: " + Error,
         _ => "world reset failed: " + Error,

@@ -2,7 +2,7 @@ namespace MeldeDor.Client.Executor;
 
 internal enum ResetState
 {
-    Done,
+    Clean,
     Skipped,
     Failed
 }

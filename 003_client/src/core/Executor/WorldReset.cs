@@ -32,7 +32,7 @@ internal sealed class WorldReset
     public void Pump(ulong now, GxSend send)
     {
         if (!Active) return;
-        if (now - _since >= AnswerMs)
+        if (now >= _since + AnswerMs)
         {
             GiveUp($"no answer in {AnswerMs} ms");
             return;
@@ -54,7 +54,7 @@ internal sealed class WorldReset
         if (!Active) return null;
         Active = false;
         Last = !MemoryMarshal.TryRead(payload, out GxResetDone done) ? ResetOutcome.Failed("the answer is too short")
-            : done.Status == 0 ? new ResetOutcome(ResetState.Done, done)
+            : done.Status == 0 ? new ResetOutcome(ResetState.Clean, done)
             : ResetOutcome.Failed($"the executor answered status {done.Status}");
         return Last;
     }

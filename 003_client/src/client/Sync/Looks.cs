@@ -27,8 +27,8 @@ internal sealed class Looks(Action<string> log)
     /// <summary>The call id of the local player's look read: no other reader's ids have bits 31 and 30 both.</summary>
     public const uint OwnCall = 0xC0000000;
 
-    /// <summary>How often the local player's look is read: the server takes one per this long (GameServer.LookIntervalMs).</summary>
-    public const ulong OwnEveryMs = 500;
+    /// <summary>How often the local player's look is read: longer than the server's GameServer.LookIntervalMs, so it takes each one sent.</summary>
+    public const ulong OwnEveryMs = 750;
 
     private ulong? _ownAskedAt;
     private Block? _ownSent;

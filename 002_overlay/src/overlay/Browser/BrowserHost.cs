@@ -329,7 +329,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
         finally { p.Initializing = false; }
     }
 
-    private Task<CoreWebView2Environment> Env() => _env ??= CreateEnv();
+    private Task<CoreWebView2Environment> Env() => _env is { IsFaulted: false } env ? env : (_env = CreateEnv());
 
     // The switches every page gets. autoplay needs no gesture, so a mod's timers can start
     // subtitles and movies. The filtering proxy runs only when the filter has a list; with no
@@ -602,7 +602,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
 
     private void OnPage(int id, Action<Page> action, Action? missing = null) => _overlay.Post(() =>
     {
-        if (_pages.TryGetValue(id, out var p)) WhenReady(p, action);
+        if (_pages.TryGetValue(id, out var p) && (p.Ready || p.Initializing)) WhenReady(p, action);
         else missing?.Invoke();
     });
 

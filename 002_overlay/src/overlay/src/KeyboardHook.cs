@@ -121,6 +121,12 @@ internal sealed class KeyboardHook : IDisposable
 				_trace?.Invoke(
 					$"keyboard hook: WATCHDOG removed it, the overlay's thread" +
 					$" was silent for {silent} ms");
+				// as in Remove, which then finds the hook already gone
+				if (_down.Count > 0)
+				{
+					_down.Clear();
+					_post(_released);
+				}
 			}
 		}
 	}

@@ -205,7 +205,7 @@ public sealed class OverlayHost : IDisposable
             try { done.SetResult(f()); }
             catch (Exception e) { done.SetException(e); }
         });
-        if (!done.Task.Wait(InvokeTimeoutMs))
+        if (!Task.WhenAny(done.Task).Wait(InvokeTimeoutMs))
         {
             Trace($"Invoke gave up after {InvokeTimeoutMs} ms: the overlay's thread does not answer");
             OverlayTrace.Error($"the overlay's thread did not answer in {InvokeTimeoutMs} ms");

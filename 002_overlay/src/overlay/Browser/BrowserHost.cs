@@ -322,7 +322,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
         }
         catch (Exception ex) when (!p.Destroyed)
         {
-            p.Cc = null;
+            ClosePage(p);
             OverlayTrace.Error($"page {p.Id}: cannot make the page: {ex.GetType().FullName}: {ex.Message.Split('\n')[0]}");
             Fail(p, url, ex.GetType().Name + ": " + ex.Message);
         }

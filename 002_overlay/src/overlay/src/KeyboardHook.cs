@@ -83,6 +83,7 @@ internal sealed class KeyboardHook : IDisposable
 		// The hook is attributed to the overlay's thread, so that
 		// thread's health is probed from outside it, by a timer on the
 		// thread pool.
+		_watchdog?.Dispose();
 		_watchdog = new Timer(_ => Watch(), null, 500, 500);
 		_trace?.Invoke($"keyboard hook: installed ({why})");
 	}

@@ -83,6 +83,7 @@ internal sealed class KeyboardHook : IDisposable
 		// The hook is attributed to the overlay's thread, so that
 		// thread's health is probed from outside it, by a timer on the
 		// thread pool.
+		_watchdog?.Dispose();
 		_watchdog = new Timer(_ => Watch(), null, 500, 500);
 		_trace?.Invoke($"keyboard hook: installed ({why})");
 	}
@@ -121,6 +122,12 @@ internal sealed class KeyboardHook : IDisposable
 				_trace?.Invoke(
 					$"keyboard hook: WATCHDOG removed it, the overlay's thread" +
 					$" was silent for {silent} ms");
+				// as in Remove, which then finds the hook already gone
+				if (_down.Count > 0)
+				{
+					_down.Clear();
+					_post(_released);
+				}
 			}
 		}
 	}

@@ -19,10 +19,12 @@ public class ServerStartTests
         Assert.Contains(message, server.Output);
     }
 
-    [Fact]
-    public async Task The_server_comes_up_answers_status_and_stops_on_shutdown()
+    [Theory]
+    [InlineData("""{"gameShardCount":1}""")]
+    [InlineData("""{"gameShardCount":1,"node":{"scriptsPath":".","entryPoint":"server.json","executable":"no-such-node"}}""")]   // Node fails to start
+    public async Task The_server_comes_up_answers_status_and_stops_on_shutdown(string config)
     {
-        using var server = await ServerProcess.Up("""{"gameShardCount":1}""");
+        using var server = await ServerProcess.Up(config);
 
         var status = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Control + "/status"));
         Assert.Equal(0, (int)status["players"]!);

@@ -83,6 +83,9 @@ public class SessionTests(SessionServer fixture) : IClassFixture<SessionServer>
         a.Link.Send(new ChatPacket { Message = "hello there" });
         Assert.True(await GamePlayer.Until(() => b.Chat.Contains((a.Id, "hello there")), a, b));
         await bridge.Event("playerChat", e => Of(e, a) && (string?)e["message"] == "hello there");
+        await bridge.Call("players.call", """{"event":"notice","args":[["hi",1]]}""");   // the scripts' wrapped args, as player.call takes them
+        Assert.True(await GamePlayer.Until(() => b.Event("notice") != null, a, b));
+        Assert.Equal("""["hi",1]""", b.Event("notice"));
         a.Link.Send(new CommandPacket { Command = "veh sultan" });
         await bridge.Event("playerCommand", e => Of(e, a) && (string?)e["command"] == "veh" && (string?)e["args"] == "sultan");
 

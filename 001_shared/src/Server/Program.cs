@@ -1,6 +1,5 @@
 namespace MeldeDor.Server;
 
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -68,11 +67,11 @@ internal class Program
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--port" && i + 1 < args.Length)
-                config.GamePort = int.Parse(args[i + 1]);
+                config.GamePort = int.TryParse(args[i + 1], out var port) ? port : 0;
             if (args[i] == "--shards" && i + 1 < args.Length)
-                config.GameShardCount = int.Parse(args[i + 1]);
+                config.GameShardCount = int.TryParse(args[i + 1], out var shards) ? shards : 0;
             if (args[i] == "--bridge-port" && i + 1 < args.Length)
-                config.BridgePort = int.Parse(args[i + 1]);
+                config.BridgePort = int.TryParse(args[i + 1], out var bridgePort) ? bridgePort : 0;
             if (args[i] == "--no-node")
                 config.Node.Enabled = false;
             if (args[i] == "--verbose" || args[i] == "-v")
@@ -286,7 +285,7 @@ internal class Program
                                 objects = server.Objects.Count(),
                                 peds = server.Peds.Count(),
                                 uptime = (long)(DateTime.UtcNow - startTime).TotalSeconds,
-                                memoryMB = Process.GetCurrentProcess().WorkingSet64 / 1024 / 1024,
+                                memoryMB = Environment.WorkingSet / 1024 / 1024,
                                 grid = new { cells = gridCells, active = gridActive }
                             });
                             var response = System.Text.Encoding.UTF8.GetBytes(status);
@@ -301,6 +300,7 @@ internal class Program
                             context.Response.Close();
                         }
                     }
+                    catch (Exception) when (httpListener.IsListening) { }   // one request failed (its client gone): serve the next
                     catch (HttpListenerException) { break; }
                     catch (ObjectDisposedException) { break; }
                 }

@@ -271,6 +271,7 @@ public class ObjectHandlers
     private object? HandleSetDimension(JObject args)
     {
         uint id = args["id"]?.Value<uint>() ?? 0;
+        if (server.GetObject(id) == null) return false;
         int dimension = args["dimension"]?.Value<int>() ?? 0;
         
         server.SetObjectDimension(id, dimension);

@@ -94,7 +94,9 @@ public class NodeBridge
         while (cts != null && !cts.Token.IsCancellationRequested)
             try
             {
-                client = await listener!.AcceptTcpClientAsync();
+                var accepted = await listener!.AcceptTcpClientAsync();
+                if (connected) { accepted.Close(); continue; }   // one scripts host at a time: its loop owns the stream
+                client = accepted;
                 stream = client.GetStream();
                 Logger.Debug("NodeBridge", "Client connected, performing handshake...");
 
@@ -105,6 +107,7 @@ public class NodeBridge
                     EmitEvent("bridgeConnected", new { timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
                     _ = ReceiveMessagesAsync();
                 }
+                else client.Close();
             }
             catch (Exception ex) when (cts != null && !cts.Token.IsCancellationRequested)
             {
@@ -155,6 +158,7 @@ public class NodeBridge
         var readBuffer = new byte[65536];
         byte[] accum = new byte[262144];
         int accumLen = 0;
+        var connection = client!;
 
         while (connected && cts != null && !cts.Token.IsCancellationRequested)
             try
@@ -187,7 +191,7 @@ public class NodeBridge
                     if (isClose)
                     {
                         connected = false;
-                        return;
+                        break;
                     }
                     if (binaryPayload != null)
                         incomingBinaryMessages.Enqueue(binaryPayload);
@@ -208,6 +212,7 @@ public class NodeBridge
                 connected = false;
                 break;
             }
+        connection.Close();
     }
 
     /// <summary>

@@ -109,6 +109,7 @@ public class NodeRunner : IDisposable
                 Console.WriteLine("[NodeRunner] Test mode: script passed via TEST_SCRIPT_B64");
             }
 
+            nodeProcess?.Dispose();
             nodeProcess = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
 
             nodeProcess.OutputDataReceived += (_, args) =>
@@ -146,18 +147,23 @@ public class NodeRunner : IDisposable
         catch (Exception ex)
         {
             Console.WriteLine($"[NodeRunner] Failed to start Node.js: {ex.Message}");
+            nodeProcess?.Dispose();
+            nodeProcess = null;
             return false;
         }
     }
 
     public void Stop()
     {
-        if (nodeProcess != null && !nodeProcess.HasExited)
+        if (nodeProcess != null)
             try
             {
-                nodeProcess.Kill();
-                nodeProcess.WaitForExit(2000);
-                Console.WriteLine("[NodeRunner] Node.js stopped");
+                if (!nodeProcess.HasExited)
+                {
+                    nodeProcess.Kill();
+                    nodeProcess.WaitForExit(2000);
+                    Console.WriteLine("[NodeRunner] Node.js stopped");
+                }
             }
             catch (Exception ex)
             {

@@ -543,7 +543,8 @@ public class MPHandlers
     private object? HandlePlayersCall(JObject args)
     {
         var eventName = args["event"]?.Value<string>() ?? string.Empty;
-        var eventArgs = args["args"]?.ToString(Formatting.None) ?? "[]";
+        // Unwrap the [[packet...]] wrapper as player.call does.
+        var eventArgs = (args["args"] is JArray { Count: 1 } wrap && wrap[0] is JArray inner ? inner : args["args"])?.ToString(Formatting.None) ?? "[]";
 
         foreach (var player in server.Players)
         {

@@ -79,11 +79,13 @@ public class EntryTests(EntryServer fixture) : IClassFixture<EntryServer>
         Assert.Null(await second.Open(server.ShardPort, "MeldeDor", token));   // used up
     }
 
-    [Fact]
-    public async Task The_udp_info_query_gets_its_23_byte_reply()
+    [Theory]
+    [InlineData(0)]   // the query as documented: the prefix and the nonce
+    [InlineData(3)]
+    public async Task The_udp_info_query_gets_its_23_byte_reply(int padding)
     {
         var nonce = RandomNumberGenerator.GetBytes(8);
-        byte[] query = [.. "MELDEDOR?"u8, .. nonce, 0, 0, 0];
+        byte[] query = [.. "MELDEDOR?"u8, .. nonce, .. new byte[padding]];
 
         using var client = new ShardClient();
         var reply = await client.Ask(server.ShardPort, query);
@@ -107,6 +109,41 @@ public class EntryTests(EntryServer fixture) : IClassFixture<EntryServer>
         Assert.Equal(EntryServer.FileText, await ServerProcess.Http.GetStringAsync(server.Entry + "/resources/" + sha));
         var unknown = await ServerProcess.Http.GetAsync(server.Entry + "/resources/" + new string('0', 64));
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Two_files_with_the_same_contents_are_both_listed_and_served()
+    {
+        using var twins = await ServerProcess.Up("""{"gameShardCount":1,"resources":{"sourceDir":"client_packages","buildDir":"build/client_packages"}}""",
+            dir =>
+            {
+                foreach (var name in new[] { "a.txt", "b.txt" })
+                    File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "client_packages")).FullName, name), EntryServer.FileText);
+            });
+
+        var files = (JArray)JObject.Parse(await ServerProcess.Http.GetStringAsync(twins.Entry + "/resources"))["files"]!;
+        Assert.Equal(["a.txt", "b.txt"], files.Select(f => (string?)f["path"]));
+        Assert.Equal(EntryServer.FileText, await ServerProcess.Http.GetStringAsync(twins.Entry + "/resources/" + files[1]["sha256"]));
+    }
+
+    [Fact]
+    public async Task A_file_asked_for_while_a_rebuild_replaces_it_comes_as_listed_or_not_at_all()
+    {
+        using var store = await ServerProcess.Up("""{"gameShardCount":1,"resources":{"sourceDir":"client_packages","buildDir":"build/client_packages"}}""",
+            dir =>
+            {
+                var many = Directory.CreateDirectory(Path.Combine(dir, "client_packages", "many")).FullName;
+                File.WriteAllText(Path.Combine(many, "../a.txt"), "old");
+                for (int i = 0; i < 1000; i++) File.WriteAllText(Path.Combine(many, i + ".txt"), i.ToString());   // built after a.txt: a rebuild takes a while
+            });
+        var url = store.Entry + "/resources/" + Convert.ToHexStringLower(SHA256.HashData("old"u8));
+        File.WriteAllText(Path.Combine(store.Dir, "client_packages", "a.txt"), "new");
+
+        // the old file until the rebuild is served, then none
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        for (HttpResponseMessage reply; (reply = await ServerProcess.Http.GetAsync(url)).IsSuccessStatusCode && DateTime.UtcNow < deadline;)
+            Assert.Equal("old", await reply.Content.ReadAsStringAsync());
+        Assert.True(DateTime.UtcNow < deadline);
     }
 
     [Fact]

@@ -14,6 +14,7 @@ internal sealed class GamePlayer : IDisposable
     public readonly Dictionary<uint, string> Vehicles = [];   // streamed-in vehicle id -> model
     public readonly List<uint> VehiclesDestroyed = [];
     public readonly List<(uint Vehicle, uint Owner)> Owners = [];
+    public readonly List<Vector3> World = [];   // the position of each world entity stream-in
     public readonly List<(string Name, string Json)> Events = [];
     public readonly List<(uint Sender, string Text)> Chat = [];
     public Vector3 At;
@@ -38,6 +39,7 @@ internal sealed class GamePlayer : IDisposable
         Link.VehicleOwnerChange += (vehicle, owner) => Owners.Add((vehicle, owner));
         Link.PedStreamIn += p => Peds.Add(p.PedId);
         Link.ObjectStreamIn += o => Objects.Add(o.ObjectId);
+        Link.WorldStreamIn += w => World.Add(w.Position);
         Link.ServerEvent += (name, json) => Events.Add((name, json));
         Link.ChatMessage += (sender, text) => Chat.Add((sender, text));
     }

@@ -34,4 +34,13 @@ public class ServerStartTests
         server.Process.WaitForExit();
         Assert.Contains("Server stopped", server.Output);
     }
+
+    [Fact]
+    public async Task A_server_bound_to_the_ipv6_wildcard_answers_on_ipv4_too()
+    {
+        using var server = await ServerProcess.Up("""{"gameShardCount":1,"bindAddress":"::"}""");
+
+        var info = JObject.Parse(await ServerProcess.Http.GetStringAsync(server.Entry + "/info"));
+        Assert.Equal(4, (int)info["protocol"]!);
+    }
 }

@@ -76,6 +76,18 @@ public class SessionTests(SessionServer fixture) : IClassFixture<SessionServer>
     }
 
     [Fact]
+    public async Task A_world_entity_streams_to_a_player_only_once_moved_into_their_range()
+    {
+        using var a = await GamePlayer.Join(server, new Vector3(5000, 0, 0));
+        await bridge.Event("playerReady", e => Of(e, a));
+        await bridge.Call("worldEntity.create", """{"kind":"marker","id":5000,"state":{"position":{"x":5500,"y":0,"z":0}}}""");
+        foreach (var x in new[] { 5600, 5010 })   // out of range, then in
+            await bridge.Call("worldEntity.set", $$$"""{"kind":"marker","id":5000,"key":"position","value":{"x":{{{x}}},"y":0,"z":0}}""");
+        Assert.True(await GamePlayer.Until(() => a.World.Count > 0 && a.World[^1].X == 5010, a));
+        Assert.Equal([new Vector3(5010, 0, 0)], a.World);
+    }
+
+    [Fact]
     public async Task Chat_reaches_the_other_player_and_scripts_commands_reach_scripts_and_cheat_and_test_commands_act()
     {
         using var a = await GamePlayer.Join(server, new Vector3(2000, 0, 0));

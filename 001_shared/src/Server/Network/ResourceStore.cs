@@ -102,7 +102,7 @@ public sealed class ResourceStore : IDisposable
             }
             string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(pre.ToString()))).Substring(0, 16).ToLowerInvariant();
             string manifest = Newtonsoft.Json.JsonConvert.SerializeObject(new { build = id, files = entries.Select(e => new { path = e.Path, sha256 = e.Sha256, size = e.Size }) });
-            this.current = new Snapshot(id, entries, entries.ToDictionary(e => e.Sha256, e => e), Encoding.UTF8.GetBytes(manifest));
+            this.current = new Snapshot(id, entries, entries.DistinctBy(e => e.Sha256).ToDictionary(e => e.Sha256, e => e), Encoding.UTF8.GetBytes(manifest));
             Logger.Info("Resources", $"built {entries.Count} file(s), build {id}, in {this.build}");
         }
     }
@@ -144,16 +144,22 @@ public sealed class ResourceStore : IDisposable
         {
             return new Reply(200, "OK", snap.ManifestJson, null, snap.ManifestJson.Length);
         }
-        if (!target.StartsWith("/resources/", StringComparison.Ordinal) || target.Length != "/resources/".Length + 64 || !snap.ByHash.TryGetValue(target["/resources/".Length..], out Entry? entry))
+        // A rebuild replaces and deletes files in place: the file is looked up and opened while none runs,
+        // so the bytes sent are the ones its build lists.
+        lock (this.buildLock)
         {
-            return NotFound();
+            snap = this.current;
+            if (!target.StartsWith("/resources/", StringComparison.Ordinal) || target.Length != "/resources/".Length + 64 || !snap.ByHash.TryGetValue(target["/resources/".Length..], out Entry? entry))
+            {
+                return NotFound();
+            }
+            string disk = Path.GetFullPath(Path.Combine(this.build, entry.Path.Replace('/', Path.DirectorySeparatorChar)));
+            if (!Inside(this.build, disk) || !File.Exists(disk) || IsLink(new FileInfo(disk)))
+            {
+                return NotFound();
+            }
+            return new Reply(200, "OK", null, File.OpenRead(disk), entry.Size, "application/octet-stream");
         }
-        string disk = Path.GetFullPath(Path.Combine(this.build, entry.Path.Replace('/', Path.DirectorySeparatorChar)));
-        if (!Inside(this.build, disk) || !File.Exists(disk) || IsLink(new FileInfo(disk)))
-        {
-            return NotFound();
-        }
-        return new Reply(200, "OK", null, disk, entry.Size, "application/octet-stream");
     }
 
     /// <summary>The answer for a request we do not serve.</summary>
@@ -318,7 +324,7 @@ public sealed class ResourceStore : IDisposable
     public sealed record Entry(string Path, string Sha256, long Size);
 
     /// <summary>
-    /// One HTTP answer: the status line parts, and exactly one of an in-memory body, a file on disk, or neither.
+    /// One HTTP answer: the status line parts, and exactly one of an in-memory body, an opened file on disk (the caller disposes it), or neither.
     /// </summary>
-    public readonly record struct Reply(int Status, string Reason, byte[]? Body = null, string? FilePath = null, long Length = 0, string ContentType = "application/json");
+    public readonly record struct Reply(int Status, string Reason, byte[]? Body = null, FileStream? File = null, long Length = 0, string ContentType = "application/json");
 }

@@ -16,7 +16,7 @@ namespace MeldeDor.Server.Network
     {
         public const int NonceBytes = 8;
         public const int ReplyBytes = 23;     // length of the reply above
-        public const int RequestMin = 20;
+        public const int RequestMin = 17;     // "MELDEDOR?" and the nonce
 
         private static readonly byte[] Ask = "MELDEDOR?"u8.ToArray();
         private static readonly byte[] Answer = "MELDEDOR!"u8.ToArray();

@@ -271,7 +271,7 @@ public partial class GameServer
         if (!player.IsReady) return;
         bool inRange = e.SeenBy(player);
         bool held = player.StreamedWorld.Contains((e.Kind, e.Id));
-        if ((inRange && !held) || moved)
+        if (inRange && (!held || moved))
         {
             player.StreamedWorld.Add((e.Kind, e.Id));
             if (!held) SendEntityData(player.Peer, e.Kind, e.Id);

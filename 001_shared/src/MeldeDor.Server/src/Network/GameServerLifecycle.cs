@@ -1038,6 +1038,7 @@ public partial class GameServer
             UpdatePlayerStreaming(player, now);
             UpdateVehicleStreaming(player, now);
             UpdateObjectStreaming(player, now);
+            UpdatePedStreaming(player, now);
             foreach (var nearby in spatialGrid.GetNearbyPlayers(player.Position, player.PlayerId))
             {
                 if (playersById.TryGetValue(nearby, out var np)) UpdatePlayerStreaming(np, now);

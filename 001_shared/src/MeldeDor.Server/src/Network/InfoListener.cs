@@ -17,6 +17,8 @@ namespace MeldeDor.Server.Network;
 /// </summary>
 public sealed class InfoListener : IDisposable
 {
+    private const int MaxHeadBytes = 8192;
+    private const int MaxBodyBytes = 16384;
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
 
     private readonly Func<ServerInfo> info;
@@ -42,7 +44,7 @@ public sealed class InfoListener : IDisposable
 
     /// <summary>
     /// Listens as the game shards do (<see cref="Bind"/>): a loopback address on IPv4 and IPv6 loopback,
-    /// the wildcard on both wildcards, any other address together with IPv6 loopback. Port 0 takes an
+    /// the wildcard on both wildcards, any other address together with the other family's loopback. Port 0 takes an
     /// ephemeral port, which the second socket then shares.
     /// </summary>
     public void Start(IPAddress bind, int port)
@@ -109,6 +111,7 @@ public sealed class InfoListener : IDisposable
             int have = 0, headEnd;
             while ((headEnd = buffer.AsSpan(0, have).IndexOf("\r\n\r\n"u8)) < 0)
             {
+                if (have >= MaxHeadBytes) return;
                 if (have == buffer.Length) Array.Resize(ref buffer, have * 2);
                 int n = await stream.ReadAsync(buffer.AsMemory(have), ct).ConfigureAwait(false);
                 if (n == 0) return;
@@ -128,6 +131,11 @@ public sealed class InfoListener : IDisposable
                     int colon = line.IndexOf(':');
                     if (colon > 0 && line[..colon].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
                         int.TryParse(line[(colon + 1)..].Trim(), out length);
+                }
+                if (length > MaxBodyBytes)
+                {
+                    await stream.WriteAsync(ServerInfo.HttpResponse(413, Reason(413), "{\"ok\":false,\"reason\":\"bad_request\"}"), ct).ConfigureAwait(false);
+                    return;
                 }
 
                 int bodyStart = headEnd + 4;
@@ -181,6 +189,7 @@ public sealed class InfoListener : IDisposable
         }
 
         var reply = store.Handle(requestLine);
+        await using var file = reply.File;
         long length = reply.Body?.Length ?? reply.Length;
         await stream.WriteAsync(Encoding.ASCII.GetBytes(
             $"HTTP/1.0 {reply.Status} {reply.Reason}\r\nContent-Type: {reply.ContentType}\r\nContent-Length: {length}\r\nConnection: close\r\n\r\n"), ct).ConfigureAwait(false);
@@ -188,9 +197,8 @@ public sealed class InfoListener : IDisposable
         {
             await stream.WriteAsync(reply.Body, ct).ConfigureAwait(false);
         }
-        else if (reply.FilePath != null)
+        else if (file != null)
         {
-            await using var file = File.OpenRead(reply.FilePath);
             await file.CopyToAsync(stream, ct).ConfigureAwait(false);
         }
     }
@@ -201,6 +209,7 @@ public sealed class InfoListener : IDisposable
         400 => "Bad Request",
         403 => "Forbidden",
         404 => "Not Found",
+        413 => "Payload Too Large",
         426 => "Upgrade Required",
         429 => "Too Many Requests",
         503 => "Service Unavailable",

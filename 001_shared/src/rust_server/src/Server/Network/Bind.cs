@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using LiteNetLib;
 
 namespace MeldeDor.Server.Network;
@@ -29,7 +30,7 @@ public static class Bind
 
     /// <summary>
     /// A loopback bind listens on both IPv4 and IPv6 loopback, a wildcard bind on both
-    /// wildcards. Any other address is paired with IPv6 loopback.
+    /// wildcards. Any other address is paired with the other family's loopback.
     /// </summary>
     public static bool Start(NetManager net, int port) => Start(net, Address, port);
 
@@ -46,10 +47,10 @@ public static class Bind
         {
             return (IPAddress.Loopback, IPAddress.IPv6Loopback);
         }
-        if (address.Equals(IPAddress.Any))
+        if (address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any))
         {
             return (IPAddress.Any, IPAddress.IPv6Any);
         }
-        return (address, IPAddress.IPv6Loopback);
+        return address.AddressFamily == AddressFamily.InterNetworkV6 ? (IPAddress.Loopback, address) : (address, IPAddress.IPv6Loopback);
     }
 }

@@ -8,7 +8,7 @@ namespace MeldeDor.Server.Network;
 /// <summary>
 /// The server's copy of shared entity data, and the rules for changing it.
 ///
-/// Changes are checked against key length, value size, key count and a per-entity rate
+/// Changes are checked against key length, value size and form, key count and a per-entity rate
 /// limit. The checks take a timestamp rather than asking the clock, so callers decide
 /// what time a change happened at.
 /// </summary>
@@ -39,6 +39,15 @@ public sealed class EntityData
         if (json != null && System.Text.Encoding.UTF8.GetByteCount(json) > MaxValueBytes)
         {
             return $"value of '{key}' is {System.Text.Encoding.UTF8.GetByteCount(json)} bytes as JSON, more than {MaxValueBytes}";
+        }
+        // the value goes out spliced into a JSON object, so it must be one well-formed JSON value
+        try
+        {
+            if (json != null) System.Text.Json.JsonDocument.Parse(json).Dispose();
+        }
+        catch (Exception e) when (e is System.Text.Json.JsonException or ArgumentException)
+        {
+            return $"value of '{key}' is not one JSON value";
         }
 
         // An entity that has not been rate-limited yet starts with a full bucket.

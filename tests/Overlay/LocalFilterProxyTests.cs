@@ -101,6 +101,38 @@ public class LocalFilterProxyTests
     }
 
     [Fact]
+    public async Task APlainRequestGoesUpstreamAloneAndASecondOneOnTheConnectionDoesNot()
+    {
+        var far = new TcpListener(IPAddress.Loopback, 0);
+        far.Start();
+        using var proxy = new LocalFilterProxy
+        {
+            Resolver = (host, _) => Task.FromResult(new[] { IPAddress.Parse(Dns[host]) }),
+            Connector = async (_, ct) =>
+            {
+                var c = new TcpClient();
+                await c.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)far.LocalEndpoint).Port, ct);
+                return c.GetStream();
+            },
+        };
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, proxy.Port);
+        var request = "GET http://game.example/a HTTP/1.1\r\nHost: game.example\r\nProxy-Authorization: Basic "
+            + Convert.ToBase64String(Encoding.UTF8.GetBytes("meldedor:" + proxy.Secret)) + "\r\n\r\n";
+        await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(request + request.Replace("/a ", "/b ")));
+
+        // The far end answers the first request and closes its side; what reaches it up to the proxy's close is all it got.
+        using var upstream = await far.AcceptTcpClientAsync();
+        var s = upstream.GetStream();
+        var got = await ReadUntil(s, "\r\n\r\n");
+        await s.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        upstream.Client.Shutdown(SocketShutdown.Send);
+        got += await ReadUntil(s, "GET /b");
+        far.Stop();
+        Assert.Equal("GET /a HTTP/1.1\r\nHost: game.example\r\nConnection: close\r\n\r\n", got);
+    }
+
+    [Fact]
     public async Task ARequestWithoutTheSecretIsRefused()
     {
         var (reply, _, dialled) = await Connect("game.example:443", auth: false);

@@ -6,7 +6,7 @@ namespace MeldeDor.Tests.Client.LocalState;
 
 public class LocalVehicleTests
 {
-    sealed class Slots : IVehicleSlots
+    internal sealed class Slots : IVehicleSlots
     {
         public readonly GxVehicleFeedback[] Feedback = new GxVehicleFeedback[256];
         public bool HasVehicles => true;

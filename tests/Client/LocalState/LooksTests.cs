@@ -39,4 +39,27 @@ public class LooksTests
         looks.Pump(2000 + Looks.RemadeHoldMs, Send, SlotOf);
         Assert.Equal(2, sent.Count);
     }
+
+    [Fact]
+    public void AVehicleWhoseLookReadIsNeverAnsweredIsPaintedOnceItsLookIsKnown()
+    {
+        var slots = new LocalVehicleTests.Slots();
+        var vehicles = new RemoteVehicles(slots, new ModelKeys());
+        var sent = new List<byte[]>();
+        var live = false;
+        var looks = new VehicleLooks(vehicles, (_, payload, _) => { sent.Add(payload); return true; }, () => live);
+        vehicles.Shown += looks.OnShown;
+        vehicles.StreamIn(new VehicleStreamInPacket { VehicleId = 12, Model = "1234" }, 0);
+        live = true;
+        slots.Feedback[0] = new GxVehicleFeedback { VehicleLocal = 77, Shown = 1 };
+        vehicles.Poll();
+
+        // Shown without a look: read back from the game, which never answers; the server's look comes later.
+        var now = ExecutorLink.NowMs() + 2000;
+        looks.Pump(now);
+        Assert.Equal(NativeCalls.Encode("veh.getLook", [Gx.Handle(3, 77), 0], true, 8, 0), Assert.Single(sent));
+        looks.OnData(12, JsonNode.Parse(VehicleLook.ToJson([0xAB, 0, 1, 1234, 0, 0, 0, 0])));
+        looks.Pump(now + NativeCalls.TimeoutMs + 1);
+        Assert.Equal(NativeCalls.Encode("veh.setSlotLook", [0, 0xAB, 0, 1, 1234], false, 1, 0), sent[^1]);
+    }
 }

@@ -19,6 +19,8 @@ public class PlaybackBufferTests
         // Deliveries stamped after the update's own clock reading count all the same.
         Assert.True(buffer.Update(1000));
         Assert.Equal(134u + PlaybackBuffer.MarginMs, buffer.TargetMs);
+        Assert.Null(buffer.AppliedMs);   // given to the executor only once sent
+        buffer.Sent(1000);
         Assert.Equal(buffer.TargetMs, buffer.AppliedMs);
 
         // Once the deliveries age out of the window there is nothing to move it.

@@ -109,14 +109,19 @@ public sealed class ClientProgramTests(ClientsServer fixture) : IClassFixture<Cl
             File.WriteAllText(Path.Combine(dir, "client_packages", "ui", "index.html"), page);
         });
 
-        using (var client = ClientProcess.Start(resourceServer, null))
+        // the cache of a build before, where ui was a file
+        var cache = Directory.CreateTempSubdirectory("meldedor-resources-").FullName;
+        var files = Path.Combine(cache, $"127.0.0.1_{resourceServer.GamePort}", "files");
+        Directory.CreateDirectory(files);
+        File.WriteAllText(Path.Combine(files, "ui"), "a file of the build before");
+        using (var client = ClientProcess.Start(resourceServer, null, args: ["--resources", cache]))
         {
             // the bar's last step: all of one file
             client.Event(e => (string?)e["stage"] == "resources" && (int?)e["done"] == 1 && (int?)e["total"] == 1);
             client.Event("stage", "joined");   // no scripts runtime here: it joins all the same
-            var files = Path.Combine(client.Dir, "resources", $"127.0.0.1_{resourceServer.GamePort}", "files");
             Assert.Equal(page, File.ReadAllText(Path.Combine(files, "ui", "index.html")));
         }
+        Directory.Delete(cache, true);
 
         using (var big = File.Create(Path.Combine(resourceServer.Dir, "client_packages", "big.bin"))) big.SetLength(ResourceSync.MaxFileBytes + 1);
         Assert.True(StandIn.Until(() => ServerProcess.Http.GetStringAsync(resourceServer.Entry + "/resources").Result.Contains("big.bin"), 20000));

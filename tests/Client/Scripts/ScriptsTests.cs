@@ -86,6 +86,19 @@ public sealed class ScriptsTests(ClientsServer fixture) : IClassFixture<ClientsS
     }
 
     [Fact]
+    public void A_storage_that_cannot_be_read_again_is_kept_aside_over_the_last_copy_and_written()
+    {
+        using var scripts = new ScriptFolder("");
+        var storage = new ScriptStorage(scripts.Dir, "127.0.0.1", 1);
+        File.WriteAllText(storage.FilePath + ".unread", "{ from an earlier load");
+        File.WriteAllText(storage.FilePath, "{ cut short");
+
+        Assert.Empty(storage.Load());
+        Assert.True(storage.Save("""{"runs":1}"""));
+        Assert.Equal(("{ cut short", """{"runs":1}"""), (File.ReadAllText(storage.FilePath + ".unread"), File.ReadAllText(storage.FilePath)));
+    }
+
+    [Fact]
     public void A_scripts_page_is_made_navigated_and_called_in_the_browser_host_and_its_trigger_comes_back()
     {
         using var scripts = new ScriptFolder("""

@@ -109,20 +109,21 @@ internal sealed class VehicleLooks
             var id = NextId();
             var args = new[] { Gx.Handle(3u, local), 0UL };
             if (!_send(4, NativeCalls.Encode("veh.getLook", args, true, 8, 0u), id)) { _reported.Remove(vehicleId); return; }
-            _calls[id] = new Call(vehicleId, Slot: -1, None, First: false, At: 0, Read: true);
+            _calls[id] = new Call(vehicleId, Slot: -1, None, First: false, At: now, Read: true);
             _pendingShown.Remove(vehicleId);
         }
     }
 
-    /// Settles any first paint that has waited past HoldMs, then dispatches
-    /// a paint for every slot whose painted look differs.
+    /// Settles any first paint that has waited past HoldMs and drops any other
+    /// call unanswered past NativeCalls.TimeoutMs, then dispatches a paint for
+    /// every slot whose painted look differs.
     public void Pump(ulong now)
     {
         AskShownPaints(now);
-        foreach (var (callId, call) in _calls.Where(kv => kv.Value.First && now - kv.Value.At > HoldMs).ToList())
+        foreach (var (callId, call) in _calls.Where(kv => now - kv.Value.At > (kv.Value.First ? HoldMs : NativeCalls.TimeoutMs)).ToList())
         {
             _calls.Remove(callId);
-            _vehicles.Release(call.VehicleId);
+            if (call.First) _vehicles.Release(call.VehicleId);
         }
 
         if (!_live()) return;

@@ -406,6 +406,11 @@ internal sealed class RemoteVehicles
         _slots.DeactivateVehicle(car.Slot);
         _used[car.Slot] = false;
         Removed?.Invoke(vehicleId);
+        // A vehicle waiting for room takes the freed slot.
+        foreach (var c in _byId.Values.Where(c => c.Slot < 0).ToList()) {
+            if (c.RawKey != 0) Place(c, c.RawKey);
+            else if (_models.TryGet(c.ModelHash, out var key)) Place(c, key);
+        }
     }
 
     public void Clear()

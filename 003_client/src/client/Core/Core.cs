@@ -942,6 +942,7 @@ internal sealed partial class Core : IDisposable
             if (_o.UseExecutor && _executor.Attached)
             {
                 _executor.Send((ushort)5, ms);
+                _buffer.Sent(now);
             }
         }
 
@@ -1341,7 +1342,11 @@ internal sealed partial class Core : IDisposable
     static string DataKind(EntityDataKind kind) => kind.ToString().ToLowerInvariant();
 
     /// <summary>An entity is gone (stream out, world stream out, dummy destroy): its sync data goes with it.</summary>
-    void ForgetData(EntityDataKind kind, uint id) => _data.Remove((kind, id, false));
+    void ForgetData(EntityDataKind kind, uint id)
+    {
+        _data.Remove((kind, id, false));
+        _data.Remove((kind, id, true));
+    }
 
     void SendPedIn(uint id, int slot, uint model, in GxPlayerSample at) =>
         _scripts?.Send(new { t = "streamIn", kind = "ped", id, slot, model, x = at.Position.X, y = at.Position.Y, z = at.Position.Z, heading = at.Heading });

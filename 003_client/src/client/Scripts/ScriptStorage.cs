@@ -79,7 +79,7 @@ internal sealed class ScriptStorage
             // Keep the file the last load could not read before writing over it.
             if (LoadFailed && File.Exists(FilePath))
             {
-                File.Copy(FilePath, FilePath + ".unread", overwrite: false);
+                File.Copy(FilePath, FilePath + ".unread", overwrite: true);
             }
             LoadFailed = false;
 

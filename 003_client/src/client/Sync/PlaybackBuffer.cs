@@ -69,7 +69,6 @@ internal sealed class PlaybackBuffer
         var target = Math.Clamp(p95 + MarginMs, MinMs, MaxMs);
         if (Math.Abs((long)target - TargetMs) < StepMs) return false;
         TargetMs = target;
-        AppliedMs = target;
         return true;
     }
 }

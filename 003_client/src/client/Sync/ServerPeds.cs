@@ -128,6 +128,12 @@ internal sealed class ServerPeds
         _slots.DeactivatePed(p.Slot);
         _used[p.Slot] = false;
         Removed?.Invoke(pedId);
+        // A ped waiting for room takes the freed slot.
+        foreach (var w in _byId.Values.Where(w => w.Slot < 0).ToList())
+        {
+            if (w.RawKey != 0) Place(w, w.RawKey);
+            else if (_models.TryGet(w.ModelHash, out var key)) Place(w, key);
+        }
     }
 
     /// <summary>Ends every ped this session is carrying.</summary>

@@ -202,9 +202,10 @@ internal sealed class Browsers : IDisposable
             return _backend;
         }
 
+        BrowserBackend? backend = null;
         try
         {
-            var backend = _factory(_profile);
+            backend = _factory(_profile);
             var host = backend.Host;
 
             //Everything a page asks of the network passes the proxy; the server is reached on any port
@@ -235,6 +236,7 @@ internal sealed class Browsers : IDisposable
         {
             //One try: a machine without a working browser keeps running without pages
             _failed = true;
+            backend?.Dispose();
             _log($"browsers: cannot start ({e.GetType().Name}: {e.Message})");
         }
 

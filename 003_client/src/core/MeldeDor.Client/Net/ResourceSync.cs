@@ -288,6 +288,8 @@ internal static partial class ResourceSync
             dir = Path.Combine(dir, segment);
             if (IsLink(dir))
                 return false;
+            if (File.Exists(dir))
+                File.Delete(dir); // the build says this path is a folder now
             Directory.CreateDirectory(dir);
         }
 

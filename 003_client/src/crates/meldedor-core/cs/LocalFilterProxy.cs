@@ -169,6 +169,7 @@ internal sealed class LocalFilterProxy : IDisposable
 
 			var tunnel = first[0] == "CONNECT";
 			string? path = null;
+			long body = long.MaxValue;
 			string host;
 			int port;
 			if (tunnel)
@@ -178,9 +179,9 @@ internal sealed class LocalFilterProxy : IDisposable
 			else
 			{
 				if (!Uri.TryCreate(first[1], UriKind.Absolute, out var uri) || uri.Scheme != "http"
-					|| uri.Host.Length == 0 || uri.UserInfo.Length != 0)
+					|| uri.Host.Length == 0 || uri.UserInfo.Length != 0 || BodyLength(lines) is not { } length)
 				{ await Reply(down, 400, "Bad Request").ConfigureAwait(false); return; }
-				host = uri.Host; port = uri.Port; path = uri.PathAndQuery;
+				host = uri.Host; port = uri.Port; path = uri.PathAndQuery; body = length;
 			}
 
 			// The allowed-hosts test BEFORE the verdict, so a host outside the list is never resolved.
@@ -212,11 +213,16 @@ internal sealed class LocalFilterProxy : IDisposable
 			Interlocked.Increment(ref _forwarded);
 			if (tunnel) await down.WriteAsync(Latin1.GetBytes("HTTP/1.1 200 Connection Established\r\n\r\n")).ConfigureAwait(false);
 			else await up.WriteAsync(Latin1.GetBytes(Rewrite(first[0], path!, host, port, lines))).ConfigureAwait(false);
-			if (read.Value.rest.Length > 0) await up.WriteAsync(read.Value.rest).ConfigureAwait(false);
+			// Plain HTTP carries this one request's body upstream and nothing after it: a second request on the
+			// connection would reach the far end without the checks above.
+			var rest = read.Value.rest.AsMemory(0, (int)Math.Min(read.Value.rest.Length, body));
+			if (rest.Length > 0) await up.WriteAsync(rest).ConfigureAwait(false);
 
 			using var idle = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
 			idle.CancelAfter(IdleTimeout);
-			await Task.WhenAny(Pump(down, up, idle), Pump(up, down, idle)).ConfigureAwait(false);
+			var reply = Pump(up, down, idle);
+			if (tunnel) await Task.WhenAny(Pump(down, up, idle), reply).ConfigureAwait(false);
+			else await Task.WhenAll(Pump(down, up, idle, body - rest.Length), reply).ConfigureAwait(false);
 		}
 		catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException or InvalidOperationException)
 		{ /* one connection's problem, never the proxy's */ }
@@ -236,23 +242,43 @@ internal sealed class LocalFilterProxy : IDisposable
 		return false;
 	}
 
-	private async Task Pump(Stream from, Stream to, CancellationTokenSource idle)
+	private async Task Pump(Stream from, Stream to, CancellationTokenSource idle, long limit = long.MaxValue)
 	{
 		var buf = new byte[16 * 1024];
 		try
 		{
-			while (true)
+			while (limit > 0)
 			{
 				int n;
-				try { n = await from.ReadAsync(buf, idle.Token).ConfigureAwait(false); }
+				try { n = await from.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, limit)), idle.Token).ConfigureAwait(false); }
 				catch (OperationCanceledException) { return; }
 				if (n == 0) return;
+				limit -= n;
 				// Restart the idle clock on real traffic only.
 				idle.CancelAfter(IdleTimeout);
 				await to.WriteAsync(buf.AsMemory(0, n), idle.Token).ConfigureAwait(false);
 			}
 		}
 		catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException or InvalidOperationException) { }
+	}
+
+	/// <summary>The length of a plain request's body: none without a Content-Length, null when it cannot be
+	/// told (a transfer coding, or lengths that do not read as one number).</summary>
+	private static long? BodyLength(string[] lines)
+	{
+		long? length = null;
+		for (var i = 1; i < lines.Length; i++)
+		{
+			var c = lines[i].IndexOf(':');
+			if (c <= 0) continue;
+			var name = lines[i][..c].Trim();
+			if (name.Equals("transfer-encoding", StringComparison.OrdinalIgnoreCase)) return null;
+			if (!name.Equals("content-length", StringComparison.OrdinalIgnoreCase)) continue;
+			if (!long.TryParse(lines[i][(c + 1)..].Trim(), System.Globalization.NumberStyles.None,
+				System.Globalization.CultureInfo.InvariantCulture, out var n) || (length ?? n) != n) return null;
+			length = n;
+		}
+		return length ?? 0;
 	}
 
 	/// <summary>

@@ -28,6 +28,7 @@ internal sealed class ServerLink : IDisposable
     private NetPeer? _peer;
     private string _host = "127.0.0.1";
     private bool _welcomed;
+    private bool _loopbackBound;
 
     /// <summary>Reliable packets written before PlayerReady, in send order.</summary>
     private readonly List<(NetDataWriter Writer, DeliveryMethod Method, string Name)> _held = new();
@@ -149,11 +150,18 @@ internal sealed class ServerLink : IDisposable
     {
         _host = host;
 
+        // A socket bound to loopback cannot reach any other host: started again for it.
+        if (_net.IsRunning && _loopbackBound && !IsLoopback(host))
+        {
+            Disconnect();
+            _net.Stop();
+        }
         if (!_net.IsRunning)
         {
             // Loopback targets get the explicit loopback addresses; every other
             // host binds the default socket.
-            if (IsLoopback(host))
+            _loopbackBound = IsLoopback(host);
+            if (_loopbackBound)
                 _net.Start(System.Net.IPAddress.Loopback, System.Net.IPAddress.IPv6Loopback, 0);
             else
                 _net.Start();

@@ -415,7 +415,8 @@ internal sealed class RemoteVehicles
 
     public void Clear()
     {
-        foreach (var id in _byId.Keys.ToList()) StreamOut(id);
+        // the ones waiting for a slot first, so none takes a slot the clear frees
+        foreach (var id in _byId.OrderBy(kv => kv.Value.Slot >= 0).Select(kv => kv.Key).ToList()) StreamOut(id);
     }
 
     // The host's world was re-created: every slot is freed and every vehicle is placed again, or waits

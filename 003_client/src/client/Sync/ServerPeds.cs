@@ -139,7 +139,8 @@ internal sealed class ServerPeds
     /// <summary>Ends every ped this session is carrying.</summary>
     public void Clear()
     {
-        foreach (var pedId in _byId.Keys.ToList()) StreamOut(pedId);
+        // the ones waiting for a slot first, so none takes a slot the clear frees
+        foreach (var pedId in _byId.OrderBy(kv => kv.Value.Slot >= 0).Select(kv => kv.Key).ToList()) StreamOut(pedId);
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 // The example gameplay script: greets joining players, passes chat on to everyone, and answers /veh [model] with a
-// vehicle beside the player. Scripts use Z-up {x, y, z}; the handlers are in 001_shared/src/**/Bridge.
+// vehicle beside the player. Scripts use Z-up {x, y, z}; the handlers are in 001_shared/MeldeDor.Server/Bridge.
 'use strict';
 const mp = require('./bridge');
 

@@ -1,5 +1,5 @@
 // Stand-in for the executor, the native component inside the game process, which cannot run here.
-// It plays the game's side of the shared block (003_client/src/core/Executor/GxBlock.cs) and no
+// It plays the game's side of the shared block (003_client/MeldeDor.Client/Executor/GxBlock.cs) and no
 // more: it makes the block under the given name and keeps its heartbeat, publishes a world with a
 // local player, reports the slots the core writes as shown, acks hello, answers calls from what
 // they ask (object.create hands out free indexes) and answers a world reset with what it held.

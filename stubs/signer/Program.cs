@@ -1,6 +1,6 @@
 // Stand-in for the lobby's signer, the local service on the player's machine that holds the
 // player's key (the key the lobby's login token is bound to, its cnf.jwk), which does not run here.
-// It does what the client asks of MELDEDOR_SIGN_URL (003_client lobby-login.cs) and no more: a POST
+// It does what the client asks of MELDEDOR_SIGN_URL (003_client LobbyLogin.cs) and no more: a POST
 // {"m":"meldedor-join-pop.v1.<server>.<nonce>"} carrying the header x-meldedor-sign: <token> is
 // answered {"sig":"<ES256 signature of m, base64url>"}; a wrong token gets 401, anything else 400.
 //

@@ -22,7 +22,7 @@ public partial class GameServer
     private readonly Dictionary<uint, ObjectConnection> objectsById = new();
     private readonly Dictionary<uint, PedConnection> pedsById = new();
     private uint nextPlayerId = 1;
-    // node-assigned ids (#100) resolve against these first
+    // node-assigned ids resolve against these first
     private readonly EntityIdAllocator vehicleIds = new();
     private readonly EntityIdAllocator objectIds = new();
     private readonly EntityIdAllocator pedIds = new();
@@ -54,19 +54,19 @@ public partial class GameServer
     private const int FlowHighWaterPackets = 96;
     private const long PendingEventsMaxBytes = 8 * 1024 * 1024;
 
-    // join tokens (SPEC.md §4.1). Settable before Start().
+    // join tokens. Settable before Start().
     public JoinTokens? Tokens { get; set; } = new(null);
 
-    // lobby handshake challenges (#102) — point-of-presence nonces a /join can bind to.
+    // lobby handshake challenges — point-of-presence nonces a /join can bind to.
     public JoinChallenges? Challenges { get; set; } = new(null, 20000, 32);
 
-    // Login log line per outcome (#102 review): a refused login is not silent — the player
+    // Login log line per outcome: a refused login is not silent — the player
     // joins as a guest either way, but it is visible. Defaults to the server log; a test
     // or an embedding node can point it anywhere.
     public Action<string> LoginLog { get; set; } = line => Logger.Info("Lobby", line);
 
     // decided at Start(): mandatory for a dedicated game server, optional
-    // for a co-host where the port is the LiteNetLib discovery port (#50).
+    // for a co-host where the port is the LiteNetLib discovery port.
     private bool tokensRequired = true;
 
     // where a recorded packet stream goes. When left null, Start() reads it from the environment.
@@ -77,7 +77,7 @@ public partial class GameServer
     internal static int ReadyWaitMs { get; set; } = 800;
 
     /// <summary>The loopback http port the entry channel answers on — the lobby probe
-    /// address (#53). 0 before Start().</summary>
+    /// address. 0 before Start().</summary>
     public int LocalPort => EntryPort;
 
     /// <summary>The co-hosted voice listener.</summary>
@@ -86,7 +86,7 @@ public partial class GameServer
     /// <summary>The voice channel and mute router.</summary>
     public MeldeDor.Server.Voice.VoiceRouter VoiceRouter => voiceRouter;
 
-    // client and node origin resources (SPEC.md §5.2, §3.4 clause 4). Settable before Start().
+    // client and node origin resources. Settable before Start().
     // The store and the limit compose — the store keeps what it has, the limit decides what
     // it will take from a participant's traffic.
     public ResourceStore? Resources { get; set; }
@@ -99,20 +99,20 @@ public partial class GameServer
     /// range; after, the kernel-assigned ones — resolved when the socket binds.</summary>
     public IReadOnlyList<int> ShardPorts => shards.Select(s => s.Port).ToList();
 
-    /// <summary>Lobby keys (#91) used to verify lobby logins and to answer challenges.
+    /// <summary>Lobby keys used to verify lobby logins and to answer challenges.
     /// Null or an empty set keeps the accounts layer off.</summary>
     public LobbyKeys? LobbyKeys { get; set; }
 
-    /// <summary>What this instance answers to in a lobby (#91), set by the node before Start().</summary>
+    /// <summary>What this instance answers to in a lobby, set by the node before Start().</summary>
     public string? LobbyServerId { get; set; }
 
-    /// <summary>The identifier published for this instance when no lobby server id is set (#91).</summary>
+    /// <summary>The identifier published for this instance when no lobby server id is set.</summary>
     public string? PublicAddressId { get; set; }
 
-    /// <summary>What this instance answers to — the lobby server id, falling back to the public address (#91).</summary>
+    /// <summary>What this instance answers to — the lobby server id, falling back to the public address.</summary>
     public string? OwnServerId => LobbyServerId ?? PublicAddressId;
 
-    /// <summary>Overrides the join-token requirement Start()'s <c>gamePort</c> argument otherwise decides (#91).
+    /// <summary>Overrides the join-token requirement Start()'s <c>gamePort</c> argument otherwise decides.
     /// Left null: mandatory where the game gets a port of its own, optional where it does not.</summary>
     public bool? RequireJoinToken { get; set; }
 
@@ -188,20 +188,20 @@ public partial class GameServer
 
     private readonly DamageDedupe damageDedupe = new();
 
-    // entity data (SPEC §14.11, #83)
+    // entity data
     public EntityData Data { get; } = new();
 
     private readonly Dictionary<(EntityDataKind Kind, uint Id), WorldEntity> world = new();
     private readonly Dictionary<uint, int> dummies = new();
     private readonly List<PlayerConnection> heldReady = new();
 
-    // World entities (SPEC §14.11, #82): null-geometry generic entities, streamed to every
+    // World entities: null-geometry generic entities, streamed to every
     // peer in range
     public IReadOnlyCollection<WorldEntity> WorldEntities { get { lock (lockObject) return world.Values.ToList(); } }
 
     /// <summary>Reads or changes a world entity under the server's lock — every world
     /// transform crosses the same lock as spawn and destroy, unlocked reads and writes
-    /// raced (#82). Whatever moves comes back in one whole packet per peer streaming it.</summary>
+    /// raced. Whatever moves comes back in one whole packet per peer streaming it.</summary>
     public void WorldSet(EntityDataKind kind, uint id, Action<WorldEntity> change)
     {
         lock (lockObject)
@@ -214,7 +214,7 @@ public partial class GameServer
         }
     }
 
-    /// <summary>Streams a dummy entity on a resource's behalf (#70) to every ready player;
+    /// <summary>Streams a dummy entity on a resource's behalf to every ready player;
     /// a player becoming ready later receives it then.</summary>
     public void DummyCreate(uint id, int dummyType)
     {
@@ -285,16 +285,16 @@ public partial class GameServer
     }
 
     // === Main loop ===
-    // gamePort comes from settings.json (SPEC.md §4.4/§8.6 — settings.json is the authority).
+    // gamePort comes from settings.json, which is the authority.
     // 0 = no fixed game port: the first shard shares the entry port when join tokens are
-    // optional, otherwise every shard takes an ephemeral port (#50).
-    // shardCount (SPEC.md §4.6–§4.6.3): how many game-channel sockets to listen on at
+    // optional, otherwise every shard takes an ephemeral port.
+    // shardCount: how many game-channel sockets to listen on at
     // once — independent "servers" inside one process, used only to spread load.
     public void Start(int gamePort, int shardCount = 1, bool voice = false)
     {
         if (shardCount < 1) throw new ArgumentOutOfRangeException(nameof(shardCount), "shardCount must be >= 1");
 
-        // Reject a configured port that would overflow the port layout (TODO.md #24).
+        // Reject a configured port that would overflow the port layout.
         if (gamePort != 0)
         {
             string? portError = PortLayout.Check(gamePort, shardCount, null);
@@ -328,7 +328,7 @@ public partial class GameServer
             if (gamePort != 0)
                 shard.Start(gamePort + 2 + i);
             else if (i == 0 && !tokensRequired)
-                // pure co-host: this socket IS the discovery port (SPEC.md §4.1, §8.5) — fall back to an ephemeral one only if that port is already in use
+                // pure co-host: this socket IS the discovery port — fall back to an ephemeral one only if that port is already in use
                 try { shard.Start(entry.Port); }
                 catch (Exception) { shard.Start(0); }
             else

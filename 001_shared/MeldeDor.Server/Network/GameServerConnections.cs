@@ -31,7 +31,7 @@ public partial class GameServer
 
     /// <summary>
     /// Issues the join token a client presents once on its UDP connection request
-    /// (SPEC.md §4.1), together with the port of the shard it was assigned to.
+    /// together with the port of the shard it was assigned to.
     /// </summary>
     private (int Status, string Body) HandleJoin(string body, IPAddress from)
     {
@@ -46,7 +46,7 @@ public partial class GameServer
             var sentToken = join["lobbyToken"];
             loginToken = sentToken != null && sentToken.Type == JTokenType.String ? (string?)join["lobbyToken"] : null;
 
-            // The point-of-presence proof (#102): a /challenge nonce and its signature.
+            // The point-of-presence proof: a /challenge nonce and its signature.
             if (join["pop"] is JObject pop)
             {
                 var popNonce = pop["nonce"];
@@ -74,7 +74,7 @@ public partial class GameServer
         var shard = shards[shardIndex];
         string login = string.Empty, source = string.Empty;
 
-        // A login token is verified against the lobby keys (#95); a refused one still joins as a guest.
+        // A login token is verified against the lobby keys; a refused one still joins as a guest.
         if (!string.IsNullOrEmpty(loginToken))
         {
             var verdict = VerifyLobbyLogin(loginToken!, nonce, sig);
@@ -98,7 +98,7 @@ public partial class GameServer
     }
 
     /// <summary>
-    /// What a join body's login token and point-of-presence proof yield (#102): the accepting
+    /// What a join body's login token and point-of-presence proof yield: the accepting
     /// lobby's account id, or a reason. No key set means the server never connected to a lobby —
     /// not a failure, just no accounts layer.
     /// </summary>
@@ -489,7 +489,7 @@ public partial class GameServer
         }
     }
 
-    // === Entity data (SPEC §14.11) ===
+    // === Entity data ===
     /// <summary>Sends an entity's current variables to one peer in its own batch — the
     /// catch-up a stream-in performs.</summary>
     private void SendEntityData(NetPeer peer, EntityDataKind kind, uint id, bool own = false)

@@ -540,7 +540,7 @@ public partial class GameServer
 
     /// <summary>
     /// Ownership is granted, not inherited: a player simulates a vehicle only after asking,
-    /// and only while the vehicle is ownerless (SPEC.md §3.6).
+    /// and only while the vehicle is ownerless.
     /// </summary>
     private void HandleVehicleOwnerRequest(PlayerConnection player, NetPacketReader reader)
     {
@@ -593,7 +593,7 @@ public partial class GameServer
         {
             uint vehicleId = vehicleIds.Resolve(clientId);
 
-            // An occupied id replaces the vehicle under every client already streaming it (#109).
+            // An occupied id replaces the vehicle under every client already streaming it.
             if (vehiclesById.TryGetValue(vehicleId, out var previous))
                 Logger.Warning(nameof(GameServer), $"Vehicle id {vehicleId} already exists ({previous.Model}) — overwriting with {model}; clients that already stream it will never see the new one");
 
@@ -709,7 +709,7 @@ public partial class GameServer
     }
 
     /// <summary>
-    /// Tells the client why it is about to leave (SPEC.md §8.5) so it can show
+    /// Tells the client why it is about to leave so it can show
     /// distinct text. The disconnect is queued so the notice is actually delivered.
     /// </summary>
     public void DisconnectWithReason(PlayerConnection player, string code, string text = "")
@@ -722,14 +722,14 @@ public partial class GameServer
         QueueDisconnect(player, writer.CopyData());
     }
 
-    /// <summary>Disconnects without a kick notice (issue #85).</summary>
+    /// <summary>Disconnects without a kick notice.</summary>
     public void DisconnectSilently(PlayerConnection player)
     {
         player.KickReason = string.Empty;
         QueueDisconnect(player, null);
     }
 
-    /// <summary>How long a queued disconnect waits for the peer's reliable queue to flush (SPEC.md §13.3).</summary>
+    /// <summary>How long a queued disconnect waits for the peer's reliable queue to flush.</summary>
     private const long KickFlushBoundMs = 500;
 
     private sealed record PendingDisconnect(PlayerConnection Player, byte[]? Notice, long DeadlineMs);
@@ -828,7 +828,7 @@ public partial class GameServer
         Send(player.Peer, new HealthUpdatePacket { Health = player.Health, Armour = player.Armour, Seq = player.HealthSetSeq, Full = true });
     }
 
-    /// <summary>Sends a chat line to every connected player (SPEC.md §9.1).</summary>
+    /// <summary>Sends a chat line to every connected player.</summary>
     public void SendChatMessage(uint senderId, string message)
     {
         var writer = PooledWriter.Rent();
@@ -838,7 +838,7 @@ public partial class GameServer
     }
 
     /// <summary>Sends a chat line to the specified players only — how channels
-    /// (SPEC.md §9.1) reach their members.</summary>
+    /// reach their members.</summary>
     public void SendChatMessageTo(IEnumerable<uint> playerIds, uint senderId, string message)
     {
         var writer = PooledWriter.Rent();
@@ -851,7 +851,7 @@ public partial class GameServer
     }
 
     /// <summary>
-    /// Sends an event to one player (SPEC.md §14.9), after any pending entity data,
+    /// Sends an event to one player, after any pending entity data,
     /// or queues it while the player's reliable channel is backed up.
     /// </summary>
     public void SendEventToPlayer(uint playerId, string eventName, string jsonData)
@@ -866,7 +866,7 @@ public partial class GameServer
         Send(player.Peer, new ServerEventPacket { EventName = eventName, JsonData = jsonData });
     }
 
-    /// <summary>Payload as raw bytes (SPEC.md §14.10, issue #49): already JSON UTF-8, so it
+    /// <summary>Payload as raw bytes: already JSON UTF-8, so it
     /// is copied straight into the packet with no string encode and no JSON parse.</summary>
     public void SendEventToPlayer(uint playerId, string eventName, byte[] payload, int payloadOffset, int payloadLength)
     {
@@ -887,7 +887,7 @@ public partial class GameServer
     }
 
     /// <summary>
-    /// Sends one event to many players from a packed id array (SPEC.md §14.10, #49).
+    /// Sends one event to many players from a packed id array.
     /// idData holds `count` little-endian uint32 ids starting at idOffset.
     /// </summary>
     public void SendEventToPlayers(byte[] playerIdData, int idOffset, int count, string eventName, string data)
@@ -937,7 +937,7 @@ public partial class GameServer
     }
 
     /// <summary>
-    /// Players whose events are queued until their reliable channel has headroom (SPEC.md §13, §14.11).
+    /// Players whose events are queued until their reliable channel has headroom.
     /// </summary>
     private readonly ConcurrentDictionary<uint, PlayerConnection> pendingEventPlayers = new();
 
@@ -950,7 +950,7 @@ public partial class GameServer
 
     /// <summary>
     /// Queues an event for a player, bounded by a byte cap; past the cap the event is dropped
-    /// and logged (SPEC.md §19.5, TODO.md #84).
+    /// and logged.
     /// </summary>
     private void DeferEvent(PlayerConnection player, string eventName, byte[] payload)
     {
@@ -970,7 +970,7 @@ public partial class GameServer
 
     /// <summary>
     /// Flushes the queue into each peer's reliable channel while it has headroom,
-    /// preserving order (SPEC.md §14.9).
+    /// preserving order.
     /// </summary>
     private void DrainPendingEvents()
     {
@@ -1020,7 +1020,7 @@ public partial class GameServer
     /// <summary>
     /// Routes a player into a dimension and retriggers streaming: peers in a
     /// different dimension are streamed out of this player's client, and peers now
-    /// in the same dimension can stream in (SPEC.md §9.2).
+    /// in the same dimension can stream in.
     /// </summary>
     public void SetPlayerDimension(uint playerId, int dimension)
     {

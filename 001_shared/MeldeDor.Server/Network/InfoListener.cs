@@ -7,7 +7,7 @@ using MeldeDor.Server.Voice;
 namespace MeldeDor.Server.Network;
 
 /// <summary>
-/// The entry channel on TCP gamePort (SPEC.md §4.1): a plain HTTP/1.x responder, one request per
+/// The entry channel on TCP gamePort: a plain HTTP/1.x responder, one request per
 /// connection, every answer HTTP/1.0 with <c>Connection: close</c>.
 ///   GET  /info                     the server info JSON
 ///   POST /join                     a join token and the port of the player's shard

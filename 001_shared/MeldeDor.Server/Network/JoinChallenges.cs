@@ -5,7 +5,7 @@ using MeldeDor.Server.Voice;
 namespace MeldeDor.Server.Network;
 
 /// <summary>
-///     The nonces of GET /join/challenge (#102): a lobby login signs one with its key to prove it is
+///     The nonces of GET /join/challenge: a lobby login signs one with its key to prove it is
 ///     presented here and now. Each nonce is good once and for a short while.
 /// </summary>
 public sealed class JoinChallenges

@@ -8,7 +8,7 @@ namespace MeldeDor.Server.Network;
 public sealed record JoinIdentity(string Serial, string Login, string LobbyId);
 
 /// <summary>
-///     One-shot join tokens (SPEC.md §4.1): /join issues one, the shard connection request presents
+///     One-shot join tokens: /join issues one, the shard connection request presents
 ///     it. A token is bound to the address it was issued to and to its shard, and lives 30 s.
 /// </summary>
 public sealed class JoinTokens

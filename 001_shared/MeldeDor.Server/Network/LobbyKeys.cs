@@ -5,7 +5,7 @@ using MeldeDor.Server.Utils;
 namespace MeldeDor.Server.Network;
 
 /// <summary>
-/// The lobby's public keys (#91), the ones its login tokens are signed with, read from a JWK set:
+/// The lobby's public keys, the ones its login tokens are signed with, read from a JWK set:
 /// <c>{"keys":[{"kid":"…","kty":"EC","crv":"P-256","x":"…","y":"…"}]}</c>.
 /// An empty set keeps lobby logins off.
 /// </summary>

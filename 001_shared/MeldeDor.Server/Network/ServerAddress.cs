@@ -4,7 +4,7 @@ using System.Net.Sockets;
 namespace MeldeDor.Server.Network;
 
 /// <summary>
-/// A server's identity as the lobby and the players' PoP messages spell it (#91): <c>host:port</c>,
+/// A server's identity as the lobby and the players' PoP messages spell it: <c>host:port</c>,
 /// the host lower-case, an IPv6 address in [], a non-ASCII name in punycode. One spelling per server,
 /// so a signed message names exactly one.
 /// </summary>

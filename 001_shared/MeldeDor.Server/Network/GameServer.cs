@@ -285,7 +285,7 @@ public partial class GameServer
     }
 
     // === Main loop ===
-    // gamePort comes from settings.json, which is the authority.
+    // gamePort comes from server.json, which is the authority.
     // 0 = no fixed game port: the first shard shares the entry port when join tokens are
     // optional, otherwise every shard takes an ephemeral port.
     // shardCount: how many game-channel sockets to listen on at

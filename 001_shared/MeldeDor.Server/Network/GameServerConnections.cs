@@ -46,7 +46,7 @@ public partial class GameServer
             var sentToken = join["lobbyToken"];
             loginToken = sentToken != null && sentToken.Type == JTokenType.String ? (string?)join["lobbyToken"] : null;
 
-            // The point-of-presence proof: a /challenge nonce and its signature.
+            // The point-of-presence proof: a /join/challenge nonce and its signature.
             if (join["pop"] is JObject pop)
             {
                 var popNonce = pop["nonce"];

@@ -9,7 +9,7 @@ namespace MeldeDor.Server.Network;
 /// nothing is written.
 ///
 /// <para>
-/// One line per packet: <c>{"t":&lt;ms&gt;,"p":&lt;pedId&gt;,"k":&lt;type&gt;,"b":"&lt;base64&gt;"}</c>.
+/// One line per packet: <c>{"t":&lt;ms&gt;,"p":&lt;playerId&gt;,"k":&lt;type&gt;,"b":"&lt;base64&gt;"}</c>.
 /// <c>t</c> has millisecond resolution and never decreases within the file.
 /// The payload is base64 of the bytes <c>offset..offset+length-1</c> of the datagram.
 /// </para>

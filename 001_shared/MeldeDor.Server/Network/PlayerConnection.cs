@@ -16,7 +16,7 @@ public class PlayerConnection
 
     public byte[]? VoiceToken { get; set; }
 
-    // Position/Rotation/Input* are bumped by every PlayerUpdatePacket — high frequency.
+    // Position/Rotation/Input* are bumped by every PlayerStatePacket — high frequency.
 
     public Vector3 Position { get; set; }
 

@@ -6,7 +6,7 @@ namespace MeldeDor.Server.Network
 {
     /// <summary>
     /// Handles test:* commands from clients for self-play testing.
-    /// Only activated when test-mode is enabled in settings.
+    /// Only activated when the server is started with --test-mode.
     /// Commands are sent as regular chat/event messages prefixed with "test:".
     /// </summary>
     public class TestModeHandler

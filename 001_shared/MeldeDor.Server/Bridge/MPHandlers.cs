@@ -432,7 +432,7 @@ public class MPHandlers
 
     private object? HandleSetOwnVariable(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var key = args["key"]?.Value<string>();
         if (key == null || server.GetPlayer(playerId) == null) return false;
         return EntityDataBridge.Set(server, bridge, EntityDataKind.Player, playerId, key, args["value"], true);
@@ -617,7 +617,7 @@ public class MPHandlers
 
     private object? HandleSetModel(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         // model may be a JS number (e.g. 1885233650) or a JS string ("mp_m_freemode_01");
         // JValue.Value never converts JSON number -> string, so use Convert on the raw value.
         var model = (args["model"] as JValue)?.Value is {} mv
@@ -632,7 +632,7 @@ public class MPHandlers
 
     private object? HandleSetClothes(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var component = args["component"]?.Value<int>() ?? 0;
         var drawable = args["drawable"]?.Value<int>() ?? 0;
         var texture = args["texture"]?.Value<int>() ?? 0;
@@ -648,7 +648,7 @@ public class MPHandlers
 
     private object? HandleSetProp(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var prop = args["prop"]?.Value<int>() ?? -1;
         var drawable = args["drawable"]?.Value<int>() ?? -1;
         var texture = args["texture"]?.Value<int>() ?? 0;
@@ -663,7 +663,7 @@ public class MPHandlers
 
     private object? HandleSetDecoration(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var collection = args["collection"]?.Value<uint>() ?? 0;
         var overlay = args["overlay"]?.Value<uint>() ?? 0;
         
@@ -680,7 +680,7 @@ public class MPHandlers
 
     private object? HandleClearDecorations(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         
         var player = server.GetPlayer(playerId);
         if (player == null) return false;
@@ -692,7 +692,7 @@ public class MPHandlers
 
     private object? HandleSetFaceFeature(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var index = args["index"]?.Value<int>() ?? 0;
         var value = args["value"]?.Value<float>() ?? 0f;
 
@@ -706,7 +706,7 @@ public class MPHandlers
 
     private object? HandleSetHeadOverlay(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var overlayId = args["overlayId"]?.Value<int>() ?? 0;
         var overlayValue = args["overlayValue"]?.Value<int>() ?? 0;
         var opacity = args["opacity"]?.Value<float>() ?? 1f;
@@ -723,12 +723,12 @@ public class MPHandlers
 
     private object? HandleSetCustomization(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var player = server.GetPlayer(playerId);
         if (player == null) return false;
         
-        player.Customization = ((JToken)args).DeepClone();
-        var customJson = ((JToken)args).ToString(Formatting.None);
+        player.Customization = args.DeepClone();
+        var customJson = args.ToString(Formatting.None);
         server.SendEventToPlayer(playerId, "setCustomization", customJson);
         return true;
     }
@@ -739,7 +739,7 @@ public class MPHandlers
 
     private object? HandleRemoveAllWeapons(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         
         var player = server.GetPlayer(playerId);
         if (player == null) return false;
@@ -751,7 +751,7 @@ public class MPHandlers
 
     private object? HandleGiveWeapon(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var weapon = args["weapon"]?.Value<uint>() ?? 0;
         var ammo = args["ammo"]?.Value<int>() ?? 100;
 
@@ -767,7 +767,7 @@ public class MPHandlers
 
     private object? HandleRemoveWeapon(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var weapon = args["weapon"]?.Value<uint>() ?? 0;
         
         var player = server.GetPlayer(playerId);
@@ -780,7 +780,7 @@ public class MPHandlers
 
     private object? HandleSetWeaponAmmo(JObject args)
     {
-        var playerId = (uint)(args["id"]?.Value<uint>() ?? 0);
+        var playerId = args["id"]?.Value<uint>() ?? 0;
         var weapon = args["weapon"]?.Value<uint>() ?? 0;
         var ammo = args["ammo"]?.Value<int>() ?? 0;
 

@@ -75,7 +75,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleNew(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             string model = args["model"]?.Value<string>() ?? "mp_m_freemode_01";
             float x = args["x"]?.Value<float>() ?? 0;
             float y = args["y"]?.Value<float>() ?? 0;
@@ -102,7 +102,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleAt(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             PedConnection? ped = server.GetPed(id);
             if (ped == null) return null;
 
@@ -125,13 +125,13 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleExists(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             return server.GetPed(id) != null;
         }
 
         private object? HandleDestroy(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             return server.DestroyPed(id);
         }
 
@@ -170,7 +170,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleGetPosition(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             PedConnection? ped = server.GetPed(id);
             if (ped == null) return null;
             return new
@@ -183,14 +183,14 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleGetRotation(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             PedConnection? ped = server.GetPed(id);
             return ped?.Heading;
         }
 
         private object? HandleSetLook(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             string[]? look = (args["look"] as JArray)?.Select(t => t.Type == JTokenType.String ? t.Value<string>() : null!).ToArray();
 
             return server.GetPed(id) != null
@@ -200,19 +200,19 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleGetHealth(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             return server.GetPed(id)?.Health;
         }
 
         private object? HandleGetDimension(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             return server.GetPed(id)?.Dimension;
         }
 
         private object? HandleGetVariable(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             string? key = args["key"]?.Value<string>();
             if (key == null) return null;
             return server.GetPed(id)?.GetVariable(key);
@@ -220,7 +220,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleSetPosition(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             if (server.GetPed(id) == null) return false;
             float x = args["x"]?.Value<float>() ?? 0;
             float y = args["y"]?.Value<float>() ?? 0;
@@ -234,7 +234,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleSetHealth(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             float health = args["health"]?.Value<float>() ?? 100;
 
             PedConnection? ped = server.GetPed(id);
@@ -246,7 +246,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleSetDimension(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             int dimension = args["dimension"]?.Value<int>() ?? 0;
 
             PedConnection? ped = server.GetPed(id);
@@ -258,7 +258,7 @@ namespace MeldeDor.Server.Bridge
 
         private object? HandleSetVariable(JObject args)
         {
-            uint id = (uint?)args["id"]?.Value<uint>() ?? 0;
+            uint id = args["id"]?.Value<uint>() ?? 0;
             string? key = args["key"]?.Value<string>();
             JToken? value = args["value"];
 

@@ -30,8 +30,8 @@ public class VoiceHandlers
 
 	private object? HandleMute(JObject args)
 	{
-		uint listener = (uint)(args["listener"]?.Value<uint>() ?? 0);
-		uint speaker = (uint)(args["speaker"]?.Value<uint>() ?? 0);
+		uint listener = args["listener"]?.Value<uint>() ?? 0;
+		uint speaker = args["speaker"]?.Value<uint>() ?? 0;
 		router.AddMute(listener, speaker);
 		Logger.Trace("VoiceHandlers", $"voice.mute listener={listener} speaker={speaker}");
 		return null;
@@ -39,8 +39,8 @@ public class VoiceHandlers
 
 	private object? HandleUnmute(JObject args)
 	{
-		uint listener = (uint)(args["listener"]?.Value<uint>() ?? 0);
-		uint speaker = (uint)(args["speaker"]?.Value<uint>() ?? 0);
+		uint listener = args["listener"]?.Value<uint>() ?? 0;
+		uint speaker = args["speaker"]?.Value<uint>() ?? 0;
 		router.RemoveMute(listener, speaker);
 		Logger.Trace("VoiceHandlers", $"voice.unmute listener={listener} speaker={speaker}");
 		return null;
@@ -48,7 +48,7 @@ public class VoiceHandlers
 
 	private object? HandleChannelJoin(JObject args)
 	{
-		uint player = (uint)(args["player"]?.Value<uint>() ?? 0);
+		uint player = args["player"]?.Value<uint>() ?? 0;
 		string channelId = args["channelId"]?.Value<string>() ?? string.Empty;
 		router.JoinChannel(player, channelId);
 		Logger.Trace("VoiceHandlers", $"voice.channelJoin player={player} channel={channelId}");
@@ -57,7 +57,7 @@ public class VoiceHandlers
 
 	private object? HandleChannelLeave(JObject args)
 	{
-		uint player = (uint)(args["player"]?.Value<uint>() ?? 0);
+		uint player = args["player"]?.Value<uint>() ?? 0;
 		string channelId = args["channelId"]?.Value<string>() ?? string.Empty;
 		router.LeaveChannel(player, channelId);
 		Logger.Trace("VoiceHandlers", $"voice.channelLeave player={player} channel={channelId}");

@@ -26,7 +26,7 @@ public static class WorldEntityHandlers
 		bridge.RegisterHandler("worldEntity.setVariable", args => SetVariable(server, bridge, args));
 		bridge.RegisterHandler("worldEntity.destroy", args =>
 		{
-			if (Kind(args) is { } kind) server.WorldDestroy(kind, (uint)(args["id"]?.Value<uint>() ?? 0));
+			if (Kind(args) is { } kind) server.WorldDestroy(kind, args["id"]?.Value<uint>() ?? 0);
 			return true;
 		});
 	}
@@ -34,7 +34,7 @@ public static class WorldEntityHandlers
 	private static object? Create(GameServer server, NodeBridge bridge, JObject args)
 	{
 		if (Kind(args) is not { } kind || args["state"] is not JObject state) return false;
-		uint id = (uint)(args["id"]?.Value<uint>() ?? 0);
+		uint id = args["id"]?.Value<uint>() ?? 0;
 		// data.Set before WorldSet so a fresh create already carries the full state.
 		foreach (var (k, v) in state) if (k != "id") EntityDataBridge.Set(server, bridge, kind, id, "meldedor:" + k, v, false);
 		server.WorldSet(kind, id, e =>
@@ -47,7 +47,7 @@ public static class WorldEntityHandlers
 	private static object? Set(GameServer server, NodeBridge bridge, JObject args)
 	{
 		if (Kind(args) is not { } kind || (string?)args["key"] is not { Length: > 0 } key) return false;
-		uint id = (uint)(args["id"]?.Value<uint>() ?? 0);
+		uint id = args["id"]?.Value<uint>() ?? 0;
 		JToken? value = args["value"];
 		server.WorldSet(kind, id, e => Apply(e, key, value));
 		return EntityDataBridge.Set(server, bridge, kind, id, "meldedor:" + key, value, false);
@@ -56,7 +56,7 @@ public static class WorldEntityHandlers
 	private static object? SetVariable(GameServer server, NodeBridge bridge, JObject args)
 	{
 		if (Kind(args) is not { } kind || (string?)args["key"] is not { Length: > 0 } key) return false;
-		return EntityDataBridge.Set(server, bridge, kind, (uint)(args["id"]?.Value<uint>() ?? 0), key, args["value"], false);
+		return EntityDataBridge.Set(server, bridge, kind, args["id"]?.Value<uint>() ?? 0, key, args["value"], false);
 	}
 
 	private static void Apply(WorldEntity e, string key, JToken? value)

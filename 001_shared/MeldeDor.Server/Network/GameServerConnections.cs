@@ -373,7 +373,7 @@ public partial class GameServer
         {
             var readyPacket = PlayerReadyPacket.Deserialize(reader);
             // the packet's id only fills in when the handshake carried none
-            if (SerialFormat.TryNormalise((string?)readyPacket.HardwareId, out var onReady) && onReady.Length > 0 && string.IsNullOrEmpty(player.HardwareId))
+            if (SerialFormat.TryNormalise(readyPacket.HardwareId, out var onReady) && onReady.Length > 0 && string.IsNullOrEmpty(player.HardwareId))
                 player.HardwareId = onReady;
             player.Language = readyPacket.Language ?? "en";
         }

@@ -394,7 +394,7 @@ public partial class GameServer
         vehicle.ReportsTrailerSiren = state.ReportsTrailerSiren;
         // no trailer, a known trailer, or uint.MaxValue for an id the server does not know
         vehicle.TrailerId = !state.ReportsTrailerSiren || state.TrailerId == 0 ? 0u
-            : state.TrailerId != state.VehicleId && vehiclesById.ContainsKey(state.TrailerId) ? (uint)state.TrailerId : uint.MaxValue;
+            : state.TrailerId != state.VehicleId && vehiclesById.ContainsKey(state.TrailerId) ? state.TrailerId : uint.MaxValue;
 
         // Spatial index: track this vehicle's cell independently of its player owner.
         spatialGrid.UpdateVehiclePosition(state.VehicleId, state.Position);

@@ -18,7 +18,7 @@ public struct VehicleLookPacket : IClientPacket
     {
         writer.Put(VehicleId);
         for (int i = 0; i < 8; i++)
-            writer.Put((ulong)(Cells != null && i < Cells.Length ? Cells[i] : 0UL));
+            writer.Put(Cells != null && i < Cells.Length ? Cells[i] : 0UL);
     }
 
     public static VehicleLookPacket Deserialize(NetDataReader reader)

@@ -213,7 +213,7 @@ internal class Program
             Console.WriteLine("TEST MODE enabled — test:* commands active");
         }
 
-        Console.WriteLine($"Game server: tcp {config.GamePort} (HTTP: info, join), udp {config.GamePort + 1} (voice), udp {PortLayout.ShardPort(config.GamePort, 0)}..{PortLayout.ShardPort(config.GamePort, config.GameShardCount - 1)} ({config.GameShardCount} game shards)");
+        Console.WriteLine($"Game server: tcp {config.GamePort} (HTTP: info, join), udp {config.GamePort + PortLayout.VoiceOffset} (voice), udp {PortLayout.ShardPort(config.GamePort, 0)}..{PortLayout.ShardPort(config.GamePort, config.GameShardCount - 1)} ({config.GameShardCount} game shards)");
         Console.WriteLine($"Node.js bridge on port {config.BridgePort}");
 
         var cts = new CancellationTokenSource();

@@ -18,7 +18,7 @@ public class ServerConfig
     [JsonProperty("gamePort")] public int GamePort { get; set; } = 31130;
     [JsonProperty("gameShardCount")] public int GameShardCount { get; set; } = 2;
     [JsonProperty("bindAddress")] public string BindAddress { get; set; } = "127.0.0.1";
-    [JsonProperty("streamingRange")] public float StreamingRange { get; set; } = 200f;
+    [JsonProperty("streamingRange")] public float StreamingRange { get; set; } = Network.SpatialGrid.DEFAULTSTREAMINGRANGE;
 
     [JsonProperty("sharedAddresses")] public List<string> SharedAddresses { get; set; } = [];
 
@@ -142,9 +142,9 @@ public class ResourcesConfig
 
     [JsonProperty("buildDir")] public string BuildDir { get; set; } = "build/client_packages";
 
-    [JsonProperty("maxFileBytes")] public long MaxFileBytes { get; set; } = 32L * 1024 * 1024;
+    [JsonProperty("maxFileBytes")] public long MaxFileBytes { get; set; } = Network.ResourceStore.DefaultMaxFileBytes;
 
-    [JsonProperty("maxFiles")] public int MaxFiles { get; set; } = 5000;
+    [JsonProperty("maxFiles")] public int MaxFiles { get; set; } = Network.ResourceStore.DefaultMaxFiles;
     [JsonProperty("watch")] public bool Watch { get; set; } = true;
 }
 

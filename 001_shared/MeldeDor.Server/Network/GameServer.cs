@@ -47,8 +47,8 @@ public partial class GameServer
     private const float StaleOwnerCheckInterval = 1f;
     private const float StaleOwnerTimeoutSeconds = 5f;
     private const float DistantUpdateInterval = 3f;
-    private const int MaxPlayersPerPacket = 17;
-    private const int MaxVehiclesPerPacket = 15;
+    private const int MaxPlayersPerPacket = PlayersStateBatch.MaxEntriesPerPacket;
+    private const int MaxVehiclesPerPacket = VehiclesStateBatch.MaxEntriesPerPacket;
     public const long LookIntervalMs = 500;
     private const float InputChangeThreshold = 0.05f;
     private const int FlowHighWaterPackets = 96;
@@ -326,7 +326,7 @@ public partial class GameServer
             shard.Listener.NetworkReceiveEvent += OnNetworkReceive;
 
             if (gamePort != 0)
-                shard.Start(gamePort + 2 + i);
+                shard.Start(gamePort + PortLayout.FirstShardOffset + i);
             else if (i == 0 && !tokensRequired)
                 // pure co-host: this socket IS the discovery port — fall back to an ephemeral one only if that port is already in use
                 try { shard.Start(entry.Port); }
@@ -338,10 +338,10 @@ public partial class GameServer
         }
 
         Logger.Info(nameof(GameServer), $"Started: entry tcp {EntryPort}, {shardCount} game shard(s) udp {string.Join(", ", ShardPorts)}");
-        Logger.Info(nameof(GameServer), $"Streaming: range={SpatialGrid.StreamingRange}, cell={150f}");
+        Logger.Info(nameof(GameServer), $"Streaming: range={SpatialGrid.StreamingRange}, cell={SpatialGrid.CELLSIZE}");
 
         if (voice && gamePort != 0)
-            voiceServer.Start(gamePort + 1, CollectVoiceListeners);
+            voiceServer.Start(gamePort + PortLayout.VoiceOffset, CollectVoiceListeners);
     }
 
     public void Stop()

@@ -57,8 +57,8 @@ public partial class GameServer
         }
         catch (Exception) { return (400, Refusal("bad_request")); }
 
-        if (protocol != 4)
-            return (426, $"{{\"ok\":false,\"reason\":\"version\",\"protocol\":{(ushort)4}}}");
+        if (protocol != Protocol.Version)
+            return (426, $"{{\"ok\":false,\"reason\":\"version\",\"protocol\":{Protocol.Version}}}");
 
         // the connection leg repeats the same normalisation, so the ban list keeps one spelling of an id
         if (!SerialFormat.TryNormalise(hardwareId, out hardwareId))

@@ -62,7 +62,7 @@ public partial class GameServer
 
         // Select up to the stream limit by distance
         // Stream: create for newly in-range, destroy for no longer in-range
-        var toStream = StreamSelection.Select(player.StreamedPlayers, nearbyProcessed, 128);
+        var toStream = StreamSelection.Select(player.StreamedPlayers, nearbyProcessed, StreamSelection.MaxStreamedPlayers);
 
         foreach (var targetId in nearbyProcessed.Select(c => c.Id))
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
+using MeldeDor.Shared.Packets;
 
 namespace MeldeDor.Server.Network
 {
@@ -52,12 +53,12 @@ namespace MeldeDor.Server.Network
             int o = Answer.Length + NonceBytes;
             BinaryPrimitives.WriteUInt16LittleEndian(reply[o..], Clamp16(Players));
             BinaryPrimitives.WriteUInt16LittleEndian(reply[(o + 2)..], Clamp16(MaxPlayers));
-            BinaryPrimitives.WriteUInt16LittleEndian(reply[(o + 4)..], (ushort)4);
+            BinaryPrimitives.WriteUInt16LittleEndian(reply[(o + 4)..], Protocol.Version);
             return true;
         }
 
         public string Json()
-            => JsonConvert.SerializeObject(new { name = Name, players = Players, maxPlayers = MaxPlayers, protocol = (ushort)4, gamemode = Gamemode, language = Language });
+            => JsonConvert.SerializeObject(new { name = Name, players = Players, maxPlayers = MaxPlayers, protocol = Protocol.Version, gamemode = Gamemode, language = Language });
 
         /// Answers one HTTP request: `GET /info` gets the JSON, anything else a 404.
         /// Returns null while the request line is not complete yet.

@@ -17,15 +17,15 @@ public struct VehicleLookPacket : IClientPacket
     public void SerializeBody(NetDataWriter writer)
     {
         writer.Put(VehicleId);
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < VehicleLook.Cells; i++)
             writer.Put(Cells != null && i < Cells.Length ? Cells[i] : 0UL);
     }
 
     public static VehicleLookPacket Deserialize(NetDataReader reader)
     {
-        var p = new VehicleLookPacket { VehicleId = 0, Cells = new ulong[8] };
+        var p = new VehicleLookPacket { VehicleId = 0, Cells = new ulong[VehicleLook.Cells] };
         p.VehicleId = reader.GetUInt();
-        for (int i = 0; i < 8 && reader.AvailableBytes >= sizeof(ulong); i++)
+        for (int i = 0; i < VehicleLook.Cells && reader.AvailableBytes >= sizeof(ulong); i++)
             p.Cells[i] = reader.GetULong();
         return p;
     }

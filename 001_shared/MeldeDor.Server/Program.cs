@@ -50,9 +50,9 @@ internal class Program
         }
 
         Console.WriteLine($"[Config] listening on {Bind.Configure(config.BindAddress)} (bindAddress)");
-        var StreamingRange = SpatialGrid.ConfigureStreamingRange(config.StreamingRange);
-        if (StreamingRange != config.StreamingRange)
-            Console.WriteLine($"[Config] streamingRange {config.StreamingRange} is out of 1..300: using {StreamingRange}");
+        var streamingRange = SpatialGrid.ConfigureStreamingRange(config.StreamingRange);
+        if (streamingRange != config.StreamingRange)
+            Console.WriteLine($"[Config] streamingRange {config.StreamingRange} is out of 1..300: using {streamingRange}");
 
         // Parse command-line arguments
         for (int i = 0; i < args.Length; i++)
@@ -277,7 +277,7 @@ internal class Program
                         }
                         else if (path == "/status")
                         {
-                            var (gridCells, gridActive, gridMin, gridMax) = server.GetGridStats();
+                            var (playerCells, vehicleCells, _, _) = server.GetGridStats();
                             var status = System.Text.Json.JsonSerializer.Serialize(new
                             {
                                 players = server.Players.Count(),
@@ -286,7 +286,7 @@ internal class Program
                                 peds = server.Peds.Count(),
                                 uptime = (long)(DateTime.UtcNow - startTime).TotalSeconds,
                                 memoryMB = Environment.WorkingSet / 1024 / 1024,
-                                grid = new { cells = gridCells, active = gridActive }
+                                grid = new { cells = playerCells, active = vehicleCells }
                             });
                             var response = System.Text.Encoding.UTF8.GetBytes(status);
                             context.Response.ContentType = "application/json";

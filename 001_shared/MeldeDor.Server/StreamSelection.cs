@@ -31,12 +31,12 @@ namespace MeldeDor.Server
                 // within 10% of the boundary distance.
                 if (i < cap || dist <= farEnough) kept.Add(id);
             }
-            var outOfRange = kept.ToHashSet();
+            var selected = kept.ToHashSet();
 
             // Everyone else is topped up purely by distance until the cap is reached.
-            for (int i = 0; i < sorted.Count && outOfRange.Count < cap; i++)
-                outOfRange.Add(sorted[i].id);
-            return outOfRange;
+            for (int i = 0; i < sorted.Count && selected.Count < cap; i++)
+                selected.Add(sorted[i].id);
+            return selected;
         }
     }
 }

@@ -426,8 +426,8 @@ public class MPHandlers
         var player = server.GetPlayer(args["id"]?.Value<uint>() ?? 0);
         var arr = args["look"] as JArray;
         var tokens = arr?.Select(t => t.Type == JTokenType.String ? t.Value<string>() : null).ToArray();
-        return player != null && Look.TryParse(tokens, out var packed, out var facet, out var name)
-            && server.SetPlayerLook(player, Look.ToJson(packed, facet, name));
+        return player != null && Look.TryParse(tokens, out var c0, out var c1, out var c2)
+            && server.SetPlayerLook(player, Look.ToJson(c0, c1, c2));
     }
 
     private object? HandleSetOwnVariable(JObject args)

@@ -56,14 +56,14 @@ public sealed class EntityData
         {
             double tokens;
             long last;
-            if (!rate.TryGetValue(entity, out var cost))
+            if (!rate.TryGetValue(entity, out var bucket))
             {
                 tokens = MaxChangesPerSecond;
                 last = nowMs;
             }
             else
             {
-                (tokens, last) = cost;
+                (tokens, last) = bucket;
             }
 
             // capped at the bucket's own size: an entity silent for an hour has not earned an hour on deposit

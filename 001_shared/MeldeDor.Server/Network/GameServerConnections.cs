@@ -72,7 +72,7 @@ public partial class GameServer
 
         int shardIndex = (int)(Interlocked.Increment(ref joinCounter) % shards.Count);
         var shard = shards[shardIndex];
-        string login = string.Empty, source = string.Empty;
+        string login = string.Empty, lobbyId = string.Empty;
 
         // A login token is verified against the lobby keys; a refused one still joins as a guest.
         if (!string.IsNullOrEmpty(loginToken))
@@ -81,7 +81,7 @@ public partial class GameServer
             if (verdict.Ok)
             {
                 login = verdict.Login;
-                source = verdict.LobbyId;
+                lobbyId = verdict.LobbyId;
             }
 
             LoginLog(verdict.Ok
@@ -89,7 +89,7 @@ public partial class GameServer
                 : $"login refused ({verdict.Code}): joins as a guest");
         }
 
-        var token = Tokens!.Issue(from, shardIndex, hardwareId, login, source);
+        var token = Tokens!.Issue(from, shardIndex, hardwareId, login, lobbyId);
         if (token == null)
             return (503, Refusal("busy"));
 

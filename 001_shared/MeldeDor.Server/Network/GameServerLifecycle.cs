@@ -1069,9 +1069,9 @@ public partial class GameServer
     }
 
     /// <summary>
-    /// Expose spatial grid diagnostics. Returns (cellCount, occupiedCells, totalPlayers, totalVehicles).
+    /// Expose spatial grid diagnostics. Returns (playerCells, vehicleCells, players, vehicles).
     /// </summary>
-    public (int CellCount, int OccupiedCells, int TotalPlayers, int TotalVehicles) GetGridStats()
+    public (int PlayerCells, int VehicleCells, int Players, int Vehicles) GetGridStats()
     {
         return spatialGrid.GetStats();
     }

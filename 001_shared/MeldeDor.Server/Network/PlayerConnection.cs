@@ -127,7 +127,7 @@ public class PlayerConnection
     public Dictionary<int, (int drawable, int texture)> Props { get; } = new();
     public List<(uint collection, uint nameHash)> Decorations { get; } = new();
     public Dictionary<int, float> FaceFeatures { get; } = new();
-    public Dictionary<int, (int index, float opacity, int firstColour, int secondColour)> HeadOverlays { get; } = new();
+    public Dictionary<int, (int index, float opacity, int colorType, int color)> HeadOverlays { get; } = new();
     public List<(uint Weapon, int Ammo)> Weapons { get; } = new();
     public HashSet<uint> StreamedPlayers { get; } = new();
     public HashSet<uint> StreamedVehicles { get; } = new();
@@ -139,7 +139,7 @@ public class PlayerConnection
     public long VehicleLookAtMs { get; set; } = long.MinValue;
 
     public HashSet<uint> StreamedPeds { get; } = new();
-    public HashSet<(MeldeDor.Shared.Packets.EntityDataKind kind, uint hash)> StreamedWorld { get; } = new();
+    public HashSet<(MeldeDor.Shared.Packets.EntityDataKind kind, uint id)> StreamedWorld { get; } = new();
 
     // Per-recipient most-recent-send timestamps.
     public Dictionary<uint, DateTime> LastPlayerStateSent { get; } = new();

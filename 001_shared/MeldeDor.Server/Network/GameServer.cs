@@ -319,10 +319,9 @@ public partial class GameServer
         for (int i = 0; i < shardCount; i++)
         {
             var shard = new NetworkShard(i);
-            var capturedShard = shard;
-            shard.Listener.ConnectionRequestEvent += req => OnConnectionRequest(capturedShard, req);
-            shard.Listener.PeerConnectedEvent += peer => OnPeerConnected(capturedShard, peer);
-            shard.Listener.PeerDisconnectedEvent += (peer, info) => OnPeerDisconnected(capturedShard, peer, info);
+            shard.Listener.ConnectionRequestEvent += req => OnConnectionRequest(shard, req);
+            shard.Listener.PeerConnectedEvent += peer => OnPeerConnected(shard, peer);
+            shard.Listener.PeerDisconnectedEvent += (peer, info) => OnPeerDisconnected(shard, peer, info);
             shard.Listener.NetworkReceiveEvent += OnNetworkReceive;
 
             if (gamePort != 0)

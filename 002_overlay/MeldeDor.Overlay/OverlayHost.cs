@@ -24,11 +24,7 @@ public sealed class OverlayHost : IDisposable
     private const string ClassName = "MeldeDorOverlay";
 
     /// The window message that tells the overlay's thread to run its queue.
-    private const uint WM_WORK = 0x8000; // WM_APP
-
-    private const uint EVENT_SYSTEM_FOREGROUND = 0x0003;
-    private const uint EVENT_OBJECT_REORDER = 0x8004;
-    private const uint EVENT_OBJECT_LOCATIONCHANGE = 0x800B;
+    private const uint WM_WORK = Win32.WM_APP;
 
     private readonly Thread _thread;
     private readonly IntPtr _desktop;
@@ -333,18 +329,18 @@ public sealed class OverlayHost : IDisposable
         if (_target == 0) return;
         _onEvent ??= (_, ev, hwnd, _, _, _, _) =>
         {
-            if (ev == EVENT_OBJECT_REORDER)
+            if (ev == Win32.EVENT_OBJECT_REORDER)
             {
                 if (Shown && Win32.GetWindow(_target, 3u /*GW_HWNDPREV*/) != Handle)
                     Update();
             }
-            else if (ev == EVENT_SYSTEM_FOREGROUND || hwnd == _target)
+            else if (ev == Win32.EVENT_SYSTEM_FOREGROUND || hwnd == _target)
                 Update();
         };
         Win32.GetWindowThreadProcessId(_target, out uint pid);
-        _hookForeground = Win32.SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, 0, _onEvent, 0, 0, 0);
-        _hookReorder = Win32.SetWinEventHook(EVENT_OBJECT_REORDER, EVENT_OBJECT_REORDER, 0, _onEvent, 0, 0, 0);
-        _hookLocation = Win32.SetWinEventHook(EVENT_OBJECT_LOCATIONCHANGE, EVENT_OBJECT_LOCATIONCHANGE, 0, _onEvent, pid, 0, 0);
+        _hookForeground = Win32.SetWinEventHook(Win32.EVENT_SYSTEM_FOREGROUND, Win32.EVENT_SYSTEM_FOREGROUND, 0, _onEvent, 0, 0, 0);
+        _hookReorder = Win32.SetWinEventHook(Win32.EVENT_OBJECT_REORDER, Win32.EVENT_OBJECT_REORDER, 0, _onEvent, 0, 0, 0);
+        _hookLocation = Win32.SetWinEventHook(Win32.EVENT_OBJECT_LOCATIONCHANGE, Win32.EVENT_OBJECT_LOCATIONCHANGE, 0, _onEvent, pid, 0, 0);
     }
 
     private void Unhook()

@@ -177,11 +177,11 @@ public sealed class OverlayHost : IDisposable
             _mode = mode;
             long ex = Win32.GetWindowLongPtr(Handle, Win32.GWL_EXSTYLE);
             ex = mode == OverlayMode.Game
-                ? ex | 0x08000020 /*WS_EX_NOACTIVATE | WS_EX_TRANSPARENT*/
-                : ex & 0xFFFFFFDFL /*~WS_EX_TRANSPARENT*/ | 0x08000000 /*WS_EX_NOACTIVATE*/;
+                ? ex | Win32.WS_EX_NOACTIVATE | Win32.WS_EX_TRANSPARENT
+                : ex & ~Win32.WS_EX_TRANSPARENT | Win32.WS_EX_NOACTIVATE;
             Win32.SetWindowLongPtr(Handle, Win32.GWL_EXSTYLE, (nint)ex);
             Win32.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0,
-                0x37u /*SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED*/);
+                Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE | Win32.SWP_FRAMECHANGED);
             Update();
             SyncKeyboard();
             Trace($"mode {mode}: ex={Win32.GetWindowLongPtr(Handle, Win32.GWL_EXSTYLE).ToInt64():X}, no activation, " +
@@ -213,7 +213,7 @@ public sealed class OverlayHost : IDisposable
     public void Dispose()
     {
         if (_threadId == 0) return;
-        Win32.PostThreadMessageW(_threadId, 0x12 /*WM_QUIT*/, 0, 0);
+        Win32.PostThreadMessageW(_threadId, Win32.WM_QUIT, 0, 0);
         _thread.Join(5000);
         _threadId = 0;
         _keys.Dispose();
@@ -244,9 +244,8 @@ public sealed class OverlayHost : IDisposable
             };
             if (Win32.RegisterClassExW(ref wc) == 0)
                 throw new InvalidOperationException($"RegisterClassEx failed ({Marshal.GetLastWin32Error()})");
-            // WS_EX_NOACTIVATE | WS_EX_NOREDIRECTIONBITMAP | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT
-            const uint exStyle = 0x082000A0;
-            Handle = Win32.CreateWindowExW(exStyle, wc.ClassName, "MeldeDor overlay", 0x80000000u /*WS_POPUP*/,
+            const uint exStyle = Win32.WS_EX_NOACTIVATE | Win32.WS_EX_NOREDIRECTIONBITMAP | Win32.WS_EX_TOOLWINDOW | Win32.WS_EX_TRANSPARENT;
+            Handle = Win32.CreateWindowExW(exStyle, wc.ClassName, "MeldeDor overlay", Win32.WS_POPUP,
                 0, 0, 1, 1, 0, 0, wc.Instance, 0);
             if (Handle == 0)
                 throw new InvalidOperationException($"CreateWindowEx failed ({Marshal.GetLastWin32Error()})");
@@ -310,13 +309,13 @@ public sealed class OverlayHost : IDisposable
             case WM_WORK:
                 Drain();
                 return 0;
-            case 0x0113 /*WM_TIMER*/:
+            case Win32.WM_TIMER:
                 OnTimer();
                 return 0;
-            case 0x0021 /*WM_MOUSEACTIVATE*/:
-                return 3 /*MA_NOACTIVATE*/;
-            case 0x0084 /*WM_NCHITTEST*/ when _mode == OverlayMode.Game:
-                return -1 /*HTTRANSPARENT*/;
+            case Win32.WM_MOUSEACTIVATE:
+                return Win32.MA_NOACTIVATE;
+            case Win32.WM_NCHITTEST when _mode == OverlayMode.Game:
+                return Win32.HTTRANSPARENT;
         }
         return Win32.DefWindowProcW(hwnd, msg, wParam, lParam);
     }
@@ -331,7 +330,7 @@ public sealed class OverlayHost : IDisposable
         {
             if (ev == Win32.EVENT_OBJECT_REORDER)
             {
-                if (Shown && Win32.GetWindow(_target, 3u /*GW_HWNDPREV*/) != Handle)
+                if (Shown && Win32.GetWindow(_target, Win32.GW_HWNDPREV) != Handle)
                     Update();
             }
             else if (ev == Win32.EVENT_SYSTEM_FOREGROUND || hwnd == _target)
@@ -379,10 +378,10 @@ public sealed class OverlayHost : IDisposable
     /// game's band when there is none.
     private nint AboveGame()
     {
-        bool topmost = (Win32.GetWindowLongPtr(_target, Win32.GWL_EXSTYLE).ToInt64() & 0x8 /*WS_EX_TOPMOST*/) != 0;
-        nint above = Win32.GetWindow(_target, 3u /*GW_HWNDPREV*/);
+        bool topmost = (Win32.GetWindowLongPtr(_target, Win32.GWL_EXSTYLE).ToInt64() & Win32.WS_EX_TOPMOST) != 0;
+        nint above = Win32.GetWindow(_target, Win32.GW_HWNDPREV);
         for (int i = 0; above == Handle && i < 4; i++)
-            above = Win32.GetWindow(above, 3u /*GW_HWNDPREV*/);
+            above = Win32.GetWindow(above, Win32.GW_HWNDPREV);
         if (above == 0)
             return topmost ? Win32.HWND_TOPMOST : Win32.HWND_TOP;
         return above;
@@ -417,11 +416,11 @@ public sealed class OverlayHost : IDisposable
             // Whether the game is the foremost app: its own window, this
             // overlay, or a window it owns.
             fg = _foreground();
-            bool inFront = fg == _target || fg == Handle || (fg != 0 && Win32.GetAncestor(fg, 3u /*GA_ROOTOWNER*/) == _target);
+            bool inFront = fg == _target || fg == Handle || (fg != 0 && Win32.GetAncestor(fg, Win32.GA_ROOTOWNER) == _target);
             _gameFront = inFront;
             bool visible = Win32.IsWindowVisible(_target);
             bool iconic = Win32.IsIconic(_target);
-            bool cloaked = Win32.DwmGetWindowAttribute(_target, 14 /*DWMWA_CLOAKED*/, out int cloak, sizeof(int)) == 0 && cloak != 0;
+            bool cloaked = Win32.DwmGetWindowAttribute(_target, Win32.DWMWA_CLOAKED, out int cloak, sizeof(int)) == 0 && cloak != 0;
             bool onScreen = visible && !iconic && !cloaked;
             show = _wanted && onScreen && c.Width > 0 && c.Height > 0;
             why = show ? "ok" : !_wanted ? "nothing wanted" : !visible ? "game hidden"

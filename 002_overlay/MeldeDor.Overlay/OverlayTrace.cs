@@ -52,7 +52,7 @@ public static class OverlayTrace
         Win32.GetWindowRect(hwnd, out Rect r);
         long ex = Win32.GetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE).ToInt64();
         long style = Win32.GetWindowLongPtr(hwnd, Win32.GWL_STYLE).ToInt64();
-        Win32.DwmGetWindowAttribute(hwnd, 14, out int cloaked, sizeof(int));
+        Win32.DwmGetWindowAttribute(hwnd, Win32.DWMWA_CLOAKED, out int cloaked, sizeof(int));
         var s = new StringBuilder();
         s.Append($"{hwnd:X} {Win32.ClassName(hwnd)} pid={pid} style={style:X} ex={ex:X} rect={r}");
         s.Append(Win32.IsWindowVisible(hwnd) ? " visible" : " HIDDEN");
@@ -69,8 +69,8 @@ public static class OverlayTrace
         var pt = new Win32.Point { X = x, Y = y };
         var s = new StringBuilder($"at ({x},{y}): under=[{Describe(Win32.WindowFromPoint(pt))}]");
         int guard = 0;
-        for (nint w = Win32.GetWindow(overlay, 3u /*GW_HWNDPREV*/); w != 0 && guard < 40;
-             w = Win32.GetWindow(w, 3u /*GW_HWNDPREV*/), guard++)
+        for (nint w = Win32.GetWindow(overlay, Win32.GW_HWNDPREV); w != 0 && guard < 40;
+             w = Win32.GetWindow(w, Win32.GW_HWNDPREV), guard++)
         {
             if (Win32.IsWindowVisible(w) && Win32.GetWindowRect(w, out Rect r) &&
                 x >= r.Left && x < r.Right && y >= r.Top && y < r.Bottom)

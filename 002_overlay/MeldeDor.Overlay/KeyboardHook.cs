@@ -168,7 +168,7 @@ internal sealed class KeyboardHook : IDisposable
 			Interlocked.Increment(ref _passed);
 			return false;
 		}
-		if (vk == 231) // VK_PACKET: composed text, flows as a character
+		if (vk == BrowserKeys.VkPacket) // composed text, flows as a character
 		{
 			Interlocked.Increment(ref _pending);
 			Interlocked.Increment(ref _forwarded);

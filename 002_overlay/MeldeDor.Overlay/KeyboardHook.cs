@@ -183,9 +183,9 @@ internal sealed class KeyboardHook : IDisposable
 		var isMod = vk is (>= 0x10 and <= 0x12) or (>= 0xA0 and <= 0xA5);
 		var alt = (flags & LlkhfAltDown) != 0 || (_modifiers & 1) != 0;
 		var ctrl = (_modifiers & 2) != 0;
-		var enterQuit = alt && vk is 0x09 or 0x1B or 0x73;
-		var ctrlAlt = ctrl && vk == 0x1B;
-		if (enterQuit || ctrlAlt)
+		var altChord = alt && vk is 0x09 or 0x1B or 0x73;
+		var ctrlEsc = ctrl && vk == 0x1B;
+		if (altChord || ctrlEsc)
 		{
 			Interlocked.Increment(ref _passed);
 			return false;

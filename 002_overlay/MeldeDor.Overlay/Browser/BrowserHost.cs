@@ -543,10 +543,10 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
                 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store\r\n");
         if (ChatPageFiles.IsChatHost(request.Uri))
         {
-            if (ChatPageFiles.TryGet(request.Uri, out var text, out var headers))
+            if (ChatPageFiles.TryGet(request.Uri, out var text, out var contentType))
                 return env.CreateWebResourceResponse(
                     new MemoryStream(Encoding.UTF8.GetBytes(text)),
-                    200, "OK", "Content-Type: " + headers + "\r\nCache-Control: no-store\r\n");
+                    200, "OK", "Content-Type: " + contentType + "\r\nCache-Control: no-store\r\n");
             return env.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store\r\n");
         }
         var path = PackageFiles.Resolve(p.Root, request.Uri, out var status, out var detail);

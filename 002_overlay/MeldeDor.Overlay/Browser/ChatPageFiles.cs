@@ -13,12 +13,12 @@ internal static class ChatPageFiles
         Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == "package" && u.Host == Host;
 
     /// <summary>The file's text and its content type, or false when the page has no such file.</summary>
-    public static bool TryGet(string uri, out string text, out string headers)
+    public static bool TryGet(string uri, out string text, out string contentType)
     {
-        text = headers = "";
+        text = contentType = "";
         if (!IsChatHost(uri) || new Uri(uri).AbsolutePath is not ("/" or "/index.html")) return false;
         text = Page;
-        headers = "text/html; charset=utf-8";
+        contentType = "text/html; charset=utf-8";
         return true;
     }
 

@@ -921,7 +921,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
         return s_html = reader.ReadToEnd();
     }
 
-    /// <summary>The player's camera, exactly as a meldedor-server 3d-projection message gives it:
+    /// <summary>The player's render camera, as the client reads it from the game:
     /// position in metres, the three angles in degrees, and the proportions the picture is
     /// projected with.</summary>
     public void SetCamera(float x, float y, float z, float pitch, float roll, float yaw,

@@ -95,10 +95,9 @@ public static class NetGuard
 
 	public static void SetKnownExternalAddress(IPAddress? address)
 	{
-		var bytes = address is null ? null
+		_external = address is null ? null
 			: (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address)
 			.GetAddressBytes();
-		_external = bytes;
 	}
 
 	private static bool IsOwnAddress(byte[] b)

@@ -416,8 +416,7 @@ public sealed class OverlayHost : IDisposable
             // Whether the game is the foremost app: its own window, this
             // overlay, or a window it owns.
             fg = _foreground();
-            bool inFront = fg == _target || fg == Handle || (fg != 0 && Win32.GetAncestor(fg, Win32.GA_ROOTOWNER) == _target);
-            _gameFront = inFront;
+            _gameFront = fg == _target || fg == Handle || (fg != 0 && Win32.GetAncestor(fg, Win32.GA_ROOTOWNER) == _target);
             bool visible = Win32.IsWindowVisible(_target);
             bool iconic = Win32.IsIconic(_target);
             bool cloaked = Win32.DwmGetWindowAttribute(_target, Win32.DWMWA_CLOAKED, out int cloak, sizeof(int)) == 0 && cloak != 0;

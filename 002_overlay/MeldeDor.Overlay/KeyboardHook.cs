@@ -168,7 +168,7 @@ internal sealed class KeyboardHook : IDisposable
 			Interlocked.Increment(ref _passed);
 			return false;
 		}
-		if (vk == 231) // VK_PACKET: composed text, flows as a character
+		if (vk == BrowserKeys.VkPacket) // composed text, flows as a character
 		{
 			Interlocked.Increment(ref _pending);
 			Interlocked.Increment(ref _forwarded);
@@ -183,9 +183,9 @@ internal sealed class KeyboardHook : IDisposable
 		var isMod = vk is (>= 0x10 and <= 0x12) or (>= 0xA0 and <= 0xA5);
 		var alt = (flags & LlkhfAltDown) != 0 || (_modifiers & 1) != 0;
 		var ctrl = (_modifiers & 2) != 0;
-		var enterQuit = alt && vk is 0x09 or 0x1B or 0x73;
-		var ctrlAlt = ctrl && vk == 0x1B;
-		if (enterQuit || ctrlAlt)
+		var altChord = alt && vk is 0x09 or 0x1B or 0x73;
+		var ctrlEsc = ctrl && vk == 0x1B;
+		if (altChord || ctrlEsc)
 		{
 			Interlocked.Increment(ref _passed);
 			return false;

@@ -543,10 +543,10 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
                 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store\r\n");
         if (ChatPageFiles.IsChatHost(request.Uri))
         {
-            if (ChatPageFiles.TryGet(request.Uri, out var text, out var headers))
+            if (ChatPageFiles.TryGet(request.Uri, out var text, out var contentType))
                 return env.CreateWebResourceResponse(
                     new MemoryStream(Encoding.UTF8.GetBytes(text)),
-                    200, "OK", "Content-Type: " + headers + "\r\nCache-Control: no-store\r\n");
+                    200, "OK", "Content-Type: " + contentType + "\r\nCache-Control: no-store\r\n");
             return env.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store\r\n");
         }
         var path = PackageFiles.Resolve(p.Root, request.Uri, out var status, out var detail);
@@ -921,7 +921,7 @@ public sealed class BrowserHost : IBrowserHost, IDisposable, IWorldLayer
         return s_html = reader.ReadToEnd();
     }
 
-    /// <summary>The player's camera, exactly as a meldedor-server 3d-projection message gives it:
+    /// <summary>The player's render camera, as the client reads it from the game:
     /// position in metres, the three angles in degrees, and the proportions the picture is
     /// projected with.</summary>
     public void SetCamera(float x, float y, float z, float pitch, float roll, float yaw,

@@ -3,7 +3,7 @@ using MeldeDor.Overlay;
 namespace MeldeDor.Client;
 
 /// <summary>
-/// The one sink of meldedor.exe. Every diagnostic line it writes is echoed to the
+/// The one sink of MeldeDor.Client. Every diagnostic line it writes is echoed to the
 /// console and, when stderr is not already captured there, to the session's
 /// <c>core.log</c>. <see cref="Runtime"/> is the only exception: runtime lines go
 /// straight to <c>runtime.log</c> and are not echoed to the console.
@@ -42,7 +42,7 @@ internal static class CoreLog
     }
 
     /// <summary>
-    /// Record why meldedor.exe itself died before the process is gone.
+    /// Record why MeldeDor.Client itself died before the process is gone.
     /// </summary>
     public static void InstallCrashHandlers()
     {

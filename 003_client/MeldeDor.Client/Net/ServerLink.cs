@@ -11,7 +11,7 @@ namespace MeldeDor.Client.Net;
 /// Packets are read and written with the types and serializers of <c>MeldeDor.Shared</c>.</summary>
 internal sealed class ServerLink : IDisposable
 {
-    /// <summary>Must match the server's SinglePlayerServer.ConnectionKey — a UDP datagram
+    /// <summary>Must match the magic the server's GameServer.OnConnectionRequest checks — a UDP datagram
     /// with another key is dropped before it reaches any handler.</summary>
     private const string ConnectionKey = "MeldeDor";
 
@@ -79,8 +79,8 @@ internal sealed class ServerLink : IDisposable
     /// <summary>True from the welcome until the link is lost.</summary>
     public bool Ready { get; private set; }
 
-    /// <summary>Held plugin deployment keeps PlayerReady back until every pipeline
-    /// loaded on the client.</summary>
+    /// <summary>Keeps PlayerReady back while the game's load-in is not over on the
+    /// client.</summary>
     public bool HoldPlayerReady { get; set; }
 
     /// <summary>The shard connection is up.</summary>

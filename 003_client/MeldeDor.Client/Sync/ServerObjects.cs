@@ -131,7 +131,7 @@ internal sealed class ServerObjects
     /// Asks for an index for every object that has a model key but no index yet.
     /// </summary>
     /// <param name="send">The way packets go out.</param>
-    /// <param name="ready">False while the room lane is not live, in which case nothing is sent.</param>
+    /// <param name="ready">False while the executor link is not live, in which case nothing is sent.</param>
     public void Pump(GxSend send, bool ready)
     {
         if (!ready) return;

@@ -941,7 +941,7 @@ internal sealed partial class Core : IDisposable
             Log($"playback buffer -> {ms} ms (the 95th percentile of the remote states' delivery, +20 ms)");
             if (_o.UseExecutor && _executor.Attached)
             {
-                _executor.Send((ushort)5, ms);
+                _executor.Send(GxMessage.PlaybackMs, ms);
                 _buffer.Sent(now);
             }
         }
@@ -1057,7 +1057,7 @@ internal sealed partial class Core : IDisposable
         }
 
         ulong[] arg = [Gx.Handle((uint)GxHandleKind.LocalPlayer, 0), 0, (ulong)want, 0, 0, 0, 0];
-        if (_executor.Send((ushort)3, NativeCalls.Encode("SET_ENTITY_HEALTH", arg, true, 0, 0)))
+        if (_executor.Send(GxMessage.Call, NativeCalls.Encode("SET_ENTITY_HEALTH", arg, true, 0, 0)))
         {
             _healthTries++;
             _healthSentAt = now;
@@ -1081,7 +1081,7 @@ internal sealed partial class Core : IDisposable
         var radians = Axes.Wrap(teleport.Heading * (MathF.PI / 180f));
         var low = BitConverter.SingleToUInt32Bits(at.X) | (ulong)BitConverter.SingleToUInt32Bits(at.Y) << 32;
         ulong[] arg = [low, BitConverter.SingleToUInt32Bits(at.Z), BitConverter.SingleToUInt32Bits(radians), 0];
-        if (_executor.Send((ushort)3, NativeCalls.Encode("player.setPosition", arg, false, 0, 0)))
+        if (_executor.Send(GxMessage.Call, NativeCalls.Encode("player.setPosition", arg, false, 0, 0)))
         {
             Log($"teleport: {at} heading {teleport.Heading:F0} degrees");
 
@@ -1689,10 +1689,10 @@ internal sealed partial class Core : IDisposable
 
         if (_o.PopulationOff is { } off)
         {
-            _executor.Send((ushort)2, off ? 1u : 0);
+            _executor.Send(GxMessage.PopulationOff, off ? 1u : 0);
         }
 
-        _executor.Send((ushort)5, _buffer.TargetMs);
+        _executor.Send(GxMessage.PlaybackMs, _buffer.TargetMs);
         _buffer.Sent(now);
 
         // Everything the executor held is written again.
@@ -1863,7 +1863,7 @@ internal sealed partial class Core : IDisposable
         }
 
         ulong[] arg = [freeze ? 1ul : 0ul];
-        if (_executor.Send((ushort)3, NativeCalls.Encode("input.freeze", arg, false, 0, 0)))
+        if (_executor.Send(GxMessage.Call, NativeCalls.Encode("input.freeze", arg, false, 0, 0)))
         {
             _freezeApplied = freeze;
             Log(FreezeLine(freeze, _freezeWanted, _chatTyping));

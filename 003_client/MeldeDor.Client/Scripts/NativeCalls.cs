@@ -66,7 +66,7 @@ internal sealed partial class NativeCalls
 
         // A fire-and-forget call has no caller waiting, so it goes out with id 0.
         uint id = scriptId == 0 ? 0 : _next++;
-        bool sent = executor.Send(scriptId == 0 ? (ushort)3 : (ushort)4, body, id);
+        bool sent = executor.Send(scriptId == 0 ? GxMessage.Call : GxMessage.CallForResult, body, id);
 
         // Remembered only once the frame is actually on its way: a call that
         // never left can never come back, and an entry for it would only run

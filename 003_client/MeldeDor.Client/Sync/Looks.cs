@@ -76,7 +76,7 @@ internal sealed class Looks(Action<string> log)
     {
         if (_ownAskedAt is { } at && nowMs < at + OwnEveryMs) return;
         var call = NativeCalls.Encode("player.getLook", [Gx.Handle((uint)GxHandleKind.LocalPlayer, 0)], true, 3, 0);
-        if (send(4, call, OwnCall)) _ownAskedAt = nowMs;
+        if (send(GxMessage.CallForResult, call, OwnCall)) _ownAskedAt = nowMs;
     }
 
     /// <summary>The game's answer to <see cref="AskOwn"/> (false for another call's): the look goes to
@@ -114,7 +114,7 @@ internal sealed class Looks(Action<string> log)
 
             if (_painted.TryGetValue(key, out var done) && done == (at.Slot, look)) continue;
             var name = key.Kind == GxHandleKind.ServerPed ? "ped.setSlotLook" : "player.setSlotLook";
-            if (!send(3, NativeCalls.Encode(name, [(ulong)at.Slot, look.C0, look.C1, look.C2], false, 0, 0), 0)) return;
+            if (!send(GxMessage.Call, NativeCalls.Encode(name, [(ulong)at.Slot, look.C0, look.C1, look.C2], false, 0, 0), 0)) return;
             _painted[key] = (at.Slot, look);
         }
     }

@@ -147,7 +147,7 @@ internal sealed class ServerObjects
             if (_next >= (1u << 30)) _next = 1;
             var at = (ulong)BitConverter.SingleToUInt32Bits(o.At.X) | ((ulong)BitConverter.SingleToUInt32Bits(o.At.Y) << 32);
             var args = new[] { o.Key, at, BitConverter.SingleToUInt32Bits(o.At.Z), BitConverter.SingleToUInt32Bits(o.Heading), o.Id };
-            if (!send(4, NativeCalls.Encode("object.create", args, false, 1), id)) return;
+            if (!send(GxMessage.CallForResult, NativeCalls.Encode("object.create", args, false, 1), id)) return;
             o.CallId = id;
             _pending[id] = o;
         }
@@ -234,7 +234,7 @@ internal sealed class ServerObjects
     /// <param name="index">The index to free.</param>
     /// <param name="send">The way packets go out.</param>
     private static void Delete(int index, GxSend send)
-        => send(3, NativeCalls.Encode("object.delete", new ulong[] { (ulong)index }, false, 0), 0);
+        => send(GxMessage.Call, NativeCalls.Encode("object.delete", new ulong[] { (ulong)index }, false, 0), 0);
 
     /// <summary>Backfills a model's key into objects that were waiting on it.</summary>
     /// <param name="hash">The model's hash.</param>

@@ -108,7 +108,7 @@ internal sealed class VehicleLooks
             if (_looks.ContainsKey(vehicleId) || !_live() || !_reported.Add(vehicleId)) { _pendingShown.Remove(vehicleId); continue; }
             var id = NextId();
             var args = new[] { Gx.Handle(3u, local), 0UL };
-            if (!_send(4, NativeCalls.Encode("veh.getLook", args, true, 8, 0u), id)) { _reported.Remove(vehicleId); return; }
+            if (!_send(GxMessage.CallForResult, NativeCalls.Encode("veh.getLook", args, true, 8, 0u), id)) { _reported.Remove(vehicleId); return; }
             _calls[id] = new Call(vehicleId, Slot: -1, None, First: false, At: now, Read: true);
             _pendingShown.Remove(vehicleId);
         }
@@ -188,7 +188,7 @@ internal sealed class VehicleLooks
         var cells = look.Version == 2UL
             ? new[] { (ulong)slot }.Concat(look.Cells).ToArray()
             : new[] { (ulong)slot }.Concat(look.Cells.Take(4)).ToArray();
-        if (!_send(4, NativeCalls.Encode("veh.setSlotLook", cells, false, 1, 0u), id)) return false;
+        if (!_send(GxMessage.CallForResult, NativeCalls.Encode("veh.setSlotLook", cells, false, 1, 0u), id)) return false;
         _calls[id] = new Call(vehicleId, slot, look, first, now, Read: false);
         return true;
     }

@@ -177,7 +177,7 @@ internal sealed class VehicleState(RemoteVehicles vehicles, GxSend send, Func<bo
 
     bool Call(string name, params ulong[] cells)
     {
-        return _send(3, NativeCalls.Encode(name, cells, true, 0, 0), 0);
+        return _send(GxMessage.Call, NativeCalls.Encode(name, cells, true, 0, 0), 0);
     }
 
     static bool Bool(JsonNode v)

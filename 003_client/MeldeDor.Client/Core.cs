@@ -882,7 +882,7 @@ internal sealed partial class Core : IDisposable
             _scripts.Drain(OnScriptMessage);
             foreach (var expired in _natives.Expire(now))
             {
-                NativeResult(expired, -5, []);
+                NativeResult(expired, NativeCalls.NoAnswer, []);
             }
         }
         // Connecting waits for a live executor, the resources and the attach reset.
@@ -1428,7 +1428,7 @@ internal sealed partial class Core : IDisposable
 
                 // The game's lock is held by someone else: final for this core, unless the
                 // launcher has not recorded the game yet.
-                if (why.StartsWith("refusing to attach", StringComparison.Ordinal))
+                if (why.StartsWith(GameLock.RefusalPrefix, StringComparison.Ordinal))
                 {
                     if (GameLock.IsNotRecordedYet(why))
                     {
@@ -1725,7 +1725,7 @@ internal sealed partial class Core : IDisposable
     {
         foreach (var pending in _natives.DropAll())
         {
-            NativeResult(pending, -3, []);
+            NativeResult(pending, NativeCalls.NoGame, []);
         }
 
         _executor.Detach();
@@ -1819,7 +1819,7 @@ internal sealed partial class Core : IDisposable
         if (GxLoadin.Over(state))
         {
             _loadinOver = true;
-            Log($"load-in over ({(state == 2 ? "done" : "not seen")}, {ms} ms): the player is ready");
+            Log($"load-in over ({(state == GxLoadin.Done ? "done" : "not seen")}, {ms} ms): the player is ready");
         }
     }
 

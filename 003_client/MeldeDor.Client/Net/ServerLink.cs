@@ -183,8 +183,8 @@ internal sealed class ServerLink : IDisposable
     /// ID — and, when a proof is given, the token and proof fields.</summary>
     internal static string JoinBody(string hardwareId, LobbyProof? proof = null) =>
         proof is { } p
-            ? JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId, lobbyToken = p.Token, pop = new { nonce = p.Nonce, sig = p.Sig } })
-            : JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId });
+            ? JsonSerializer.Serialize(new { protocol = Protocol.Version, hardwareId, lobbyToken = p.Token, pop = new { nonce = p.Nonce, sig = p.Sig } })
+            : JsonSerializer.Serialize(new { protocol = Protocol.Version, hardwareId });
 
     /// <summary>Asks the gateway for this player's shard and token — the lobby side of
     /// the connect. Every failure is an answer, so the link's state machine has one

@@ -22,9 +22,9 @@ internal sealed class RemotePlayers
     private readonly Dictionary<uint, Remote> _byId = new();
 
     // Which slots are taken.
-    private readonly bool[] _used = new bool[256];
+    private readonly bool[] _used = new bool[GxBlock.Slots];
     // The generation each slot was last taken under, kept past stream-outs so a fresh spawn never repeats one.
-    private readonly uint[] _generation = new uint[256];
+    private readonly uint[] _generation = new uint[GxBlock.Slots];
 
     public RemotePlayers(IPlayerSlots slots)
     {
@@ -110,7 +110,7 @@ internal sealed class RemotePlayers
         Write(r, new GxPlayerSample {
             T = nowMs, Position = Axes.ToGame(wirePosition), Heading = heading,
             Rotation = Axes.GameRotation(heading),
-            Flags = 1, Seat = 0xFF,
+            Flags = 1, Seat = LocalSeat.NoSeat,
         });
     }
 
@@ -124,7 +124,7 @@ internal sealed class RemotePlayers
             T = t, Position = Axes.ToGame(e.Position), Heading = heading, Rotation = Axes.GameRotation(heading),
             InputMagnitude = e.InputMagnitude, InputVertical = e.InputVertical, InputHorizontal = e.InputHorizontal,
             Flags = (byte)e.Flags, StateId = e.StateId, HandEquipment = e.HandEquipment,
-            Seat = e.OccupiedVehicleId == 0 ? (byte)0xFF : e.SeatIndex,
+            Seat = e.OccupiedVehicleId == 0 ? LocalSeat.NoSeat : e.SeatIndex,
             Weapon = e.WeaponHash != 0 ? e.WeaponHash : Weapons.ToGame(e.HandEquipment),
             VehicleId = e.OccupiedVehicleId,
             AnimationId = e.CustomAnimationId,
@@ -259,9 +259,9 @@ internal sealed class RemoteVehicles
     private readonly IVehicleSlots _slots;
     private readonly ModelKeys _models;
     private readonly Dictionary<uint, Car> _byId = new();
-    private readonly bool[] _used = new bool[256];
+    private readonly bool[] _used = new bool[GxBlock.Slots];
     // Placement history across stream-outs, same invariant as the players'.
-    private readonly uint[] _generation = new uint[256];
+    private readonly uint[] _generation = new uint[GxBlock.Slots];
 
     public RemoteVehicles(IVehicleSlots slots, ModelKeys models)
     {

@@ -144,7 +144,7 @@ internal sealed class ServerObjects
                 continue;
             }
             var id = CallBit | _next++;
-            if (_next >= (1u << 30)) _next = 1;
+            if (_next >= CallBit) _next = 1;
             var at = (ulong)BitConverter.SingleToUInt32Bits(o.At.X) | ((ulong)BitConverter.SingleToUInt32Bits(o.At.Y) << 32);
             var args = new[] { o.Key, at, BitConverter.SingleToUInt32Bits(o.At.Z), BitConverter.SingleToUInt32Bits(o.Heading), o.Id };
             if (!send(GxMessage.CallForResult, NativeCalls.Encode("object.create", args, false, 1), id)) return;

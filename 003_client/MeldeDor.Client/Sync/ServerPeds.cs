@@ -30,8 +30,8 @@ internal sealed class ServerPeds
     private readonly IPedSlots _slots;
     private readonly ModelKeys _models;
     private readonly Dictionary<uint, Ped> _byId = new();
-    private readonly bool[] _used = new bool[256];
-    private readonly uint[] _generation = new uint[256];
+    private readonly bool[] _used = new bool[GxBlock.Slots];
+    private readonly uint[] _generation = new uint[GxBlock.Slots];
     private readonly Dictionary<uint, uint> _weapons = new();
 
     /// <summary>Wires in the slot array and the model cache behind it.</summary>
@@ -197,7 +197,7 @@ internal sealed class ServerPeds
             Rotation = Axes.GameRotation(heading),
             Flags = 1,
             // No vehicle seat; the server does not send one.
-            Seat = 255,
+            Seat = LocalSeat.NoSeat,
             Weapon = weapon,
         };
     }

@@ -107,7 +107,7 @@ internal sealed class VehicleLooks
         {
             if (_looks.ContainsKey(vehicleId) || !_live() || !_reported.Add(vehicleId)) { _pendingShown.Remove(vehicleId); continue; }
             var id = NextId();
-            var args = new[] { Gx.Handle(3u, local), 0UL };
+            var args = new[] { Gx.Handle((uint)GxHandleKind.LocalVehicle, local), 0UL };
             if (!_send(GxMessage.CallForResult, NativeCalls.Encode("veh.getLook", args, true, 8, 0u), id)) { _reported.Remove(vehicleId); return; }
             _calls[id] = new Call(vehicleId, Slot: -1, None, First: false, At: now, Read: true);
             _pendingShown.Remove(vehicleId);

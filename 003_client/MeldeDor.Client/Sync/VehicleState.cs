@@ -136,7 +136,7 @@ internal sealed class VehicleState(RemoteVehicles vehicles, GxSend send, Func<bo
                 e.Attached = null;
             }
 
-            ulong handle = Gx.Handle(7, (uint)index);
+            ulong handle = Gx.Handle((uint)GxHandleKind.VehicleSlot, (uint)index);
 
             foreach ((uint hash, ulong value) in e.Desired)
             {
@@ -163,7 +163,7 @@ internal sealed class VehicleState(RemoteVehicles vehicles, GxSend send, Func<bo
             if (e.Attached is { } was && was.Trailer == t
                                       && was.TrailerGeneration == tGen && was.Generation == generation) return true;
 
-            if (!Call("veh.attachTrailer", handle, Gx.Handle(7, (uint)index))) return false;
+            if (!Call("veh.attachTrailer", handle, Gx.Handle((uint)GxHandleKind.VehicleSlot, (uint)index))) return false;
             e.Attached = new Link(t, tGen, generation);
         }
         else if (e.Attached is not null)

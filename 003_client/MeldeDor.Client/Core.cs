@@ -648,7 +648,7 @@ internal sealed partial class Core : IDisposable
         }, null, LeaveWatchdogMs, Timeout.Infinite);
 
         var report = LeaveSequence.Run(new CoreLeaveSteps(this), reason,
-            () => Environment.TickCount64, 10000, StallMs, HealthRetryMs);
+            () => Environment.TickCount64, LeaveSequence.TotalMs, LeaveSequence.WorldResetMs, LeaveSequence.QuitMs);
         LeaveReport = report;
 
         foreach (var error in report.Errors)

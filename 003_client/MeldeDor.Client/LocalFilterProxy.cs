@@ -226,7 +226,7 @@ internal sealed class LocalFilterProxy : IDisposable
 		}
 		catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or OperationCanceledException or InvalidOperationException)
 		{ /* one connection's problem, never the proxy's */ }
-		finally { byte r; _clients.TryRemove(client, out r); client.Dispose(); _slots.Release(); }
+		finally { _clients.TryRemove(client, out _); client.Dispose(); _slots.Release(); }
 	}
 
 	private bool Authorized(string[] lines)

@@ -442,7 +442,7 @@ internal sealed class RemoteVehicles
         foreach (var c in _byId.Values) {
             if (c.Slot < 0 || c.Held) continue;
             var f = _slots.VehicleFeedback(c.Slot);
-            var local = (uint)(f.Shown != 0 ? (int)f.VehicleLocal : 0);
+            var local = f.Shown != 0 ? f.VehicleLocal : 0;
             if (local == c.Local) continue;
             c.Local = local;
             if (local != 0) Shown?.Invoke(c.VehicleId, local);

@@ -198,6 +198,6 @@ internal sealed class VehicleLooks
     {
         var id = CallBit + _next++;
         if (_next >= 0x20000000) _next = 1;
-        return (uint)id;
+        return id;
     }
 }

@@ -1002,8 +1002,8 @@ internal sealed partial class Core : IDisposable
     }
 
     IEnumerable<string> PedsShown() => from p in _peds.Slots
-        let slot = _executor.PedFeedback(p.Slot)
-        select $"{p.PedId}@{p.Slot}:{(slot.Shown ? "shown" : "-")} err {slot.ErrorM:F2}";
+        let feedback = _executor.PedFeedback(p.Slot)
+        select $"{p.PedId}@{p.Slot}:{(feedback.Shown ? "shown" : "-")} err {feedback.ErrorM:F2}";
 
     /// <summary>
     /// The server's health, written to the game and retried on a clock until the game's
@@ -1180,11 +1180,11 @@ internal sealed partial class Core : IDisposable
             case GxHandleKind.LocalVehicle:
                 return new(0x03, localVehicleId, true);
             case GxHandleKind.RemotePlayer:
-                return ById(players, by.B, 0x01);
+                return BySlot(players, by.B, 0x01);
             case GxHandleKind.ServerPed:
-                return ById(peds, by.B, 0x02);
+                return BySlot(peds, by.B, 0x02);
             case GxHandleKind.VehicleSlot:
-                return ById(vehicles, by.B, 0x03);
+                return BySlot(vehicles, by.B, 0x03);
             default:
                 return new(0x00, 0, false);
         }
@@ -1908,7 +1908,7 @@ internal sealed partial class Core : IDisposable
     }
 
     /// <summary>The entity in the given slot as an attacker of the given kind, or none.</summary>
-    internal static HitAttacker ById(IEnumerable<(uint Id, int Slot)> slots, uint slot, byte kind)
+    internal static HitAttacker BySlot(IEnumerable<(uint Id, int Slot)> slots, uint slot, byte kind)
     {
         foreach (var peer in slots)
         {

@@ -127,7 +127,7 @@ internal sealed class VehicleState(RemoteVehicles vehicles, GxSend send, Func<bo
 
         foreach ((uint vehicleId, Entry e) in _byId)
         {
-            if (!_vehicles.TryGetPlacement(vehicleId, out int index, out uint generation, out uint trailer)) continue;
+            if (!_vehicles.TryGetPlacement(vehicleId, out int index, out uint generation, out uint local)) continue;
 
             if (e.AppliedGeneration != generation)
             {
@@ -145,7 +145,7 @@ internal sealed class VehicleState(RemoteVehicles vehicles, GxSend send, Func<bo
                 e.Applied[hash] = value;
             }
 
-            if (trailer == 0) continue;
+            if (local == 0) continue;
 
             if (e.Explode.Pending && Call("veh.explode", handle)) e.Explode.Pending = false;
             if (e.Repair.Pending && Call("veh.repair", handle)) e.Repair.Pending = false;
@@ -158,8 +158,8 @@ internal sealed class VehicleState(RemoteVehicles vehicles, GxSend send, Func<bo
     {
         if (e.Trailer is uint t)
         {
-            if (!_vehicles.TryGetPlacement(t, out int index, out uint tGen, out uint tTrailer)
-                || tTrailer == 0) return true;
+            if (!_vehicles.TryGetPlacement(t, out int index, out uint tGen, out uint tLocal)
+                || tLocal == 0) return true;
             if (e.Attached is { } was && was.Trailer == t
                                       && was.TrailerGeneration == tGen && was.Generation == generation) return true;
 

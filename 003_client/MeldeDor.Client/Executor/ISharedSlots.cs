@@ -10,7 +10,7 @@ internal interface IPlayerSlots
 internal interface IVehicleSlots
 {
     bool HasVehicles { get; }
-    void WriteVehicle(int slot, uint vehicleId, uint generation, ulong model, uint ownerId, bool driven, in GxVehicleSample? sample);
+    void WriteVehicle(int slot, uint vehicleId, uint generation, ulong model, uint ownerId, bool localOwner, in GxVehicleSample? sample);
     void DeactivateVehicle(int slot);
     uint VehicleGeneration(int slot);
     GxVehicleFeedback VehicleFeedback(int slot);

@@ -270,7 +270,7 @@ internal sealed class RemoteVehicles
         _models.Resolved += OnModel;
     }
 
-    // Our own player id, so a car we own is written as driven.
+    // Our own player id, so a car we own is written as locally owned.
     public uint LocalPlayerId { get; set; }
     public int Count => _byId.Count;
 
@@ -302,7 +302,7 @@ internal sealed class RemoteVehicles
         car.Generation = _generation[car.Slot];
         car.Local = 0;
         _slots.WriteVehicle(car.Slot, car.VehicleId, car.Generation, car.Model, car.OwnerId,
-            driven: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, car.Last);
+            localOwner: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, car.Last);
         return true;
     }
 
@@ -396,7 +396,7 @@ internal sealed class RemoteVehicles
             // The slot is written again without a sample, only the owner and whether we drive it.
             if (car.Slot >= 0 && !car.Held)
                 _slots.WriteVehicle(car.Slot, car.VehicleId, car.Generation, car.Model, car.OwnerId,
-                    driven: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, sample: null);
+                    localOwner: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, sample: null);
         }
     }
 
@@ -475,7 +475,7 @@ internal sealed class RemoteVehicles
     {
         var slot = c.Slot;
         _slots.WriteVehicle(slot, c.VehicleId, c.Generation, c.Model, c.OwnerId,
-            driven: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: c.Last);
+            localOwner: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: c.Last);
         // Yaw from the rotation quaternion of the last sample.
         var r = c.Last.Rotation;
         var yaw = MathF.Atan2(2f * (r.W * r.Z + r.X * r.Y), 1f - 2f * (r.Y * r.Y + r.Z * r.Z));
@@ -488,7 +488,7 @@ internal sealed class RemoteVehicles
         c.Last = sample;
         if (c.Slot >= 0 && !c.Held)
             _slots.WriteVehicle(c.Slot, c.VehicleId, c.Generation, c.Model, c.OwnerId,
-                driven: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: sample);
+                localOwner: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: sample);
     }
 
     private sealed class Car(uint vehicleId, uint modelHash)

@@ -10,7 +10,7 @@ public class LocalVehicleTests
     {
         public readonly GxVehicleFeedback[] Feedback = new GxVehicleFeedback[256];
         public bool HasVehicles => true;
-        public void WriteVehicle(int slot, uint vehicleId, uint generation, ulong model, uint ownerId, bool driven, in GxVehicleSample? sample) { }
+        public void WriteVehicle(int slot, uint vehicleId, uint generation, ulong model, uint ownerId, bool localOwner, in GxVehicleSample? sample) { }
         public void DeactivateVehicle(int slot) { }
         public uint VehicleGeneration(int slot) => 0;
         public GxVehicleFeedback VehicleFeedback(int slot) => Feedback[slot];

@@ -462,7 +462,7 @@ internal sealed partial class Core : IDisposable
                 var root = _o.ResourcesDir ?? ResourceSync.DefaultRoot;
                 Interlocked.Exchange(ref _resourcesProgress, -1);
                 _resourcesTask = Task.Run(() => ResourceSync.SyncAsync(ResourceHttp, _o.Host, _o.Port, root,
-                    HealthRetryMs, default, (done, total) =>
+                    progress: (done, total) =>
                         Interlocked.Exchange(ref _resourcesProgress, (long)done << 32 | (uint)total)));
             }
 

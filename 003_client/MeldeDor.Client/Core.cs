@@ -462,7 +462,7 @@ internal sealed partial class Core : IDisposable
                 var root = _o.ResourcesDir ?? ResourceSync.DefaultRoot;
                 Interlocked.Exchange(ref _resourcesProgress, -1);
                 _resourcesTask = Task.Run(() => ResourceSync.SyncAsync(ResourceHttp, _o.Host, _o.Port, root,
-                    HealthRetryMs, default, (done, total) =>
+                    progress: (done, total) =>
                         Interlocked.Exchange(ref _resourcesProgress, (long)done << 32 | (uint)total)));
             }
 
@@ -648,7 +648,7 @@ internal sealed partial class Core : IDisposable
         }, null, LeaveWatchdogMs, Timeout.Infinite);
 
         var report = LeaveSequence.Run(new CoreLeaveSteps(this), reason,
-            () => Environment.TickCount64, 10000, StallMs, HealthRetryMs);
+            () => Environment.TickCount64, LeaveSequence.TotalMs, LeaveSequence.WorldResetMs, LeaveSequence.QuitMs);
         LeaveReport = report;
 
         foreach (var error in report.Errors)
@@ -882,7 +882,7 @@ internal sealed partial class Core : IDisposable
             _scripts.Drain(OnScriptMessage);
             foreach (var expired in _natives.Expire(now))
             {
-                NativeResult(expired, -5, []);
+                NativeResult(expired, NativeCalls.NoAnswer, []);
             }
         }
         // Connecting waits for a live executor, the resources and the attach reset.
@@ -941,7 +941,7 @@ internal sealed partial class Core : IDisposable
             Log($"playback buffer -> {ms} ms (the 95th percentile of the remote states' delivery, +20 ms)");
             if (_o.UseExecutor && _executor.Attached)
             {
-                _executor.Send((ushort)5, ms);
+                _executor.Send(GxMessage.PlaybackMs, ms);
                 _buffer.Sent(now);
             }
         }
@@ -1002,8 +1002,8 @@ internal sealed partial class Core : IDisposable
     }
 
     IEnumerable<string> PedsShown() => from p in _peds.Slots
-        let slot = _executor.PedFeedback(p.Slot)
-        select $"{p.PedId}@{p.Slot}:{(slot.Shown ? "shown" : "-")} err {slot.ErrorM:F2}";
+        let feedback = _executor.PedFeedback(p.Slot)
+        select $"{p.PedId}@{p.Slot}:{(feedback.Shown ? "shown" : "-")} err {feedback.ErrorM:F2}";
 
     /// <summary>
     /// The server's health, written to the game and retried on a clock until the game's
@@ -1057,7 +1057,7 @@ internal sealed partial class Core : IDisposable
         }
 
         ulong[] arg = [Gx.Handle((uint)GxHandleKind.LocalPlayer, 0), 0, (ulong)want, 0, 0, 0, 0];
-        if (_executor.Send((ushort)3, NativeCalls.Encode("SET_ENTITY_HEALTH", arg, true, 0, 0)))
+        if (_executor.Send(GxMessage.Call, NativeCalls.Encode("SET_ENTITY_HEALTH", arg, true, 0, 0)))
         {
             _healthTries++;
             _healthSentAt = now;
@@ -1081,7 +1081,7 @@ internal sealed partial class Core : IDisposable
         var radians = Axes.Wrap(teleport.Heading * (MathF.PI / 180f));
         var low = BitConverter.SingleToUInt32Bits(at.X) | (ulong)BitConverter.SingleToUInt32Bits(at.Y) << 32;
         ulong[] arg = [low, BitConverter.SingleToUInt32Bits(at.Z), BitConverter.SingleToUInt32Bits(radians), 0];
-        if (_executor.Send((ushort)3, NativeCalls.Encode("player.setPosition", arg, false, 0, 0)))
+        if (_executor.Send(GxMessage.Call, NativeCalls.Encode("player.setPosition", arg, false, 0, 0)))
         {
             Log($"teleport: {at} heading {teleport.Heading:F0} degrees");
 
@@ -1180,11 +1180,11 @@ internal sealed partial class Core : IDisposable
             case GxHandleKind.LocalVehicle:
                 return new(0x03, localVehicleId, true);
             case GxHandleKind.RemotePlayer:
-                return ById(players, by.B, 0x01);
+                return BySlot(players, by.B, 0x01);
             case GxHandleKind.ServerPed:
-                return ById(peds, by.B, 0x02);
+                return BySlot(peds, by.B, 0x02);
             case GxHandleKind.VehicleSlot:
-                return ById(vehicles, by.B, 0x03);
+                return BySlot(vehicles, by.B, 0x03);
             default:
                 return new(0x00, 0, false);
         }
@@ -1428,7 +1428,7 @@ internal sealed partial class Core : IDisposable
 
                 // The game's lock is held by someone else: final for this core, unless the
                 // launcher has not recorded the game yet.
-                if (why.StartsWith("refusing to attach", StringComparison.Ordinal))
+                if (why.StartsWith(GameLock.RefusalPrefix, StringComparison.Ordinal))
                 {
                     if (GameLock.IsNotRecordedYet(why))
                     {
@@ -1689,10 +1689,10 @@ internal sealed partial class Core : IDisposable
 
         if (_o.PopulationOff is { } off)
         {
-            _executor.Send((ushort)2, off ? 1u : 0);
+            _executor.Send(GxMessage.PopulationOff, off ? 1u : 0);
         }
 
-        _executor.Send((ushort)5, _buffer.TargetMs);
+        _executor.Send(GxMessage.PlaybackMs, _buffer.TargetMs);
         _buffer.Sent(now);
 
         // Everything the executor held is written again.
@@ -1725,7 +1725,7 @@ internal sealed partial class Core : IDisposable
     {
         foreach (var pending in _natives.DropAll())
         {
-            NativeResult(pending, -3, []);
+            NativeResult(pending, NativeCalls.NoGame, []);
         }
 
         _executor.Detach();
@@ -1819,7 +1819,7 @@ internal sealed partial class Core : IDisposable
         if (GxLoadin.Over(state))
         {
             _loadinOver = true;
-            Log($"load-in over ({(state == 2 ? "done" : "not seen")}, {ms} ms): the player is ready");
+            Log($"load-in over ({(state == GxLoadin.Done ? "done" : "not seen")}, {ms} ms): the player is ready");
         }
     }
 
@@ -1863,7 +1863,7 @@ internal sealed partial class Core : IDisposable
         }
 
         ulong[] arg = [freeze ? 1ul : 0ul];
-        if (_executor.Send((ushort)3, NativeCalls.Encode("input.freeze", arg, false, 0, 0)))
+        if (_executor.Send(GxMessage.Call, NativeCalls.Encode("input.freeze", arg, false, 0, 0)))
         {
             _freezeApplied = freeze;
             Log(FreezeLine(freeze, _freezeWanted, _chatTyping));
@@ -1908,7 +1908,7 @@ internal sealed partial class Core : IDisposable
     }
 
     /// <summary>The entity in the given slot as an attacker of the given kind, or none.</summary>
-    internal static HitAttacker ById(IEnumerable<(uint Id, int Slot)> slots, uint slot, byte kind)
+    internal static HitAttacker BySlot(IEnumerable<(uint Id, int Slot)> slots, uint slot, byte kind)
     {
         foreach (var peer in slots)
         {

@@ -11,7 +11,7 @@ namespace MeldeDor.Client.Net;
 /// Packets are read and written with the types and serializers of <c>MeldeDor.Shared</c>.</summary>
 internal sealed class ServerLink : IDisposable
 {
-    /// <summary>Must match the server's SinglePlayerServer.ConnectionKey — a UDP datagram
+    /// <summary>Must match the magic the server's GameServer.OnConnectionRequest checks — a UDP datagram
     /// with another key is dropped before it reaches any handler.</summary>
     private const string ConnectionKey = "MeldeDor";
 
@@ -79,8 +79,8 @@ internal sealed class ServerLink : IDisposable
     /// <summary>True from the welcome until the link is lost.</summary>
     public bool Ready { get; private set; }
 
-    /// <summary>Held plugin deployment keeps PlayerReady back until every pipeline
-    /// loaded on the client.</summary>
+    /// <summary>Keeps PlayerReady back while the game's load-in is not over on the
+    /// client.</summary>
     public bool HoldPlayerReady { get; set; }
 
     /// <summary>The shard connection is up.</summary>
@@ -183,8 +183,8 @@ internal sealed class ServerLink : IDisposable
     /// ID — and, when a proof is given, the token and proof fields.</summary>
     internal static string JoinBody(string hardwareId, LobbyProof? proof = null) =>
         proof is { } p
-            ? JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId, lobbyToken = p.Token, pop = new { nonce = p.Nonce, sig = p.Sig } })
-            : JsonSerializer.Serialize(new { protocol = (ushort)4, hardwareId });
+            ? JsonSerializer.Serialize(new { protocol = Protocol.Version, hardwareId, lobbyToken = p.Token, pop = new { nonce = p.Nonce, sig = p.Sig } })
+            : JsonSerializer.Serialize(new { protocol = Protocol.Version, hardwareId });
 
     /// <summary>Asks the gateway for this player's shard and token — the lobby side of
     /// the connect. Every failure is an answer, so the link's state machine has one

@@ -22,9 +22,9 @@ internal sealed class RemotePlayers
     private readonly Dictionary<uint, Remote> _byId = new();
 
     // Which slots are taken.
-    private readonly bool[] _used = new bool[256];
+    private readonly bool[] _used = new bool[GxBlock.Slots];
     // The generation each slot was last taken under, kept past stream-outs so a fresh spawn never repeats one.
-    private readonly uint[] _generation = new uint[256];
+    private readonly uint[] _generation = new uint[GxBlock.Slots];
 
     public RemotePlayers(IPlayerSlots slots)
     {
@@ -110,7 +110,7 @@ internal sealed class RemotePlayers
         Write(r, new GxPlayerSample {
             T = nowMs, Position = Axes.ToGame(wirePosition), Heading = heading,
             Rotation = Axes.GameRotation(heading),
-            Flags = 1, Seat = 0xFF,
+            Flags = 1, Seat = LocalSeat.NoSeat,
         });
     }
 
@@ -124,7 +124,7 @@ internal sealed class RemotePlayers
             T = t, Position = Axes.ToGame(e.Position), Heading = heading, Rotation = Axes.GameRotation(heading),
             InputMagnitude = e.InputMagnitude, InputVertical = e.InputVertical, InputHorizontal = e.InputHorizontal,
             Flags = (byte)e.Flags, StateId = e.StateId, HandEquipment = e.HandEquipment,
-            Seat = e.OccupiedVehicleId == 0 ? (byte)0xFF : e.SeatIndex,
+            Seat = e.OccupiedVehicleId == 0 ? LocalSeat.NoSeat : e.SeatIndex,
             Weapon = e.WeaponHash != 0 ? e.WeaponHash : Weapons.ToGame(e.HandEquipment),
             VehicleId = e.OccupiedVehicleId,
             AnimationId = e.CustomAnimationId,
@@ -259,9 +259,9 @@ internal sealed class RemoteVehicles
     private readonly IVehicleSlots _slots;
     private readonly ModelKeys _models;
     private readonly Dictionary<uint, Car> _byId = new();
-    private readonly bool[] _used = new bool[256];
+    private readonly bool[] _used = new bool[GxBlock.Slots];
     // Placement history across stream-outs, same invariant as the players'.
-    private readonly uint[] _generation = new uint[256];
+    private readonly uint[] _generation = new uint[GxBlock.Slots];
 
     public RemoteVehicles(IVehicleSlots slots, ModelKeys models)
     {
@@ -270,7 +270,7 @@ internal sealed class RemoteVehicles
         _models.Resolved += OnModel;
     }
 
-    // Our own player id, so a car we own is written as driven.
+    // Our own player id, so a car we own is written as locally owned.
     public uint LocalPlayerId { get; set; }
     public int Count => _byId.Count;
 
@@ -302,7 +302,7 @@ internal sealed class RemoteVehicles
         car.Generation = _generation[car.Slot];
         car.Local = 0;
         _slots.WriteVehicle(car.Slot, car.VehicleId, car.Generation, car.Model, car.OwnerId,
-            driven: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, car.Last);
+            localOwner: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, car.Last);
         return true;
     }
 
@@ -396,7 +396,7 @@ internal sealed class RemoteVehicles
             // The slot is written again without a sample, only the owner and whether we drive it.
             if (car.Slot >= 0 && !car.Held)
                 _slots.WriteVehicle(car.Slot, car.VehicleId, car.Generation, car.Model, car.OwnerId,
-                    driven: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, sample: null);
+                    localOwner: car.OwnerId != 0 && car.OwnerId == LocalPlayerId, sample: null);
         }
     }
 
@@ -442,7 +442,7 @@ internal sealed class RemoteVehicles
         foreach (var c in _byId.Values) {
             if (c.Slot < 0 || c.Held) continue;
             var f = _slots.VehicleFeedback(c.Slot);
-            var local = (uint)(f.Shown != 0 ? (int)f.VehicleLocal : 0);
+            var local = f.Shown != 0 ? f.VehicleLocal : 0;
             if (local == c.Local) continue;
             c.Local = local;
             if (local != 0) Shown?.Invoke(c.VehicleId, local);
@@ -475,7 +475,7 @@ internal sealed class RemoteVehicles
     {
         var slot = c.Slot;
         _slots.WriteVehicle(slot, c.VehicleId, c.Generation, c.Model, c.OwnerId,
-            driven: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: c.Last);
+            localOwner: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: c.Last);
         // Yaw from the rotation quaternion of the last sample.
         var r = c.Last.Rotation;
         var yaw = MathF.Atan2(2f * (r.W * r.Z + r.X * r.Y), 1f - 2f * (r.Y * r.Y + r.Z * r.Z));
@@ -488,7 +488,7 @@ internal sealed class RemoteVehicles
         c.Last = sample;
         if (c.Slot >= 0 && !c.Held)
             _slots.WriteVehicle(c.Slot, c.VehicleId, c.Generation, c.Model, c.OwnerId,
-                driven: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: sample);
+                localOwner: c.OwnerId != 0 && c.OwnerId == LocalPlayerId, sample: sample);
     }
 
     private sealed class Car(uint vehicleId, uint modelHash)
